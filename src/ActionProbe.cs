@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using IL2Cpp = Il2Cpp;
+using Object = UnityEngine.Object;
 
 namespace Breakwater;
 

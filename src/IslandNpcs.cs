@@ -121,7 +121,7 @@ namespace Breakwater
         private static readonly string[] FemaleTemplates = { "donna_martin", "joyce_ball", "lucy_pennington" };
         private static readonly HashSet<string> FemaleHair = new HashSet<string> { "side-partbob", "lowbun", "longcurlyhair", "longhair", "ponytail", "highbun", "bun", "bob" };
 
-        public static readonly List<(string, string, int, float, string)> ScamazonStaff = new List<(string, string, int, float, string)>();
+        public static readonly List<(string name, string role, int hireLevel, float wage, string post)> ScamazonStaff = new List<(string name, string role, int hireLevel, float wage, string post)>();
         public static readonly Dictionary<string, Transform> ScamazonWork = new Dictionary<string, Transform>();
         public static readonly Dictionary<string, string> Gang = new Dictionary<string, string>();
         public static readonly List<JsonElement> GangBikes = new List<JsonElement>();
@@ -2456,5 +2456,7 @@ namespace Breakwater
             root = null;
             Report = "island npcs not built"; SpawnReport = "not spawned"; PlaceReport = "not placed";
         }
+
+        public static IEnumerator OnIslandReady() { throw new NotImplementedException(); }
     }
 }

@@ -504,4 +504,6 @@ public static partial class IslandPolice
         }
         catch (Exception e) { BreakwaterMod.Log.Warning($"island dispatch: {e.Message}"); }
     }
+
+    public static void Clear() { throw new NotImplementedException(); }
 }

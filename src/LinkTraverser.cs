@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AI;
 using Il2CppInterop.Runtime;
+using Object = UnityEngine.Object;
 
 namespace Breakwater;
 

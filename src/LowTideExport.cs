@@ -915,5 +915,7 @@ namespace Breakwater
             { "Pitch", new Vector3(8.01601f, 369.5413f, -3.65f) },
         };
         public static string LastDispatch = "";
+
+        public static void OnDamage(NPCHealth health, ref float damage, ref bool isLethal) { throw new NotImplementedException(); }
     }
 }

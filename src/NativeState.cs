@@ -146,7 +146,7 @@ namespace Breakwater
                         {
                             JsonElement element = enumerator.Current;
                             string name = element.GetProperty("Name").GetString();
-                            bool isRecord = Array.IndexOf(Coop.RecordNames, name) >= 0;
+                            bool isRecord = Coop.RecordNames.IndexOf(name) >= 0;
                             // Only the host writes saved values, and only for the bool flags and
                             // company record fields. Request variables are created above but never
                             // restored from the save.

@@ -116,7 +116,7 @@ public static class PeopleTest
             foreach (var (r, spot) in IslandNpcs.Targets(hhmm))
             {
                 // Only spots on the NYC side of the bridge are counted.
-                if (BridgeWalkers.SideOf(spot) != BridgeWalkers.Side.NYC) continue;
+                if (BridgeWalkers.SideOf(spot) != BridgeWalkers.Side.Island) continue;
                 total++;
                 bool fine = false;
                 // A spot must lie within 1.5 m of the navmesh and have a complete path from at
@@ -305,4 +305,6 @@ public static class PeopleTest
 public static class PoliceTest
 {
     static string Where(Vector3 p) => Util.V(p);
+
+    public static IEnumerator Run() { throw new NotImplementedException(); }
 }

@@ -530,4 +530,6 @@ public static class Properties
         Units.Clear(); gateCache.Clear();
         NightLights.IndoorGate = null; Report = "properties not built";
     }
+
+    public static void Build(string islandDir) { throw new NotImplementedException(); }
 }

@@ -22,4 +22,6 @@ public static class RegionTest
         }
         catch {}
     }
+
+    public static System.Collections.IEnumerator Run() { throw new NotImplementedException(); }
 }

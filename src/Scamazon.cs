@@ -510,4 +510,5 @@ public static class Scamazon
     }
     public static string LoadReport = "";
     public static string Report = "scamazon not set up";
+    public static (string item, int quantity)[] ConsignmentSmall;
 }

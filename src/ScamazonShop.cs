@@ -3,6 +3,7 @@ using Il2CppFishNet.Object;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.UI.Phone.Delivery;
+using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.UI.Shop;
 using Il2CppScheduleOne.Variables;
 using Il2CppTMPro;
@@ -499,4 +500,8 @@ public static partial class ScamazonShop
         Listings = IllegalListings = 0; appOwned = false;
         Report = "scamazon shop not built"; AppReport = ""; Last = ""; DeliveryReport = "";
     }
+
+    private static void Add(ShopListing l, string gateVar, bool illegal, ref Pack pack) { throw new NotImplementedException(); }
+
+    public static bool SubmitPre(DeliveryShop __instance) { throw new NotImplementedException(); }
 }

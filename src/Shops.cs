@@ -429,4 +429,6 @@ public static partial class Shops
 	public static string Report = "shops not loaded";
 
 	public static readonly Dictionary<string, List<string>> Lines = new Dictionary<string, List<string>>();
+
+	private static ShopInterface OwnLine(Counter c, Regex pat, List<ShopInterface> all) { throw new NotImplementedException(); }
 }

@@ -302,4 +302,6 @@ public static class Util
         if (tex != null) UnityEngine.Object.Destroy(tex);
         if (go != null) UnityEngine.Object.Destroy(go);
     }
+
+    public static void Consignment((string item, int quantity)[] items) { throw new NotImplementedException(); }
 }

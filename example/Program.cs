@@ -1,0 +1,47 @@
+// The start: runs the mod as a player meets it, with the stand-ins doing the hosts' part. The loader
+// creates BreakwaterMod and initialises it, the game opens its menu, a save starts (Continue), Main
+// loads and the mod builds the island, frames run, and at the end the scene unloads.
+//
+//   dotnet run --project example [-- --frames N] [--key KEY@FRAME] [--click TEXT@FRAME]
+using Breakwater;
+using Il2CppScheduleOne;
+using MelonLoader;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+int frames = 600;
+var keys = new List<(Key key, int frame)>();
+var clicks = new List<(string text, int frame)>();
+for (int i = 0; i < args.Length; i++)
+{
+    string a = args[i], v = i + 1 < args.Length ? args[i + 1] : "";
+    (string what, int at) At(string s) { int k = s.LastIndexOf('@'); return (s[..k], int.Parse(s[(k + 1)..])); }
+    if (a == "--frames") { frames = int.Parse(v); i++; }
+    else if (a == "--key") { var (k, f) = At(v); keys.Add((Enum.Parse<Key>(k, true), f)); i++; }
+    else if (a == "--click") { clicks.Add(At(v)); i++; }
+    else { Console.Error.WriteLine("usage: [--frames N] [--key KEY@FRAME] [--click TEXT@FRAME]"); return 2; }
+}
+
+// UserData is the repository's own.
+var root = new DirectoryInfo(AppContext.BaseDirectory);
+while (root != null && !File.Exists(Path.Combine(root.FullName, "Breakwater.sln"))) root = root.Parent;
+string userData = Path.Combine(root?.FullName ?? Directory.GetCurrentDirectory(), "UserData");
+
+MelonHost.Load<BreakwaterMod>("Breakwater", userData);
+GameHost.Boot(Path.Combine(Path.GetTempPath(), "breakwater-example"));
+// With autotest.cfg the mod's own harness drives the menu, and Application.Quit ends the run.
+bool harness = File.Exists(Path.Combine(userData, "Breakwater", "autotest.cfg"));
+if (harness) frames = Math.Max(frames, 200000);
+else GameHost.Continue();
+
+for (int f = 1; f <= frames && !Application.QuitRequested; f++)
+{
+    foreach (var k in keys) if (k.frame == f) Keyboard.Press(k.key, Time.frameCount + 1);
+    foreach (var c in clicks) if (c.frame == f && !UnityEngine.UI.Button.ClickByText(c.text)) GUI.ClickNext = c.text;
+    MelonHost.Frame();
+}
+if (UnityEngine.SceneManagement.SceneManager.GetSceneByName(GameHost.MainScene).IsValid()) GameHost.ExitToMenu();
+
+Console.WriteLine($"--- after {Time.frameCount} frames ({Time.time:F1} s simulated), the last frame drew:");
+foreach (var line in GUI.LastFrame) Console.WriteLine(line);
+return 0;

@@ -1,0 +1,126 @@
+// Stand-in for the game's IL2CPP assemblies: the game itself, as far as the mod meets it. It opens
+// its menu scene, starts a save (Continue), and builds each scene's content when it loads: the
+// managers and the player in Main, the setup screen in the menu. Only what src/ looks up is made.
+using System;
+using System.IO;
+using System.Linq;
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Persistence;
+using Il2CppScheduleOne.PlayerScripts;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Il2CppScheduleOne
+{
+    public static class GameHost
+    {
+        public const string MenuScene = "Menu", MainScene = "Main";
+        /// <summary>Where the player stands when Main loads.</summary>
+        public static Vector3 PlayerSpawn = new Vector3(0f, 1f, 0f);
+        /// <summary>Called after the game's own content is made for a scene, before the loader's hooks.</summary>
+        public static event Action<Scene> ContentBuilt;
+
+        static GameObject persistent;
+
+        /// <summary>Starts the game: its persistent managers, then the menu scene.</summary>
+        public static void Boot(string dataPath)
+        {
+            Application.persistentDataPath = dataPath;
+            Directory.CreateDirectory(dataPath);
+            SceneManager.BuildIndexOf = n => n == MenuScene ? 0 : n == MainScene ? 1 : -1;
+            SceneManager.ContentBuilder = Build;
+            persistent = new GameObject("@Persistent");
+            UnityEngine.Object.DontDestroyOnLoad(persistent);
+            persistent.AddComponent<LoadManager>();
+            persistent.AddComponent<SaveManager>();
+            var net = new GameObject("NetworkManager");
+            net.transform.SetParent(persistent.transform);
+            net.AddComponent<Il2CppFishNet.Managing.NetworkManager>();
+            var loading = new GameObject("LoadingScreen");
+            loading.transform.SetParent(persistent.transform);
+            var ls = loading.AddComponent<UI.LoadingScreen>();
+            ls.Canvas = loading.AddComponent<Canvas>();
+            ls.Group = loading.AddComponent<CanvasGroup>();
+            var label = new GameObject("Status"); label.transform.SetParent(loading.transform);
+            ls.LoadStatusLabel = label.AddComponent<Il2CppTMPro.TextMeshProUGUI>();
+            ls.Close();
+            SceneManager.LoadScene(MenuScene);
+        }
+
+        /// <summary>As a player pressing Continue: loads the newest save, or makes one in slot 0.</summary>
+        public static void Continue(string organisation = "Breakwater")
+        {
+            var latest = LoadManager.SaveGames.Where(s => s != null).OrderByDescending(s => s.DateLastPlayed).FirstOrDefault();
+            if (latest != null) { Singleton<LoadManager>.Instance.StartGame(latest); return; }
+            var setup = Resources.FindObjectsOfTypeAll<UI.MainMenu.SetupScreen>().First();
+            setup.Initialize(0);
+            setup.InputField.text = organisation;
+            setup.SkipIntroToggle.isOn = true;
+            setup.StartGame();
+        }
+
+        /// <summary>Leaves the world for the menu, which unloads Main.</summary>
+        public static void ExitToMenu() => Singleton<LoadManager>.Instance.ExitToMenu();
+
+        static void Build(Scene s)
+        {
+            if (s.name == MenuScene) BuildMenu();
+            else if (s.name == MainScene) BuildMain();
+            ContentBuilt?.Invoke(s);
+        }
+
+        static void BuildMenu()
+        {
+            var menu = new GameObject("MainMenu");
+            var setupGo = new GameObject("SetupScreen");
+            setupGo.transform.SetParent(menu.transform);
+            var setup = setupGo.AddComponent<UI.MainMenu.SetupScreen>();
+            var field = new GameObject("InputField"); field.transform.SetParent(setupGo.transform);
+            setup.InputField = field.AddComponent<Il2CppTMPro.TMP_InputField>();
+            var toggle = new GameObject("SkipIntro"); toggle.transform.SetParent(setupGo.transform);
+            setup.SkipIntroToggle = toggle.AddComponent<UnityEngine.UI.Toggle>();
+            setupGo.SetActive(false);
+        }
+
+        static void BuildMain()
+        {
+            var lm = Singleton<LoadManager>.Instance;
+            var managers = new GameObject("Managers");
+            managers.AddComponent<GameTime.TimeManager>();
+            managers.AddComponent<Vehicles.VehicleManager>();
+            var intro = new GameObject("Intro").AddComponent<Cutscenes.IntroManager>();
+            var creator = new GameObject("CharacterCreator").AddComponent<CharacterCreator.CharacterCreator>();
+            if (lm != null && lm.NewGame && !lm.SkipIntro) { intro.IsPlaying = true; creator.Open(); }
+            if (lm != null) lm.NewGame = false;
+
+            var net = Il2CppFishNet.InstanceFinder.NetworkManager;
+            var local = new Il2CppFishNet.Connection.NetworkConnection { ClientId = 0, IsLocalClient = true };
+            net.ServerManager.Clients.Clear();
+            net.ServerManager.Clients.Add(0, local);
+            net.ClientManager.Connection = local;
+
+            var player = new GameObject("Player_Local");
+            player.transform.position = PlayerSpawn;
+            var cc = player.AddComponent<CharacterController>();
+            cc.center = new Vector3(0, 1, 0);
+            var no = player.AddComponent<Il2CppFishNet.Object.NetworkObject>();
+            player.AddComponent<PlayerHealth>();
+            player.AddComponent<PlayerCrimeData>();
+            player.AddComponent<PlayerMovement>();
+            player.AddComponent<PlayerInventory>();
+            player.AddComponent<Player>();
+            var camGo = new GameObject("Camera");
+            camGo.transform.SetParent(player.transform, false);
+            camGo.transform.localPosition = new Vector3(0, 1.7f, 0);
+            camGo.tag = "MainCamera";
+            camGo.AddComponent<Camera>();
+            player.AddComponent<PlayerCamera>();
+            net.ServerManager.Spawn(no, local);
+            local.FirstObject = no;
+
+            var phone = new GameObject("Phone");
+            phone.transform.SetParent(player.transform, false);
+            phone.AddComponent<UI.Phone.Phone>();
+        }
+    }
+}
