@@ -2457,6 +2457,198 @@ namespace Breakwater
             Report = "island npcs not built"; SpawnReport = "not spawned"; PlaceReport = "not placed";
         }
 
-        public static IEnumerator OnIslandReady() { throw new NotImplementedException(); }
+        // Once the island's colliders and navmesh exist: the anchors are put down on the ground,
+        // homes and dealers' doors go to their buildings' fronts, each user of a shared anchor
+        // gets a place of their own at it, the meeting places go beside their fronts, and then
+        // everyone is put where the clock says they should be.
+        public static IEnumerator OnIslandReady()
+        {
+            if (!built) yield break;
+            // It waits up to three minutes for the spawn (or a guest's wait for the host's copies).
+            float t0 = Time.realtimeSinceStartup;
+            while (built && !spawned && Time.realtimeSinceStartup - t0 < 180f) yield return null;
+            // A Clear in the meantime leaves nothing to place.
+            if (!built) yield break;
+
+            // The anchors (and the personal spots copied from them) give only x and z. Each is put
+            // on the ground found within 3 m above or below it - not from high up, so a roof over
+            // an indoor anchor is not taken for its floor - and moved off the road onto the kerb.
+            int settled = 0, flat = 0;
+            foreach (var kv in spots)
+            {
+                if (!spotHasY.TryGetValue(kv.Key, out bool hasY) || hasY) continue;
+                flat++;
+                try
+                {
+                    Vector3 p = kv.Value.position;
+                    if (Physics.Raycast(new Vector3(p.x, p.y + 3f, p.z), Vector3.down, out RaycastHit hit, 6f, GroundMask, QueryTriggerInteraction.Ignore))
+                    {
+                        kv.Value.position = OffRoad(hit.point);
+                        settled++;
+                    }
+                }
+                catch { }
+            }
+
+            // The homes once the anchors they stand on are down; one home's failure is only noted.
+            foreach (var h in homes)
+            {
+                try { PlaceHome(h.Key, h.Value.Item1, h.Value.Item2); }
+                catch (Exception e) { DoorNotes += $" [{h.Key}: {e.Message.Split('\n')[0]}]"; }
+            }
+
+            // The personal spots after the anchors they copy.
+            var path = new NavMeshPath();
+            foreach (Personal p in personals)
+            {
+                try { PlacePersonal(p, path); }
+                catch { }
+            }
+
+            try { IslandRegion.Place(); }
+            catch (Exception e) { BreakwaterMod.Log.Warning("island meeting places: " + e.Message); }
+            yield return null;
+
+            string head = $"island npcs: {settled} of {flat} spots without a height put on the ground; ";
+            string tail = $"; dealer doors: {DoorsModelled} modelled, {DoorsOnWalls} on a wall{DoorNotes}";
+            if (guest)
+            {
+                // The host's game places and runs them; a guest only moves the doors (Tick).
+                placed = true;
+                PlaceReport = head + "guest - the host places them; " + FrontReport() + tail;
+                BreakwaterMod.Log.Msg(PlaceReport);
+                yield break;
+            }
+            int now = NowMinutes();
+            int ok = 0, bad = 0, parked = 0;
+            string errs = "";
+            foreach (Rec r in All)
+            {
+                if (r.npc == null || r.placed) continue;
+                try
+                {
+                    Place(r, now);
+                    ok++;
+                    if (r.parked) parked++;
+                }
+                catch (Exception e)
+                {
+                    bad++;
+                    r.report += " place " + e.Message.Split('\n')[0];
+                    // The error text stops growing once it passes 300 characters.
+                    if (errs.Length < 300) errs += $" [{r.id}: {e.Message.Split('\n')[0]}]";
+                }
+            }
+            placed = true;
+            PlaceReport = head + $"placed {ok} of {ok + bad} at {now / 60:00}:{now % 60:00} ({parked} office staff parked"
+                + (spawned ? ")" : ", not spawned after 180 s)") + "; " + FrontReport() + tail + errs;
+            BreakwaterMod.Log.Msg(PlaceReport);
+        }
+
+        // A home placed by an anchor goes to its building's front, its door just inside. A
+        // dealer's door goes on their own modelled door, or else on a flat wall near the front.
+        // A home with its own height (the office, a visitor's) stays where it is.
+        static void PlaceHome(string name, NPCEnterableBuilding b, StaticDoor d)
+        {
+            bool dealer = name.StartsWith("dealer:");
+            // A dealer's home is found by the home the data gave them.
+            string data = dealer ? homeAlias[name] : name;
+            if (dealer && d != null && modelledDoors.TryGetValue(name.Substring("dealer:".Length), out var md))
+            {
+                // As on a wall: the door 3 cm out, its access point on the navmesh 0.9 m out.
+                Vector3 stand = md.Item1 + md.Item2 * 0.9f;
+                if (NavMesh.SamplePosition(stand, out NavMeshHit nh, 0.8f, NavMesh.AllAreas)) stand = nh.position;
+                b.transform.position = stand;
+                DoorAt(d, md.Item1 + md.Item2 * 0.03f, stand, md.Item2);
+                DoorsModelled++;
+                return;
+            }
+            if (data == null || !spots.TryGetValue(data, out Transform t) || !spotHasY.TryGetValue(data, out bool hasY) || hasY) return;
+            string poi = Poi(data);
+            var (at, face, _) = Front(poi, t.position);
+            // The building is moved first, since the door is its child and is set in world space.
+            b.transform.position = at;
+            if (d == null) return;
+            Vector3 wallStand = at;
+            if (dealer && WallDoor(name, d, at, face, Vector3.Cross(Vector3.up, face), ref wallStand, 5f, buildings.TryGetValue(poi, out Bld own) ? own : null))
+            {
+                DoorsOnWalls++;
+                return;
+            }
+            // The front is a point about a metre out from the door.
+            DoorAt(d, at - face * 1f, at, face);
+        }
+
+        // The door facing out, its access point where one stands at it, facing the door.
+        static void DoorAt(StaticDoor d, Vector3 door, Vector3 stand, Vector3 outward)
+        {
+            d.transform.position = door;
+            d.transform.rotation = Quaternion.LookRotation(outward);
+            if (d.AccessPoint != null)
+            {
+                d.AccessPoint.position = stand;
+                d.AccessPoint.rotation = Quaternion.LookRotation(-outward);
+            }
+        }
+
+        // The first user of an anchor stands on it; later ones stand round it, six to a ring,
+        // rings 1.2 m apart, facing it. A shop's staff at work stand behind its till instead.
+        static void PlacePersonal(Personal p, NavMeshPath path)
+        {
+            Vector3 a = spots[p.anchor].position;
+            p.t.position = a;
+            if (p.clerk && BehindCounter(p, a, path)) return;
+            if (p.k == 0) return;
+            int ring = 1 + (p.k - 1) / 6;
+            float ang = ((p.k - 1) % 6) * Mathf.PI / 3f;
+            Vector3 at = a + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * (1.2f * ring);
+            // A place with no walkable ground near the anchor's height leaves them on the anchor.
+            if (!NavMesh.SamplePosition(at, out NavMeshHit h, 1f, NavMesh.AllAreas) || Mathf.Abs(h.position.y - a.y) > 0.5f) return;
+            p.t.position = h.position;
+            Vector3 toward = new Vector3(a.x - h.position.x, 0f, a.z - h.position.z);
+            if (toward.sqrMagnitude > 0.01f) p.t.rotation = Quaternion.LookRotation(toward);
+        }
+
+        // The nearest till within twelve metres of the anchor, seen from the shop's front (or
+        // from the anchor where the place has none): the clerk stands 0.8 m beyond it, facing
+        // the front, further clerks 0.9 m to alternate sides. A place that cannot be walked to
+        // from the anchor is kept as enclosed.
+        static bool BehindCounter(Personal p, Vector3 a, NavMeshPath path)
+        {
+            float best = 12f * 12f;
+            Vector3? till = null;
+            foreach (Vector3 c in counters)
+            {
+                float d2 = (c - a).sqrMagnitude;
+                if (d2 < best) { best = d2; till = c; }
+            }
+            if (till == null) return false;
+            Vector3 from = a;
+            string poi = Poi(p.anchor);
+            if (buildings.ContainsKey(poi) || unitFronts.ContainsKey(poi))
+            {
+                var f = Front(poi, a);
+                if (f.entrance) from = f.at;
+            }
+            Vector3 back = till.Value - from;
+            back.y = 0f;
+            if (back.sqrMagnitude < 0.01f) return false;
+            back.Normalize();
+            float side = (p.k + 1) / 2 * (p.k % 2 == 1 ? -0.9f : 0.9f);
+            Vector3 at = till.Value + back * 0.8f + Vector3.Cross(Vector3.up, back) * side;
+            // Down onto the floor behind the till, from just above the till's own height.
+            if (Physics.Raycast(at + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 3f, GroundMask, QueryTriggerInteraction.Ignore)) at = hit.point;
+            p.t.position = at;
+            p.t.rotation = Quaternion.LookRotation(-back);
+            clerks++;
+            NavMeshHit onFloor = default;
+            bool walk = NavMesh.SamplePosition(a, out NavMeshHit start, 1.5f, NavMesh.AllAreas)
+                        && NavMesh.SamplePosition(at, out onFloor, 0.6f, NavMesh.AllAreas)
+                        && NavMesh.CalculatePath(start.position, onFloor.position, NavMesh.AllAreas, path)
+                        && path.status == NavMeshPathStatus.PathComplete;
+            if (walk) { p.t.position = onFloor.position; clerksWalk++; }
+            else Enclosed.Add(at);
+            return true;
+        }
     }
 }
