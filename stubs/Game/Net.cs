@@ -75,6 +75,7 @@ namespace Il2CppFishNet.Managing
 {
     public class NetworkManager : MonoBehaviour
     {
+        public readonly Object.PrefabObjects SpawnablePrefabs = new Object.PrefabObjects();
         public static NetworkManager Current => FindObjectOfType<NetworkManager>();
         public Server.ServerManager ServerManager => GetComponent<Server.ServerManager>() ?? gameObject.AddComponent<Server.ServerManager>();
         public Client.ClientManager ClientManager => GetComponent<Client.ClientManager>() ?? gameObject.AddComponent<Client.ClientManager>();
@@ -128,7 +129,7 @@ namespace Il2CppFishNet.Managing.Client
     public partial class ClientObjects
     {
         public readonly List<Object.NetworkObject> SceneObjects = new List<Object.NetworkObject>();
-        public void UpdateNetworkBehavioursForSceneObject(Object.NetworkObject no, bool server) { int c = 0; no.UpdateNetworkBehaviours(null, ref c); }
+        public void UpdateNetworkBehavioursForSceneObject(Object.NetworkObject no, bool server) { byte c = 0; no.UpdateNetworkBehaviours(null, ref c); }
         public void AddToSceneObjects(Object.NetworkObject no) { if (!SceneObjects.Contains(no)) SceneObjects.Add(no); }
     }
 }
@@ -162,12 +163,20 @@ namespace Il2CppFishNet.Object
         public bool IsOwner => Owner == null || Owner.IsLocalClient;
 
         /// <summary>Collects this object's network behaviours and gives each its index.</summary>
-        public void UpdateNetworkBehaviours(NetworkObject parent, ref int count)
+        public void UpdateNetworkBehaviours(NetworkObject parent, ref byte count)
         {
             NetworkBehaviours = GetComponentsInChildren<NetworkBehaviour>(true).Where(b => b.GetComponentInParent<NetworkObject>() == this).ToArray();
             for (int i = 0; i < NetworkBehaviours.Length; i++) NetworkBehaviours[i].ComponentIndex = (byte)i;
-            count += NetworkBehaviours.Length;
+            count += (byte)NetworkBehaviours.Length;
         }
+    }
+
+    /// <summary>The prefabs the network can spawn by id.</summary>
+    public class PrefabObjects
+    {
+        public readonly System.Collections.Generic.List<NetworkObject> Prefabs = new System.Collections.Generic.List<NetworkObject>();
+        public int GetObjectCount() => Prefabs.Count;
+        public NetworkObject GetObject(bool asServer, int id) => id >= 0 && id < Prefabs.Count ? Prefabs[id] : null;
     }
 
     public partial class NetworkBehaviour

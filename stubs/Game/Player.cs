@@ -10,6 +10,7 @@ namespace Il2CppScheduleOne.PlayerScripts
     public partial class Player
     {
         public static Player Local;
+        public string PlayerName = "Player";
         public static Il2CppSystem.Collections.Generic.List<Player> PlayerList = new Il2CppSystem.Collections.Generic.List<Player>();
         public PlayerHealth Health => GetComponent<PlayerHealth>() ?? gameObject.AddComponent<PlayerHealth>();
         public PlayerCrimeData CrimeData => GetComponent<PlayerCrimeData>() ?? gameObject.AddComponent<PlayerCrimeData>();
@@ -100,6 +101,7 @@ namespace Il2CppScheduleOne.Vehicles
     {
         public string VehicleCode = "";
         public bool IsVisible = true;
+        public Il2CppScheduleOne.Storage.StorageEntity Storage => GetComponent<Il2CppScheduleOne.Storage.StorageEntity>();
         public void SetTransform(Vector3 p, Quaternion r) => transform.SetPositionAndRotation(p, r);
         public void ExitVehicle()
         {

@@ -73,17 +73,17 @@ namespace Il2CppScheduleOne.CharacterCreator
 namespace Il2CppScheduleOne.Core.Avatar
 {
     public partial class AttachmentColorApplicator : MonoBehaviour { }
-    public partial class AvatarObject { }
-    public partial class EyebrowSettings { }
-    public partial class NakedAppearance { }
-    public partial class NakedAppearanceObject { }
-    public partial class Outfit { }
-    public partial class SerializedAvatarObject { }
+    public partial class AvatarObject : MonoBehaviour { }
+    public partial struct EyebrowSettings { }
+    public partial class NakedAppearance : Il2CppSystem.Object { }
+    public partial class NakedAppearanceObject : ScriptableObject { }
+    public partial class Outfit : Il2CppSystem.Object { }
+    public partial class SerializedAvatarObject : Il2CppSystem.Object { }
 }
 
 namespace Il2CppScheduleOne.Core.Avatar.Properties
 {
-    public partial class SerializedColorProperty { }
+    public partial class SerializedColorProperty : Il2CppSystem.Object { }
 }
 
 namespace Il2CppScheduleOne.Cutscenes
@@ -95,6 +95,7 @@ namespace Il2CppScheduleOne.Delivery
 {
     public partial class DeliveryInstance { }
     public partial class DeliveryManager : Il2CppScheduleOne.DevUtilities.NetworkSingleton<DeliveryManager> { }
+    public partial class DeliveryVehicle : MonoBehaviour { }
     public partial class LoadingDock : MonoBehaviour { }
 }
 
@@ -108,14 +109,14 @@ namespace Il2CppScheduleOne.DevUtilities
 
 namespace Il2CppScheduleOne.Dialogue
 {
-    public partial class BranchNodeData { }
-    public partial class BranchOptionData { }
-    public partial class Conversation { }
-    public partial class DialogueChoiceData { }
+    public partial class BranchNodeData : Il2CppSystem.Object { }
+    public partial class BranchOptionData : Il2CppSystem.Object { }
+    public partial class Conversation : ScriptableObject { }
+    public partial class DialogueChoiceData : Il2CppSystem.Object { }
     public partial class DialogueHandler : MonoBehaviour { }
     public partial class DialogueHandler_EstateAgent : DialogueHandler { }
-    public partial class DialogueNodeData { }
-    public partial class NodeLinkData { }
+    public partial class DialogueNodeData : Il2CppSystem.Object { }
+    public partial class NodeLinkData : Il2CppSystem.Object { }
 }
 
 namespace Il2CppScheduleOne.Doors
@@ -135,8 +136,9 @@ namespace Il2CppScheduleOne.Economy
 
 namespace Il2CppScheduleOne.EntityFramework
 {
+    public partial class BuildableItem : Il2CppFishNet.Object.NetworkBehaviour { }
     public static partial class EntityFramework_Marker { }
-    public partial class GridItem : Il2CppFishNet.Object.NetworkBehaviour { }
+    public partial class GridItem : BuildableItem { }
 }
 
 namespace Il2CppScheduleOne.Equipping
@@ -153,8 +155,9 @@ namespace Il2CppScheduleOne.Graffiti
 {
     public partial class GraffitiManager : Il2CppScheduleOne.DevUtilities.NetworkSingleton<GraffitiManager> { }
     public partial class SprayStroke { }
+    public partial class SpraySurface : Il2CppFishNet.Object.NetworkBehaviour { }
     public partial struct UShort2 { }
-    public partial class WorldSpraySurface : Il2CppFishNet.Object.NetworkBehaviour { }
+    public partial class WorldSpraySurface : SpraySurface { }
 }
 
 namespace Il2CppScheduleOne.Interaction
@@ -165,23 +168,24 @@ namespace Il2CppScheduleOne.Interaction
 namespace Il2CppScheduleOne.ItemFramework
 {
     public partial class BuildableItemDefinition : ItemDefinition { }
+    public partial class CashDefinition : ItemDefinition { }
     public partial class CashInstance : ItemInstance { }
     public partial class ItemDefinition : ScriptableObject { }
-    public partial class ItemInstance { }
+    public partial class ItemInstance : Il2CppSystem.Object { }
     public partial class ItemSlot { }
 }
 
 namespace Il2CppScheduleOne.Law
 {
     public partial class LawManager : Il2CppScheduleOne.DevUtilities.Singleton<LawManager> { }
-    public partial class Vandalism { }
+    public partial class Vandalism : Il2CppScheduleOne.Law.Crime { }
 }
 
 namespace Il2CppScheduleOne.Map
 {
     public partial class Map : Il2CppScheduleOne.DevUtilities.Singleton<Map> { }
     public partial class NPCEnterableBuilding : MonoBehaviour { }
-    public partial class PoliceStation : MonoBehaviour { }
+    public partial class PoliceStation : NPCEnterableBuilding { }
     public partial class WorldEnclosure : MonoBehaviour { }
 }
 
@@ -192,7 +196,7 @@ namespace Il2CppScheduleOne.Misc
 
 namespace Il2CppScheduleOne.Money
 {
-    public partial class LaunderingOperation { }
+    public partial class LaunderingOperation : Il2CppSystem.Object { }
     public partial class MoneyManager : Il2CppScheduleOne.DevUtilities.NetworkSingleton<MoneyManager> { }
 }
 
@@ -209,7 +213,7 @@ namespace Il2CppScheduleOne.NPCs.Framework
 {
     public partial class BaseNPCDataObject : ScriptableObject { }
     public partial class DealerNPCData : NPCData { }
-    public partial class NPCData { }
+    public partial class NPCData : Il2CppSystem.Object { }
 }
 
 namespace Il2CppScheduleOne.NPCs.Other
@@ -221,7 +225,7 @@ namespace Il2CppScheduleOne.NPCs.Other
 
 namespace Il2CppScheduleOne.NPCs.Relation
 {
-    public partial class NPCRelationData { }
+    public partial class NPCRelationData : Il2CppSystem.Object { }
 }
 
 namespace Il2CppScheduleOne.NPCs.Schedules
@@ -257,7 +261,7 @@ namespace Il2CppScheduleOne.PlayerScripts
 namespace Il2CppScheduleOne.Police
 {
     public partial class FootPatrolRoute : MonoBehaviour { }
-    public partial class PatrolGroup { }
+    public partial class PatrolGroup : Il2CppSystem.Object { }
     public partial class PoliceOfficer : Il2CppScheduleOne.NPCs.NPC { }
 }
 
@@ -337,6 +341,7 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
 {
     public partial class DeliveryApp : Il2CppScheduleOne.DevUtilities.PlayerSingleton<DeliveryApp> { }
     public partial class DeliveryShop : MonoBehaviour { }
+    public partial class ListingEntry : MonoBehaviour { }
 }
 
 namespace Il2CppScheduleOne.UI.Relations

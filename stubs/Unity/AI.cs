@@ -185,6 +185,7 @@ namespace UnityEngine.AI
         public NavMeshPath path = new NavMeshPath();
         internal static readonly List<NavMeshAgent> All = new List<NavMeshAgent>();
         internal override void Added() => All.Add(this);
+        protected internal override void OnCloned(Object original) => All.Add(this);
         protected internal override void OnDestroyed() => All.Remove(this);
         /// <summary>The engine's navigation step for every agent.</summary>
         public static void StepAll(float dt) { foreach (var a in All.ToArray()) a.Step(dt); }

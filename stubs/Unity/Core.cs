@@ -120,6 +120,7 @@ namespace UnityEngine
                 var nc = (Component)c.MemberwiseCloneObject();
                 nc.destroyed = false; Live.Add(nc);
                 nc.go = go;
+                if (nc is MonoBehaviour mb) mb.awoken = false;
                 go.components.Add(nc);
                 map[c] = nc;
                 if (nc is Transform nt) { go.tr = nt; nt.children = new List<Transform>(); nt.parent_ = null; }
@@ -393,7 +394,7 @@ namespace UnityEngine
         internal bool awoken;
         internal override void Added() { PlayerLoop.Behaviours.Add(this); if (go.activeInHierarchy) { awoken = true; Awake(); } }
         internal void ActiveChanged() { if (!awoken && go.activeInHierarchy) { awoken = true; Awake(); } }
-        protected internal override void OnCloned(Object original) { PlayerLoop.Behaviours.Add(this); awoken = false; ActiveChanged(); }
+        protected internal override void OnCloned(Object original) { PlayerLoop.Behaviours.Add(this); ActiveChanged(); }
         public virtual void Awake() { }
         public virtual void Update() { }
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(routine, this);
@@ -529,6 +530,8 @@ namespace UnityEngine
             parent_?.children.Remove(this);
             parent_ = p;
             if (p != null) { p.children.Add(this); go.MoveToScene(p.go.sceneHandle); }
+            // Moving out of an inactive parent wakes what was waiting, as activation does.
+            foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) b.ActiveChanged();
             if (worldPositionStays)
             {
                 position = wp; rotation = wr;

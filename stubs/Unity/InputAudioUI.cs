@@ -208,5 +208,6 @@ namespace UnityEngine
 namespace UnityEngine.Rendering.Universal
 {
     public class UniversalAdditionalLightData : MonoBehaviour { public bool usePipelineSettings = true; }
+    public class DecalProjector : Behaviour { public Vector3 size = Vector3.one, pivot; public Material material; }
     public class UniversalAdditionalCameraData : MonoBehaviour { public bool renderPostProcessing; }
 }

@@ -1,0 +1,77 @@
+using System.Reflection;
+using Breakwater;
+using Il2CppScheduleOne;
+using MelonLoader;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Breakwater.Tests;
+
+/// <summary>
+/// Starts the mod once per test run as the example does: the stand-in loader creates BreakwaterMod
+/// with a copy of the repository's UserData, and the stand-in game boots to its menu. Each test then
+/// plays: Continue loads Main, frames run, and leaving to the menu unloads it.
+/// </summary>
+public static class Game
+{
+    static bool started;
+    public static string UserData { get; private set; }
+    public static string DataDir => Path.Combine(UserData, "Breakwater");
+    public static string Repo { get; } = FindRepo();
+
+    static string FindRepo()
+    {
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (d != null && !File.Exists(Path.Combine(d.FullName, "Breakwater.sln"))) d = d.Parent;
+        return d!.FullName;
+    }
+
+    public static void Start()
+    {
+        if (started) return;
+        started = true;
+        var root = Path.Combine(Path.GetTempPath(), "breakwater-tests-" + Environment.ProcessId);
+        UserData = Path.Combine(root, "UserData");
+        Copy(Path.Combine(Repo, "UserData"), UserData);
+        MelonLogger.Echo = false;
+        MelonHost.Load<BreakwaterMod>("Breakwater", UserData);
+        GameHost.Boot(Path.Combine(root, "game"));
+    }
+
+    public static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)), true);
+        foreach (var d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
+    }
+
+    /// <summary>Continue from the menu, then frames until the island has loaded (or the cap).</summary>
+    public static void Play(int maxFrames = 3000)
+    {
+        Start();
+        GameHost.Continue();
+        Frames(maxFrames, () => Island.LoadEnded && Time.frameCount > 5);
+    }
+
+    public static void Frames(int n, Func<bool> until = null)
+    {
+        for (int i = 0; i < n && !Application.QuitRequested; i++)
+        {
+            MelonHost.Frame();
+            if (until != null && until()) return;
+        }
+    }
+
+    public static void Leave()
+    {
+        if (SceneManager.GetSceneByName(GameHost.MainScene).IsValid()) GameHost.ExitToMenu();
+    }
+
+    public static IEnumerable<string> Log => MelonLogger.Lines;
+    public static bool Logged(string part) { lock (MelonLogger.Lines) return MelonLogger.Lines.Any(l => l.Contains(part)); }
+
+    public static T Private<T>(Type t, string name) => (T)t.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public)!.GetValue(null)!;
+}
