@@ -129,6 +129,8 @@ namespace Il2CppScheduleOne.Variables
 
         /// <summary>Every variable, in the order made.</summary>
         public readonly List<BaseVariable> VariableList = new List<BaseVariable>();
+        /// <summary>The values the loaded save's Variables.json holds, by name.</summary>
+        public readonly Dictionary<string, string> Saved = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, BaseVariable> byName = new Dictionary<string, BaseVariable>(StringComparer.OrdinalIgnoreCase);
 
         public BaseVariable CreateVariable(string name, EVariableType type, string initialValue, bool persistent,
@@ -137,7 +139,8 @@ namespace Il2CppScheduleOne.Variables
             if (string.IsNullOrEmpty(name)) return null;
             if (byName.TryGetValue(name, out var old)) return old;
             var v = new BaseVariable(name, type, persistent, mode, replicationMode);
-            v.SetValue(initialValue, false);
+            // A persistent variable that the loaded save holds takes the saved value.
+            v.SetValue(persistent && Saved.TryGetValue(name, out var kept) ? kept : initialValue, false);
             byName[name] = v;
             VariableList.Add(v);
             return v;

@@ -33,6 +33,11 @@ namespace Il2CppScheduleOne
             UnityEngine.Object.DontDestroyOnLoad(persistent);
             persistent.AddComponent<LoadManager>();
             persistent.AddComponent<SaveManager>();
+            var registry = persistent.AddComponent<Registry>();
+            registry.ItemRegistry.Add(new ItemFramework.CashDefinition { ID = "cash", Name = "Cash" });
+            registry.ItemRegistry.Add(new Product.Packaging.PackagingDefinition { ID = "baggie", Name = "Baggie", Quantity = 1 });
+            registry.ItemRegistry.Add(new ItemFramework.BuildableItemDefinition { ID = "launderingstation", Name = "Laundering Station" });
+            SaveManager.Saving += SaveVariables;
             var net = new GameObject("NetworkManager");
             net.transform.SetParent(persistent.transform);
             net.AddComponent<Il2CppFishNet.Managing.NetworkManager>();
@@ -69,6 +74,24 @@ namespace Il2CppScheduleOne
             ContentBuilt?.Invoke(s);
         }
 
+        // The persistent variables go into the save folder's Variables.json, and come back from it.
+        static void SaveVariables(string folder)
+        {
+            var db = NetworkSingleton<Variables.VariableDatabase>.Instance;
+            if (db == null) return;
+            var list = db.VariableList.Where(v => v.Persistent).Select(v => new { Name = v.Name, Value = v.Value });
+            File.WriteAllText(Path.Combine(folder, "Variables.json"), System.Text.Json.JsonSerializer.Serialize(new { Variables = list }));
+        }
+
+        static void LoadVariables(Variables.VariableDatabase db, string folder)
+        {
+            var f = folder == null ? null : Path.Combine(folder, "Variables.json");
+            if (f == null || !File.Exists(f)) return;
+            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(f));
+            foreach (var v in doc.RootElement.GetProperty("Variables").EnumerateArray())
+                db.Saved[v.GetProperty("Name").GetString()] = v.GetProperty("Value").GetString();
+        }
+
         static void BuildMenu()
         {
             var menu = new GameObject("MainMenu");
@@ -88,6 +111,21 @@ namespace Il2CppScheduleOne
             var managers = new GameObject("Managers");
             managers.AddComponent<GameTime.TimeManager>();
             managers.AddComponent<Vehicles.VehicleManager>();
+            managers.AddComponent<Money.MoneyManager>();
+            var vars = managers.AddComponent<Variables.VariableDatabase>();
+            if (lm != null) LoadVariables(vars, lm.LoadedGameFolderPath);
+            managers.AddComponent<NPCs.NPCManager>();
+            managers.AddComponent<Delivery.DeliveryManager>();
+            managers.AddComponent<Graffiti.GraffitiManager>();
+            managers.AddComponent<SpecialCustomers.SpecialCustomerManager>();
+            managers.AddComponent<Property.PropertyManager>();
+            managers.AddComponent<Building.BuildManager>();
+            managers.AddComponent<Law.LawManager>();
+            managers.AddComponent<Map.Map>();
+            var ui = new GameObject("UI");
+            ui.AddComponent<UI.NotificationsManager>();
+            ui.AddComponent<UI.DailySummary>();
+            ui.AddComponent<UI.StorageMenu>();
             var intro = new GameObject("Intro").AddComponent<Cutscenes.IntroManager>();
             var creator = new GameObject("CharacterCreator").AddComponent<CharacterCreator.CharacterCreator>();
             if (lm != null && lm.NewGame && !lm.SkipIntro) { intro.IsPlaying = true; creator.Open(); }
@@ -121,6 +159,8 @@ namespace Il2CppScheduleOne
             var phone = new GameObject("Phone");
             phone.transform.SetParent(player.transform, false);
             phone.AddComponent<UI.Phone.Phone>();
+            phone.AddComponent<UI.Phone.ContactsApp.ContactsApp>();
+            phone.AddComponent<UI.Phone.Delivery.DeliveryApp>();
         }
     }
 }
