@@ -27,10 +27,11 @@ var root = new DirectoryInfo(AppContext.BaseDirectory);
 while (root != null && !File.Exists(Path.Combine(root.FullName, "Breakwater.sln"))) root = root.Parent;
 string userData = Path.Combine(root?.FullName ?? Directory.GetCurrentDirectory(), "UserData");
 
-MelonHost.Load<BreakwaterMod>("Breakwater", userData);
-GameHost.Boot(Path.Combine(Path.GetTempPath(), "breakwater-example"));
-// With autotest.cfg the mod's own harness drives the menu, and Application.Quit ends the run.
+// With autotest.cfg the mod's own harness drives the menu, in a game data folder of its own, and
+// Application.Quit ends the run.
 bool harness = File.Exists(Path.Combine(userData, "Breakwater", "autotest.cfg"));
+MelonHost.Load<BreakwaterMod>("Breakwater", userData);
+GameHost.Boot(Path.Combine(Path.GetTempPath(), harness ? "breakwater-example-test" : "breakwater-example"));
 if (harness) frames = Math.Max(frames, 200000);
 else GameHost.Continue();
 

@@ -508,7 +508,7 @@ namespace Breakwater
             try { IslandPolice.Setup(IslandDir); } catch (Exception ex) { BreakwaterMod.Log.Error("island police: " + ex); }
             try { Gangs.Setup(Root.transform); } catch (Exception ex) { BreakwaterMod.Log.Error("gangs: " + ex); }
             try { Courier.Load(Root.transform); } catch (Exception ex) { BreakwaterMod.Log.Error("courier: " + ex); }
-            try { if (AutoTest.Cfg("birds", "1") != "0") Birds.Setup(Root.transform); } catch (Exception ex) { BreakwaterMod.Log.Error("birds: " + ex); }
+            try { if (!File.Exists(Path.Combine(BreakwaterMod.Dir, "autotest.cfg")) || AutoTest.Cfg("birds", "1") != "0") Birds.Setup(Root.transform); } catch (Exception ex) { BreakwaterMod.Log.Error("birds: " + ex); }
             try { LowTide.SnapMailbox(); } catch (Exception ex) { BreakwaterMod.Log.Error("mailbox: " + ex); }
             try { BridgeWalkers.Setup(); } catch (Exception ex) { BreakwaterMod.Log.Error("bridge walkers: " + ex); }
             try { Visitors.Setup(); } catch (Exception ex) { BreakwaterMod.Log.Error("visitors: " + ex); }

@@ -24,6 +24,8 @@ public class BreakwaterMod : MelonMod
         if (!Enabled) return;
         // Always-on content patches, applied once at startup.
         try { IslandRegion.Patch(); } catch (System.Exception e) { Log.Error("patches: " + e); }
+        // An autotest.cfg makes this a test run: the harness starts at the main menu.
+        if (File.Exists(Path.Combine(Dir, "autotest.cfg"))) MelonCoroutines.Start(AutoTest.Run());
     }
 
     // The mod data lives in a Breakwater folder in UserData, or near it.

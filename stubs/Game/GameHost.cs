@@ -122,6 +122,13 @@ namespace Il2CppScheduleOne
             managers.AddComponent<Building.BuildManager>();
             managers.AddComponent<Law.LawManager>();
             managers.AddComponent<Map.Map>();
+            // The gulls over the harbour: a flock and the bird it is made of.
+            var birds = new GameObject("Seagulls");
+            var gull = new GameObject("Seagull");
+            gull.transform.SetParent(birds.transform);
+            gull.AddComponent<Il2Cpp.FlockChild>();
+            gull.SetActive(false);
+            birds.AddComponent<Il2Cpp.FlockController>()._childPrefab = gull.GetComponent<Il2Cpp.FlockChild>();
             var ui = new GameObject("UI");
             ui.AddComponent<UI.NotificationsManager>();
             ui.AddComponent<UI.DailySummary>();

@@ -48,10 +48,15 @@ public static class Game
         foreach (var d in Directory.GetDirectories(from)) Copy(d, Path.Combine(to, Path.GetFileName(d)));
     }
 
-    /// <summary>Continue from the menu, then frames until the island has loaded (or the cap).</summary>
+    /// <summary>
+    /// Continue from the menu, then frames until the island has loaded (or the cap). A game whose
+    /// island is already up is played on.
+    /// </summary>
     public static void Play(int maxFrames = 3000)
     {
         Start();
+        if (Island.Root != null && Island.LoadEnded) return;
+        Leave();
         GameHost.Continue();
         Frames(maxFrames, () => Island.LoadEnded && Time.frameCount > 5);
     }
@@ -73,5 +78,6 @@ public static class Game
     public static IEnumerable<string> Log => MelonLogger.Lines;
     public static bool Logged(string part) { lock (MelonLogger.Lines) return MelonLogger.Lines.Any(l => l.Contains(part)); }
 
-    public static T Private<T>(Type t, string name) => (T)t.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Public)!.GetValue(null)!;
+    /// <summary>Forgets the autotest.cfg read so far, as a fresh start of the game would.</summary>
+    public static void ForgetCfg() => typeof(AutoTest).GetField("cfg", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
 }
