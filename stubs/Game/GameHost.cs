@@ -12,6 +12,23 @@ using UnityEngine.SceneManagement;
 
 namespace Il2CppScheduleOne
 {
+    /// <summary>
+    /// The game's own objects in Main that the mod looks up by name, path or type, each part in a
+    /// file of its own.
+    /// </summary>
+    public static partial class MainContent
+    {
+        public static void Build()
+        {
+            BuildMap();
+            BuildPeople();
+            BuildProperty();
+        }
+        static partial void BuildMap();
+        static partial void BuildPeople();
+        static partial void BuildProperty();
+    }
+
     public static class GameHost
     {
         public const string MenuScene = "Menu", MainScene = "Main";
@@ -162,6 +179,8 @@ namespace Il2CppScheduleOne
             player.AddComponent<PlayerCamera>();
             net.ServerManager.Spawn(no, local);
             local.FirstObject = no;
+
+            MainContent.Build();
 
             var phone = new GameObject("Phone");
             phone.transform.SetParent(player.transform, false);
