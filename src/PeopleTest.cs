@@ -115,7 +115,7 @@ public static class PeopleTest
         foreach (int hhmm in new[] { 3 * 60 + 30, 10 * 60 + 30, 13 * 60 + 30, 17 * 60 + 30, 21 * 60 + 30 })
             foreach (var (r, spot) in IslandNpcs.Targets(hhmm))
             {
-                // Only spots on the NYC side of the bridge are counted.
+                // Only spots on the island side of the bridge are counted.
                 if (BridgeWalkers.SideOf(spot) != BridgeWalkers.Side.Island) continue;
                 total++;
                 bool fine = false;
