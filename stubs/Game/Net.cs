@@ -9,18 +9,21 @@ using UnityEngine.SceneManagement;
 
 namespace Il2CppScheduleOne.DevUtilities
 {
+    static class SceneLookup
+    {
+        /// <summary>The one live behaviour of the type in a scene, kept until it is destroyed.</summary>
+        public static T One<T>(ref T cached) where T : MonoBehaviour
+        {
+            if (cached == null) cached = Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.gameObject.scene.IsValid());
+            return cached;
+        }
+    }
+
     // A behaviour of which the scene holds one: Instance finds it.
     public partial class Singleton<T> where T : Singleton<T>
     {
         static T cached;
-        public static T Instance
-        {
-            get
-            {
-                if (cached == null) cached = Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.gameObject.scene.IsValid());
-                return cached;
-            }
-        }
+        public static T Instance => SceneLookup.One(ref cached);
         public static bool InstanceExists => Instance != null;
     }
 
@@ -29,14 +32,7 @@ namespace Il2CppScheduleOne.DevUtilities
     public partial class NetworkSingleton<T> where T : NetworkSingleton<T>
     {
         static T cached;
-        public static T Instance
-        {
-            get
-            {
-                if (cached == null) cached = Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.gameObject.scene.IsValid());
-                return cached;
-            }
-        }
+        public static T Instance => SceneLookup.One(ref cached);
         public static bool InstanceExists => Instance != null;
     }
 
@@ -44,14 +40,7 @@ namespace Il2CppScheduleOne.DevUtilities
     public partial class PlayerSingleton<T> where T : PlayerSingleton<T>
     {
         static T cached;
-        public static T Instance
-        {
-            get
-            {
-                if (cached == null) cached = Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.gameObject.scene.IsValid());
-                return cached;
-            }
-        }
+        public static T Instance => SceneLookup.One(ref cached);
         public static bool InstanceExists => Instance != null;
     }
 }
