@@ -232,8 +232,11 @@ namespace UnityEngine
             velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
             // Rests on the ground below if there is any within a step.
             var foot = p + center - Vector3.up * (height * 0.5f);
-            isGrounded = Physics.Raycast(foot + Vector3.up * (stepOffset + 0.05f), Vector3.down, out var h, stepOffset + 0.15f, ~(1 << gameObject.layer), QueryTriggerInteraction.Ignore);
-            if (isGrounded) p.y = h.point.y - center.y + height * 0.5f;
+            // The controller's own capsule is not ground.
+            var ground = Physics.RaycastAll(foot + Vector3.up * (stepOffset + 0.05f), Vector3.down, stepOffset + 0.15f, Physics.AllLayers, QueryTriggerInteraction.Ignore)
+                .Where(h => h.collider != this).ToArray();
+            isGrounded = ground.Length > 0;
+            if (isGrounded) p.y = ground[0].point.y - center.y + height * 0.5f;
             transform.position = p;
             return isGrounded ? CollisionFlags.Below : CollisionFlags.None;
         }
