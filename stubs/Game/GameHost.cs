@@ -34,6 +34,7 @@ namespace Il2CppScheduleOne
         public const string MenuScene = "Menu", MainScene = "Main";
         /// <summary>Where the player stands when Main loads.</summary>
         public static Vector3 PlayerSpawn = new Vector3(0f, 1f, 0f);
+        public const int PlayerLayer = 6;
         /// <summary>Called after the game's own content is made for a scene, before the loader's hooks.</summary>
         public static event Action<Scene> ContentBuilt;
 
@@ -161,7 +162,9 @@ namespace Il2CppScheduleOne
             net.ServerManager.Clients.Add(0, local);
             net.ClientManager.Connection = local;
 
-            var player = new GameObject("Player_Local");
+            // The player's layer is one the mod's ground and camera masks leave out.
+            LayerMask.Named[PlayerLayer] = "Player";
+            var player = new GameObject("Player_Local") { layer = PlayerLayer };
             player.transform.position = PlayerSpawn;
             var cc = player.AddComponent<CharacterController>();
             cc.center = new Vector3(0, 1, 0);
