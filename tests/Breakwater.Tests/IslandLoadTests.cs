@@ -32,7 +32,9 @@ public class IslandLoadTests
     {
         Game.Play();
         var chunks = Manifest.GetProperty("chunks").EnumerateArray().Select(c => c.GetProperty("class").GetString()).ToList();
-        int shops = JsonDocument.Parse(File.ReadAllText(Path.Combine(Island.IslandDir, "shops.json"))).RootElement.GetArrayLength();
+        // Each gas mart with a clerk from clerks.json adds a counter to those of shops.json.
+        int shops = JsonDocument.Parse(File.ReadAllText(Path.Combine(Island.IslandDir, "shops.json"))).RootElement.GetArrayLength()
+            + Math.Min(GasMarts.All.Count, JsonDocument.Parse(File.ReadAllText(Path.Combine(Island.IslandDir, "clerks.json"))).RootElement.GetProperty("clerks").GetArrayLength());
         int capsules = Manifest.GetProperty("capsules").GetArrayLength();
         Assert.Contains($"{chunks.Count(c => c == "door")} doors, {chunks.Count(c => c == "cabin")} wheel cabins, {shops} shop counters, {capsules} tree/bush colliders", Island.LastLoadSummary);
         Assert.True(chunks.Count(c => c == "door") > 0 && chunks.Contains("cabin") && shops > 0 && capsules > 0);
