@@ -55,7 +55,7 @@ namespace Il2CppScheduleOne
             registry.ItemRegistry.Add(new ItemFramework.CashDefinition { ID = "cash", Name = "Cash" });
             registry.ItemRegistry.Add(new Product.Packaging.PackagingDefinition { ID = "baggie", Name = "Baggie", Quantity = 1 });
             registry.ItemRegistry.Add(new ItemFramework.BuildableItemDefinition { ID = "launderingstation", Name = "Laundering Station" });
-            SaveManager.Saving += SaveVariables;
+            SaveManager.Saving += SaveGame;
             var net = new GameObject("NetworkManager");
             net.transform.SetParent(persistent.transform);
             net.AddComponent<Il2CppFishNet.Managing.NetworkManager>();
@@ -92,13 +92,43 @@ namespace Il2CppScheduleOne
             ContentBuilt?.Invoke(s);
         }
 
-        // The persistent variables go into the save folder's Variables.json, and come back from it.
-        static void SaveVariables(string folder)
+        // What a save writes into the game's folder, in the forms the game (and the mod) read back:
+        // the persistent variables, the player's place, the special customers' current group, the
+        // NPCs by id and the world's storage by GUID.
+        static void SaveGame(string folder)
         {
+            static void Write(string path, object o)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(o));
+            }
             var db = NetworkSingleton<Variables.VariableDatabase>.Instance;
-            if (db == null) return;
-            var list = db.VariableList.Where(v => v.Persistent).Select(v => new { Name = v.Name, Value = v.Value });
-            File.WriteAllText(Path.Combine(folder, "Variables.json"), System.Text.Json.JsonSerializer.Serialize(new { Variables = list }));
+            if (db != null)
+                Write(Path.Combine(folder, "Variables.json"), new { Variables = db.VariableList.Where(v => v.Persistent).Select(v => new { v.Name, v.Value }) });
+            var p = Player.Local;
+            if (p != null)
+            {
+                var at = p.transform.position;
+                Write(Path.Combine(folder, "Players", "Player_0", "Player.json"), new { Position = new { x = at.x, y = at.y, z = at.z }, Rotation = p.transform.eulerAngles.y });
+            }
+            var sc = NetworkSingleton<SpecialCustomers.SpecialCustomerManager>.Instance;
+            if (sc != null) Write(Path.Combine(folder, "SpecialCustomers.json"), new { GroupId = sc._currentData?.GroupId ?? "" });
+            // Each NPC's own data is a JSON text inside the list, as the game nests its data.
+            Write(Path.Combine(folder, "NPCs.json"), new { NPCs = NPCs.NPCManager.NPCRegistry.ToArray().Where(n => n != null)
+                .Select(n => System.Text.Json.JsonSerializer.Serialize(new { ID = n.ID, GUID = n.GUID.ToString() })) });
+            Write(Path.Combine(folder, "WorldStorageEntities.json"), new { Entities = UnityEngine.Object.FindObjectsOfType<Storage.WorldStorageEntity>(true)
+                .Select(w => System.Text.Json.JsonSerializer.Serialize(new { GUID = w.GUID.ToString(), Items = w.ItemSlots.Count(sl => sl?.ItemInstance != null) })) });
+        }
+
+        // The player comes back where the save left them.
+        static void LoadPlayer(GameObject player, string folder)
+        {
+            var f = folder == null ? null : Path.Combine(folder, "Players", "Player_0", "Player.json");
+            if (f == null || !File.Exists(f)) return;
+            using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(f));
+            var pos = doc.RootElement.GetProperty("Position");
+            player.transform.position = new Vector3(pos.GetProperty("x").GetSingle(), pos.GetProperty("y").GetSingle(), pos.GetProperty("z").GetSingle());
+            player.transform.rotation = Quaternion.Euler(0, doc.RootElement.GetProperty("Rotation").GetSingle(), 0);
         }
 
         static void LoadVariables(Variables.VariableDatabase db, string folder)
@@ -166,6 +196,7 @@ namespace Il2CppScheduleOne
             LayerMask.Named[PlayerLayer] = "Player";
             var player = new GameObject("Player_Local") { layer = PlayerLayer };
             player.transform.position = PlayerSpawn;
+            if (lm != null) LoadPlayer(player, lm.LoadedGameFolderPath);
             var cc = player.AddComponent<CharacterController>();
             cc.center = new Vector3(0, 1, 0);
             var no = player.AddComponent<Il2CppFishNet.Object.NetworkObject>();
