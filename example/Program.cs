@@ -45,4 +45,5 @@ if (UnityEngine.SceneManagement.SceneManager.GetSceneByName(GameHost.MainScene).
 
 Console.WriteLine($"--- after {Time.frameCount} frames ({Time.time:F1} s simulated), the last frame drew:");
 foreach (var line in GUI.LastFrame) Console.WriteLine(line);
+if (GUI.LastFrame.Count == 0) Console.WriteLine("(nothing)");
 return 0;

@@ -94,11 +94,8 @@ namespace Il2CppScheduleOne.Delivery
         // One game minute a simulated second, as the clock runs.
         public override void Update()
         {
-            minuteClock += Time.deltaTime;
-            int mins = (int)minuteClock;
-            if (mins <= 0) return;
-            minuteClock -= mins;
-            MinsPass(mins);
+            int mins = GameTime.TimeManager.WholeMinutes(ref minuteClock);
+            if (mins > 0) MinsPass(mins);
         }
     }
 }

@@ -87,6 +87,14 @@ namespace Il2CppScheduleOne.GameTime
         public EDay CurrentDay => (EDay)(ElapsedDays % 7);
         public bool IsNight => CurrentTime >= 1800 || CurrentTime < 600;
         public void SetTime(int hhmm) => minutes = hhmm / 100 * 60 + hhmm % 100;
+        /// <summary>Adds this frame's game minutes to a running count and takes the whole ones out of it.</summary>
+        public static int WholeMinutes(ref float clock)
+        {
+            clock += Time.deltaTime;
+            int whole = (int)clock;
+            clock -= whole;
+            return whole;
+        }
         public override void Update()
         {
             minutes += Time.deltaTime;
