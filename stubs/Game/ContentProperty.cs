@@ -114,6 +114,14 @@ namespace Il2CppScheduleOne
             props.choices = new[] { Choice(props, "storageunit", "Storage Unit (<PRICE>)", confirm), Choice(props, "", "Back", entry) };
             biz.choices = new[] { Choice(biz, "laundromat", "Laundromat (<PRICE>)", confirm), Choice(biz, "", "Back", entry) };
             confirm.choices = new[] { Choice(confirm, "", "Deal", entry) };
+
+            // The estate agent who has that conversation, in her office on the mainland.
+            var office = new GameObject("Estate agency");
+            office.SetActive(false);
+            var agent = PeopleNpc<NPCs.NPC>("estate_agent", "Elise", "Marlow", new NPCs.Framework.NPCData(), null, new Vector3(70f, 0f, -20f), office.transform, null);
+            UnityEngine.Object.DestroyImmediate(agent.GetComponent<Dialogue.DialogueHandler>());
+            agent.gameObject.AddComponent<Dialogue.DialogueHandler_EstateAgent>().dialogueContainers.Add(conv);
+            office.SetActive(true);
         }
     }
 }

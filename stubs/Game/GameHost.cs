@@ -92,6 +92,9 @@ namespace Il2CppScheduleOne
             ContentBuilt?.Invoke(s);
         }
 
+        // Quotes in nested data stay plain (\" rather than \u0022), as the game writes them.
+        static readonly System.Text.Json.JsonSerializerOptions SaveJson = new System.Text.Json.JsonSerializerOptions { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         // What a save writes into the game's folder, in the forms the game (and the mod) read back:
         // the persistent variables, the player's place, the special customers' current group, the
         // NPCs by id and the world's storage by GUID.
@@ -100,7 +103,7 @@ namespace Il2CppScheduleOne
             static void Write(string path, object o)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(o));
+                File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(o, SaveJson));
             }
             var db = NetworkSingleton<Variables.VariableDatabase>.Instance;
             if (db != null)

@@ -11,7 +11,7 @@ namespace UnityEngine
     public static class Time
     {
         // Each frame advances a fixed step, so runs repeat exactly and minutes pass in seconds.
-        public static float FrameStep = 0.05f;
+        public static float FrameStep = 1f / 60f;
         public static float time, unscaledTime, realtimeSinceStartup, fixedTime;
         public static float deltaTime, unscaledDeltaTime;
         public static float fixedDeltaTime = 0.02f;
