@@ -149,7 +149,50 @@ namespace Il2CppScheduleOne
                 quest.Entries.Add(qe);
             }
 
+            // The story's last quest, which the builders' visit waits on.
+            var sgo = new GameObject("Finishing the Job");
+            sgo.transform.SetParent(quests.transform, false);
+            var story = sgo.AddComponent<Quest>();
+            story.title = "Finishing the Job";
+            story.Description = "Tie up the loose ends.";
+            story.StaticGUID = "8c2d4e61-5b37-4f09-9a1e-3e6f0b7d2c48";
+            var final = new GameObject("Tie up the loose ends");
+            final.transform.SetParent(sgo.transform, false);
+            var lastEntry = final.AddComponent<QuestEntry>();
+            lastEntry.EntryTitle = "Tie up the loose ends";
+            story.Entries.Add(lastEntry);
+
+            // The groups of special customers that visit in turn: the bikers and the businessmen.
+            var groups = DevUtilities.NetworkSingleton<SpecialCustomers.SpecialCustomerManager>.Instance;
+            if (groups != null)
+            {
+                groups.transform.position = new Vector3(-40f, 0f, -60f);
+                groups._specialCustomerGroups.Add(PeopleGroup("bikers", "Bikers", new[] { ("Dex", "Harlow"), ("Moe", "Grady"), ("Lena", "Shaw"), ("Burt", "Kell"), ("Ivy", "Marsh"), ("Colt", "Rayne"), ("Nell", "Pike") }));
+                groups._specialCustomerGroups.Add(PeopleGroup("businessmen", "Businessmen", new[] { ("Grant", "Folsom"), ("Miles", "Ashby"), ("Owen", "Pratt") }));
+            }
+
             people.SetActive(true);
+        }
+
+        /// <summary>A visiting group: the first person leads, the rest are its customers.</summary>
+        static SpecialCustomers.SpecialCustomerData PeopleGroup(string id, string name, (string first, string last)[] who)
+        {
+            var g = ScriptableObject.CreateInstance<SpecialCustomers.SpecialCustomerData>();
+            g.name = name; g._groupId = id; g._groupName = name;
+            for (int i = 0; i < who.Length; i++)
+            {
+                var data = new NPCData();
+                data.BasicInfo.ID = (who[i].first + "_" + who[i].last).ToLowerInvariant();
+                data.BasicInfo.FirstName = who[i].first;
+                data.BasicInfo.LastName = who[i].last;
+                var asset = ScriptableObject.CreateInstance<BaseNPCDataObject>();
+                asset.name = data.BasicInfo.ID;
+                asset.Data = data;
+                asset.Initialize();
+                var entry = new SpecialCustomers.SpecialCustomerData.CustomerEntry { Data = asset };
+                if (i == 0) g.Leader = entry; else g.Customers.Add(entry);
+            }
+            return g;
         }
 
         /// <summary>An NPC of the game: its data, body, walking, hands and day (out, a smoke, home; a

@@ -119,6 +119,8 @@ namespace Il2CppScheduleOne
             // Each NPC's own data is a JSON text inside the list, as the game nests its data.
             Write(Path.Combine(folder, "NPCs.json"), new { NPCs = NPCs.NPCManager.NPCRegistry.ToArray().Where(n => n != null)
                 .Select(n => System.Text.Json.JsonSerializer.Serialize(new { ID = n.ID, GUID = n.GUID.ToString() })) });
+            Write(Path.Combine(folder, "Graffiti.json"), new { Surfaces = UnityEngine.Object.FindObjectsOfType<Graffiti.WorldSpraySurface>(true)
+                .Where(w => w.DrawingStrokeCount > 0).Select(w => new { GUID = w.BakedGUID, Strokes = w.DrawingStrokeCount }) });
             Write(Path.Combine(folder, "WorldStorageEntities.json"), new { Entities = UnityEngine.Object.FindObjectsOfType<Storage.WorldStorageEntity>(true)
                 .Select(w => System.Text.Json.JsonSerializer.Serialize(new { GUID = w.GUID.ToString(), Items = w.ItemSlots.Count(sl => sl?.ItemInstance != null) })) });
         }

@@ -252,6 +252,7 @@ namespace UnityEngine
                 rt.CopyFrom(tr);
                 components[components.IndexOf(tr)] = rt;
                 tr.ReplaceWith(rt);
+                tr.destroyed = true; Live.Remove(tr);
                 tr = rt;
                 return rt;
             }

@@ -142,6 +142,8 @@ namespace UnityEngine.UI
 {
     public class Graphic : EventSystems.UIBehaviour
     {
+        // A UI element lays out by a RectTransform, which takes the plain Transform's place.
+        internal override void Added() { if (!(transform is RectTransform)) gameObject.AddComponent<RectTransform>(); base.Added(); }
         public Color color = Color.white;
         public bool raycastTarget = true;
         public RectTransform rectTransform => transform as RectTransform;
@@ -197,6 +199,7 @@ namespace UnityEngine
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public class Canvas : Behaviour
     {
+        internal override void Added() { if (!(transform is RectTransform)) gameObject.AddComponent<RectTransform>(); }
         public int sortingOrder;
         public RenderMode renderMode;
         public bool overrideSorting;

@@ -54,6 +54,8 @@ namespace UnityEngine
         /// <summary>The nearest hit of a world-space ray within maxDist.</summary>
         internal virtual bool Cast(Ray r, float maxDist, out RaycastHit hit) { hit = default; return false; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        /// <summary>Whether the collider reaches into a world-space box; by its bounds unless it knows better.</summary>
+        internal virtual bool Overlaps(Bounds box) => bounds.Intersects(box);
         public bool Raycast(Ray r, out RaycastHit hit, float maxDist) => Cast(r, maxDist, out hit);
         public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
@@ -183,6 +185,36 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public bool convex;
         public override Bounds bounds => sharedMesh != null ? WorldBoundsOf(sharedMesh.bounds) : base.bounds;
+        // A mesh reaches into the box only where one of its triangles does (tested in the mesh's
+        // own space, against the box's bounds there).
+        internal override bool Overlaps(Bounds box)
+        {
+            if (sharedMesh == null || !bounds.Intersects(box)) return false;
+            var inv = transform.worldToLocalMatrix;
+            var lb = new Bounds(inv.MultiplyPoint3x4(box.center), Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                lb.Encapsulate(inv.MultiplyPoint3x4(box.center + Vector3.Scale(box.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+            var v = sharedMesh.vertices; var t = sharedMesh.triangles;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+                if (TriangleBox(v[t[i]] - lb.center, v[t[i + 1]] - lb.center, v[t[i + 2]] - lb.center, lb.extents)) return true;
+            return false;
+        }
+
+        // Separating axes: the box's three, the triangle's normal, and the nine cross products.
+        static bool TriangleBox(Vector3 a, Vector3 b, Vector3 c, Vector3 h)
+        {
+            var edges = new[] { b - a, c - b, a - c };
+            var axes = new List<Vector3> { Vector3.right, Vector3.up, Vector3.forward, Vector3.Cross(edges[0], edges[1]) };
+            foreach (var e in edges) { axes.Add(Vector3.Cross(Vector3.right, e)); axes.Add(Vector3.Cross(Vector3.up, e)); axes.Add(Vector3.Cross(Vector3.forward, e)); }
+            foreach (var ax in axes)
+            {
+                if (ax.sqrMagnitude < 1e-12f) continue;
+                float pa = Vector3.Dot(a, ax), pb = Vector3.Dot(b, ax), pc = Vector3.Dot(c, ax);
+                float r = h.x * Mathf.Abs(ax.x) + h.y * Mathf.Abs(ax.y) + h.z * Mathf.Abs(ax.z);
+                if (Mathf.Min(pa, Mathf.Min(pb, pc)) > r || Mathf.Max(pa, Mathf.Max(pb, pc)) < -r) return false;
+            }
+            return true;
+        }
         internal override bool Cast(Ray r, float maxDist, out RaycastHit hit)
         {
             hit = default;
@@ -332,12 +364,16 @@ namespace UnityEngine
             var b = new Bounds(c, Vector3.zero);
             if (rot == default(Quaternion) && rot.w == 0) rot = Quaternion.identity;
             for (int i = 0; i < 8; i++) b.Encapsulate(c + rot * Vector3.Scale(half, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-            return Colliders(mask, q).Where(x => x.bounds.Intersects(b)).ToArray();
+            return Colliders(mask, q).Where(x => x.Overlaps(b)).ToArray();
         }
         public static Collider[] OverlapSphere(Vector3 c, float r, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Colliders(mask, q).Where(x => x.bounds.SqrDistance(c) <= r * r).ToArray();
-        public static Collider[] OverlapCapsule(Vector3 a, Vector3 b, float r, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Colliders(mask, q).Where(x => Enumerable.Range(0, 5).Any(k => x.bounds.SqrDistance(Vector3.Lerp(a, b, k / 4f)) <= r * r)).ToArray();
+            Colliders(mask, q).Where(x => x.bounds.SqrDistance(c) <= r * r && x.Overlaps(new Bounds(c, Vector3.one * r * 2))).ToArray();
+        public static Collider[] OverlapCapsule(Vector3 a, Vector3 b, float r, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var box = new Bounds(a, Vector3.one * r * 2);
+            box.Encapsulate(new Bounds(b, Vector3.one * r * 2));
+            return Colliders(mask, q).Where(x => Enumerable.Range(0, 5).Any(k => x.bounds.SqrDistance(Vector3.Lerp(a, b, k / 4f)) <= r * r) && x.Overlaps(box)).ToArray();
+        }
         public static bool CheckSphere(Vector3 c, float r, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSphere(c, r, mask, q).Length > 0;
     }
 }
