@@ -222,9 +222,17 @@ namespace Il2CppScheduleOne.NPCs.Schedules
                 var was = ActiveAction;
                 ActiveAction = due;
                 was?.End();
-                due?.Begin(false);
+                due?.Begin(Late(due, Now()));
             }
             ActiveAction?.ActiveUpdate();
+        }
+
+        // An action begun more than a minute after its start was skipped to (the clock was set
+        // past it), not reached.
+        static bool Late(NPCAction a, int now)
+        {
+            static int Minutes(int hhmm) => hhmm / 100 * 60 + hhmm % 100;
+            return ((Minutes(now) - Minutes(a.StartTime)) % 1440 + 1440) % 1440 > 1;
         }
     }
 
