@@ -131,36 +131,14 @@ namespace Il2CppScheduleOne
             store.StorageEntityName = "Dead drop";
             store.SlotCount = 6;
 
-            // A plain quest of three entries.
+            // A plain quest of three entries, and the story's last quest, which the builders' visit
+            // waits on.
             var quests = new GameObject("Quests");
             quests.transform.SetParent(people.transform, false);
-            var qgo = new GameObject("Getting Started");
-            qgo.transform.SetParent(quests.transform, false);
-            var quest = qgo.AddComponent<Quest>();
-            quest.title = "Getting Started";
-            quest.Description = "Find your feet in town.";
-            quest.StaticGUID = "3f7a9c15-2e84-4b6d-8a07-d41c6e9b5f20";
-            foreach (var title in new[] { "Meet the neighbours", "Find the corner shop", "Head home" })
-            {
-                var e = new GameObject(title);
-                e.transform.SetParent(qgo.transform, false);
-                var qe = e.AddComponent<QuestEntry>();
-                qe.EntryTitle = title;
-                quest.Entries.Add(qe);
-            }
-
-            // The story's last quest, which the builders' visit waits on.
-            var sgo = new GameObject("Finishing the Job");
-            sgo.transform.SetParent(quests.transform, false);
-            var story = sgo.AddComponent<Quest>();
-            story.title = "Finishing the Job";
-            story.Description = "Tie up the loose ends.";
-            story.StaticGUID = "8c2d4e61-5b37-4f09-9a1e-3e6f0b7d2c48";
-            var final = new GameObject("Tie up the loose ends");
-            final.transform.SetParent(sgo.transform, false);
-            var lastEntry = final.AddComponent<QuestEntry>();
-            lastEntry.EntryTitle = "Tie up the loose ends";
-            story.Entries.Add(lastEntry);
+            PeopleQuest(quests.transform, "Getting Started", "Find your feet in town.", "3f7a9c15-2e84-4b6d-8a07-d41c6e9b5f20",
+                "Meet the neighbours", "Find the corner shop", "Head home");
+            PeopleQuest(quests.transform, "Finishing the Job", "Tie up the loose ends.", "8c2d4e61-5b37-4f09-9a1e-3e6f0b7d2c48",
+                "Tie up the loose ends");
 
             // The groups of special customers that visit in turn: the bikers and the businessmen.
             var groups = DevUtilities.NetworkSingleton<SpecialCustomers.SpecialCustomerManager>.Instance;
@@ -172,6 +150,26 @@ namespace Il2CppScheduleOne
             }
 
             people.SetActive(true);
+        }
+
+        /// <summary>A quest of the game with its entries, in order.</summary>
+        static Quest PeopleQuest(Transform parent, string title, string description, string guid, params string[] entries)
+        {
+            var go = new GameObject(title);
+            go.transform.SetParent(parent, false);
+            var quest = go.AddComponent<Quest>();
+            quest.title = title;
+            quest.Description = description;
+            quest.StaticGUID = guid;
+            foreach (var entry in entries)
+            {
+                var e = new GameObject(entry);
+                e.transform.SetParent(go.transform, false);
+                var qe = e.AddComponent<QuestEntry>();
+                qe.EntryTitle = entry;
+                quest.Entries.Add(qe);
+            }
+            return quest;
         }
 
         /// <summary>A visiting group: the first person leads, the rest are its customers.</summary>
