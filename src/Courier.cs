@@ -24,7 +24,10 @@ public static class Courier
     public static void Clear() { throw new NotImplementedException(); }
     public static bool IsCourierOrder(DeliveryInstance d) { throw new NotImplementedException(); }
     public static bool Begin(DeliveryInstance d) { throw new NotImplementedException(); }
-    public static bool Steers(NPCMovement movement) { throw new NotImplementedException(); }
+    // The rider's own movement, while a ride is on; nothing else is steered here.
+    static NPCMovement riderMovement;
+
+    public static bool Steers(NPCMovement movement) => riderMovement != null && movement == riderMovement;
     public static bool Try() { throw new NotImplementedException(); }
     public static string RiderDiag() { throw new NotImplementedException(); }
     public static bool OpenBackpack() { throw new NotImplementedException(); }
