@@ -1,6 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine.AI, Unity.AI.Navigation): a plain navmesh. Sampling
-// finds the point itself, a path is straight and complete; data, links and their instances are
-// valid handles. Agents walk straight at their speed.
+// finds the point itself. A path is straight, and complete only where the navmesh joins its two ends:
+// each built source is a box (its bounds, clipped to the build's bounds), boxes that touch are joined,
+// a link joins the boxes at its two ends, and a point that no built box holds is on the game's own
+// navmesh. Data, links and their instances are valid handles. Agents walk straight at their speed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -61,6 +63,7 @@ namespace UnityEngine.AI
 
     public class NavMeshData : Object
     {
+        internal Bounds[] pieces = new Bounds[0];
         public Bounds sourceBounds;
         public int SourceCount;
         public Vector3 position;
@@ -70,7 +73,7 @@ namespace UnityEngine.AI
     public struct NavMeshDataInstance
     {
         internal int id;
-        public bool valid => id != 0 && NavMesh.dataIds.Contains(id);
+        public bool valid => id != 0 && NavMesh.data.ContainsKey(id);
         public void Remove() => NavMesh.RemoveNavMeshData(this);
         public Object owner { get; set; }
     }
@@ -100,7 +103,7 @@ namespace UnityEngine.AI
     public static class NavMesh
     {
         public const int AllAreas = -1;
-        internal static readonly HashSet<int> dataIds = new HashSet<int>();
+        internal static readonly Dictionary<int, NavMeshData> data = new Dictionary<int, NavMeshData>();
         internal static readonly Dictionary<int, NavMeshLinkData> links = new Dictionary<int, NavMeshLinkData>();
         static int nextId = 1;
         static readonly string[] areaNames = { "Walkable", "Not Walkable", "Jump", "Road", "Path" };
@@ -119,21 +122,58 @@ namespace UnityEngine.AI
 
         public static bool CalculatePath(Vector3 a, Vector3 b, int areaMask, NavMeshPath path)
         {
-            path.pts = new[] { a, b };
-            path.status = NavMeshPathStatus.PathComplete;
+            bool joined = Joined(a, b);
+            path.pts = joined ? new[] { a, b } : new[] { a };
+            path.status = joined ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
             return true;
+        }
+
+        // Box 0 stands for the game's own navmesh; boxes 1.. are the built ones, in data order.
+        static List<Bounds> boxes;
+        static int[] joins;
+        static int Root(int i) { while (joins[i] != i) i = joins[i] = joins[joins[i]]; return i; }
+        static void Join(int i, int j) => joins[Root(i)] = Root(j);
+        static IEnumerable<int> Holding(Vector3 p, float reach)
+        {
+            bool any = false;
+            for (int i = 1; i < boxes.Count; i++)
+            {
+                var b = boxes[i]; b.Expand(new Vector3(reach, 2f, reach));
+                if (b.Contains(p)) { any = true; yield return Root(i); }
+            }
+            if (!any) yield return Root(0);
+        }
+
+        static bool Joined(Vector3 a, Vector3 b)
+        {
+            if (boxes == null)
+            {
+                boxes = new List<Bounds> { default };
+                foreach (var d in data.Values) boxes.AddRange(d.pieces);
+                joins = Enumerable.Range(0, boxes.Count).ToArray();
+                for (int i = 1; i < boxes.Count; i++)
+                {
+                    var bi = boxes[i]; bi.Expand(new Vector3(0.5f, 0.75f, 0.5f));
+                    for (int j = i + 1; j < boxes.Count; j++) if (bi.Intersects(boxes[j])) Join(i, j);
+                }
+                foreach (var l in links.Values)
+                    foreach (int s in Holding(l.startPosition, l.width / 2).ToList())
+                        foreach (int e in Holding(l.endPosition, l.width / 2).ToList()) Join(s, e);
+            }
+            var at = Holding(a, 1f).ToList();
+            return Holding(b, 1f).Any(at.Contains);
         }
         public static bool CalculatePath(Vector3 a, Vector3 b, NavMeshQueryFilter f, NavMeshPath path) => CalculatePath(a, b, f.areaMask, path);
 
         public static bool Raycast(Vector3 a, Vector3 b, out NavMeshHit hit, int areaMask) { hit = new NavMeshHit { position = b, normal = Vector3.up, hit = false }; return false; }
         public static bool FindClosestEdge(Vector3 p, out NavMeshHit hit, int areaMask) { hit = new NavMeshHit { position = p, hit = true }; return true; }
 
-        public static NavMeshDataInstance AddNavMeshData(NavMeshData d) { int id = nextId++; dataIds.Add(id); return new NavMeshDataInstance { id = id }; }
+        public static NavMeshDataInstance AddNavMeshData(NavMeshData d) { int id = nextId++; data[id] = d; boxes = null; return new NavMeshDataInstance { id = id }; }
         public static NavMeshDataInstance AddNavMeshData(NavMeshData d, Vector3 p, Quaternion r) => AddNavMeshData(d);
-        public static void RemoveNavMeshData(NavMeshDataInstance i) => dataIds.Remove(i.id);
-        public static NavMeshLinkInstance AddLink(NavMeshLinkData d) { int id = nextId++; links[id] = d; return new NavMeshLinkInstance { id = id }; }
+        public static void RemoveNavMeshData(NavMeshDataInstance i) { data.Remove(i.id); boxes = null; }
+        public static NavMeshLinkInstance AddLink(NavMeshLinkData d) { int id = nextId++; links[id] = d; boxes = null; return new NavMeshLinkInstance { id = id }; }
         public static NavMeshLinkInstance AddLink(NavMeshLinkData d, Vector3 p, Quaternion r) => AddLink(d);
-        public static void RemoveLink(NavMeshLinkInstance i) => links.Remove(i.id);
+        public static void RemoveLink(NavMeshLinkInstance i) { links.Remove(i.id); boxes = null; }
         public static int LinkCount => links.Count;
 
         public static int GetSettingsCount() => settings.Length;
@@ -149,8 +189,22 @@ namespace UnityEngine.AI
 
     public static class NavMeshBuilder
     {
-        public static NavMeshData BuildNavMeshData(NavMeshBuildSettings s, Il2CppSystem.Collections.Generic.List<NavMeshBuildSource> sources, Bounds b, Vector3 p, Quaternion r) =>
-            new NavMeshData { sourceBounds = b, SourceCount = sources.Count, position = p, rotation = r };
+        public static NavMeshData BuildNavMeshData(NavMeshBuildSettings s, Il2CppSystem.Collections.Generic.List<NavMeshBuildSource> sources, Bounds b, Vector3 p, Quaternion r)
+        {
+            var pieces = new List<Bounds>();
+            foreach (var src in sources.ToArray())
+            {
+                if (src.shape == NavMeshBuildSourceShape.ModifierBox) continue;
+                var local = src.shape == NavMeshBuildSourceShape.Mesh ? (src.sourceObject as Mesh)?.bounds ?? default : new Bounds(Vector3.zero, src.size);
+                var w = new Bounds(src.transform.MultiplyPoint3x4(local.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    w.Encapsulate(src.transform.MultiplyPoint3x4(local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                if (!w.Intersects(b)) continue;
+                w.SetMinMax(Vector3.Max(w.min, b.min), Vector3.Min(w.max, b.max));
+                pieces.Add(w);
+            }
+            return new NavMeshData { sourceBounds = b, SourceCount = sources.Count, position = p, rotation = r, pieces = pieces.ToArray() };
+        }
 
         public static void CollectSources(Transform root, int mask, NavMeshCollectGeometry geom, int defaultArea,
             Il2CppSystem.Collections.Generic.List<NavMeshBuildMarkup> markups, Il2CppSystem.Collections.Generic.List<NavMeshBuildSource> results)
