@@ -369,6 +369,7 @@ public static partial class IslandPolice
         // Unscaled time keeps the two-second tick independent of the game's time scale.
         if (!ready || Time.unscaledTime < next) return;
         next = Time.unscaledTime + 2f;
+        try { OrderStations(); } catch { }
         try { AnswerOnIsland(); } catch { }
         var now = Now();
         var sb = new StringBuilder();
@@ -504,6 +505,4 @@ public static partial class IslandPolice
         }
         catch (Exception e) { BreakwaterMod.Log.Warning($"island dispatch: {e.Message}"); }
     }
-
-    public static void Clear() { throw new NotImplementedException(); }
 }

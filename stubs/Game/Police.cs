@@ -38,6 +38,9 @@ namespace Il2CppScheduleOne.Police
         {
             FootPatrolGroup = null;
             DispatchedFrom = null;
+            // A copy of an officer is on the roster of every station whose pool holds the original.
+            foreach (var s in Il2CppScheduleOne.Map.PoliceStation.PoliceStations.ToArray())
+                if (s != null && s.OfficerPool != null && s.OfficerPool.Contains(original as PoliceOfficer)) s.OfficerPool.Add(this);
             base.OnCloned(original);
         }
 
