@@ -302,9 +302,128 @@ public static class PeopleTest
 }
 
 
+/// <summary>
+/// The island police: the station and its own officers, the patrols by shift (noon and 03:00 on
+/// the overridden clock), and a pursuit on the island answered from the island station.
+/// </summary>
 public static class PoliceTest
 {
     static string Where(Vector3 p) => Util.V(p);
 
-    public static IEnumerator Run() { throw new NotImplementedException(); }
+    static void Go(Vector3 feet)
+    {
+        try { IL2.DevUtilities.PlayerSingleton<IL2.PlayerScripts.PlayerMovement>.Instance.Teleport(feet, Quaternion.identity, true); }
+        catch { }
+    }
+
+    static string Doing(IL2.Police.PoliceOfficer o)
+    {
+        try { return o.Behaviour.activeBehaviour != null ? o.Behaviour.activeBehaviour.Name : "none"; }
+        catch { return "?"; }
+    }
+
+    /// <summary>The routes in PatrolReport with their head counts.</summary>
+    static Dictionary<string, int> OnPatrol()
+    {
+        var d = new Dictionary<string, int>();
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(IslandPolice.PatrolReport, @"\[Breakwater ([^:\]]+): (\d+) on patrol\]"))
+            d[m.Groups[1].Value] = int.Parse(m.Groups[2].Value);
+        return d;
+    }
+
+    static bool Same(IL2.Map.PoliceStation a, IL2.Map.PoliceStation b) => a != null && b != null && a.Pointer == b.Pointer;
+
+    public static IEnumerator Run()
+    {
+        float t0 = Time.realtimeSinceStartup;
+        if (Island.Root == null) yield return Island.Load();
+        while ((Island.Root == null || Island.Loading || !IslandNpcs.Ready) && Time.realtimeSinceStartup - t0 < 400f) yield return Util.Wait(1f);
+        yield return Util.Wait(3f);
+        Util.R(IslandPolice.Report);
+        var st = IslandPolice.Station;
+        var main = IslandPolice.Mainland;
+        var home = IL2.PlayerScripts.Player.Local.transform.position;
+        try
+        {
+            int listed = 0, inIsland = 0, inMain = 0;
+            foreach (var s in IL2.Map.PoliceStation.PoliceStations) if (Same(s, st)) listed++;
+            foreach (var o in IslandPolice.Moved)
+            {
+                if (st.OfficerPool.Contains(o)) inIsland++;
+                if (main.OfficerPool.Contains(o)) inMain++;
+            }
+            int n = IslandPolice.Moved.Count;
+            // Every island officer is in the island pool and none is left in the mainland's.
+            Util.R((listed == 1 && n > 0 && n == IslandNpcs.Officers.Count && inIsland == n && inMain == 0 && IslandPolice.Routes.Count > 0 ? "PASS" : "FAIL")
+                + $" the island station '{st.BuildingName}' at {Where(st.transform.position)}: listed {listed} time(s), {n} of {IslandNpcs.Officers.Count} officers its own ({inIsland} in its pool, {inMain} still in the mainland's {main.OfficerPool.Count}), {IslandPolice.Routes.Count} patrol routes");
+        }
+        catch (System.Exception e) { Util.R("FAIL station: " + e.Message); }
+
+        // At noon the Strip, Cliff Road, Quay Street and Motel Mews are walked.
+        IslandPolice.ClockOverride = 12 * 60;
+        yield return Util.Wait(5f);
+        var noon = OnPatrol();
+        var from = new List<Vector3>();
+        foreach (var o in IslandPolice.Moved) from.Add(o != null ? o.transform.position : Vector3.zero);
+        yield return Util.Wait(10f);
+        int heads = 0, walking = 0;
+        foreach (var v in noon.Values) heads += v;
+        var ws = new StringBuilder();
+        for (int i = 0; i < IslandPolice.Moved.Count; i++)
+        {
+            var o = IslandPolice.Moved[i];
+            if (o == null || Doing(o) != "Foot Patrol") continue;
+            float d = (o.transform.position - from[i]).magnitude;
+            if (d > 2f) walking++;
+            ws.Append($" [{o.LastName} {d:F0} m to {Where(o.transform.position)}]");
+        }
+        var want = new[] { "Breakwater Strip", "Cliff Road", "Quay Street", "Motel Mews" };
+        Util.R((noon.Count == want.Length && want.All(w => noon.ContainsKey(w) && noon[w] > 0) && heads > 0 && walking == heads ? "PASS" : "FAIL")
+            + $" patrols at 12:00:{IslandPolice.PatrolReport}; {walking} of {heads} walking their route in 10 s;{ws}");
+
+        // At 03:00 only the night roads are walked; the day's patrols are over.
+        IslandPolice.ClockOverride = 3 * 60;
+        yield return Util.Wait(5f);
+        var night = OnPatrol();
+        Util.R((night.Count == 2 && night.ContainsKey("Dock Lane") && night.ContainsKey("North Crescent") ? "PASS" : "FAIL")
+            + $" patrols at 03:00:{IslandPolice.PatrolReport}");
+
+        // A pursuit on the island: the island station goes first and sends its own officers.
+        int d0 = IslandPolice.Dispatches, s0 = IslandPolice.StationSwaps;
+        // The gate would send the player back off a closed island; the bypass lets them stay.
+        bool bypass = Gate.DevBypass;
+        Gate.DevBypass = true;
+        Go(new Vector3(40f, -3.5f, 404f));
+        yield return Util.Wait(3f);
+        var me = IL2.PlayerScripts.Player.Local;
+        try { me.CrimeData.SetPursuitLevel(IL2.PlayerScripts.PlayerCrimeData.EPursuitLevel.Arresting); }
+        catch (System.Exception e) { Util.R("pursuit: " + e.Message); }
+        yield return Util.Wait(5f);
+        try
+        {
+            var closest = IL2.Map.PoliceStation.GetClosestPoliceStation(me.transform.position);
+            var first = IL2.Map.PoliceStation.PoliceStations[0];
+            var cs = new StringBuilder(); int chasing = 0;
+            foreach (var o in IslandPolice.Moved)
+                if (o != null && Doing(o) == "Pursuit") { chasing++; cs.Append($" [{o.LastName} {(o.transform.position - me.transform.position).magnitude:F0} m]"); }
+            Util.R((IslandPolice.Dispatches == d0 + 1 && Same(closest, st) && Same(first, st) && IslandPolice.StationSwaps == s0 + 1 && chasing > 0 ? "PASS" : "FAIL")
+                + $" a pursuit at {Where(me.transform.position)}: dispatches {d0} -> {IslandPolice.Dispatches}, closest station '{closest?.BuildingName}', first in the list '{first?.BuildingName}', swaps {s0} -> {IslandPolice.StationSwaps}, {chasing} island officers in pursuit;{cs}");
+        }
+        catch (System.Exception e) { Util.R("FAIL dispatch: " + e.Message); }
+
+        // Back on the mainland with the pursuit over, the mainland's station goes first again.
+        try { me.CrimeData.SetPursuitLevel(IL2.PlayerScripts.PlayerCrimeData.EPursuitLevel.None); } catch { }
+        Go(home);
+        yield return Util.Wait(3f);
+        try
+        {
+            var closest = IL2.Map.PoliceStation.GetClosestPoliceStation(me.transform.position);
+            var first = IL2.Map.PoliceStation.PoliceStations[0];
+            Util.R((Same(closest, main) && Same(first, main) && IslandPolice.Dispatches == d0 + 1 ? "PASS" : "FAIL")
+                + $" back at {Where(me.transform.position)}: closest station '{closest?.BuildingName}', first in the list '{first?.BuildingName}', swaps {IslandPolice.StationSwaps}, dispatches {IslandPolice.Dispatches}");
+        }
+        catch (System.Exception e) { Util.R("FAIL mainland: " + e.Message); }
+        Gate.DevBypass = bypass;
+        IslandPolice.ClockOverride = -1;
+    }
 }
