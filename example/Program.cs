@@ -29,11 +29,15 @@ string userData = Path.Combine(root?.FullName ?? Directory.GetCurrentDirectory()
 
 // With autotest.cfg the mod's own harness drives the menu, in a game data folder of its own, and
 // Application.Quit ends the run.
-bool harness = File.Exists(Path.Combine(userData, "Breakwater", "autotest.cfg"));
+string cfg = Path.Combine(userData, "Breakwater", "autotest.cfg");
+bool harness = File.Exists(cfg);
 MelonHost.Load<BreakwaterMod>("Breakwater", userData);
 GameHost.Boot(Path.Combine(Path.GetTempPath(), harness ? "breakwater-example-test" : "breakwater-example"));
 if (harness) frames = Math.Max(frames, 200000);
 else GameHost.Continue();
+// The harness's co-op guest half waits for a host's game: the player joins one, as from a friend's
+// invite.
+if (harness && File.ReadLines(cfg).Any(l => l.Replace(" ", "") == "mode=coopguest")) GameHost.Join();
 
 for (int f = 1; f <= frames && !Application.QuitRequested; f++)
 {

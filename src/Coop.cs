@@ -27,7 +27,7 @@ public static class Coop
 	/// <summary>
 	/// Requests ride inside the memo string of an online transaction, and this prefix marks them.
 	/// </summary>
-	private const string Mark = "BW~REQ|";
+	internal const string Mark = "BW~REQ|";
 	/// <summary>
 	/// A random session part plus a counter makes an id that other sessions are unlikely to repeat.
 	/// </summary>

@@ -29,7 +29,7 @@ namespace Il2CppScheduleOne
         static partial void BuildProperty();
     }
 
-    public static class GameHost
+    public static partial class GameHost
     {
         public const string MenuScene = "Menu", MainScene = "Main";
         /// <summary>Where the player stands when Main loads.</summary>
