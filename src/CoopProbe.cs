@@ -93,7 +93,8 @@ public static class CoopProbe
 
     public static IEnumerator Guest()
     {
-        // Started at the menu: waits for the player to join a host's game.
+        // Started at the menu: waits for the player to join a host's game. Naming the record first
+        // makes its variables known before the world loads, so the guest's database has them.
         Util.R("waiting for a host's game; its answers come in " + Rec.Prefix + "*");
         float wait = float.Parse(AutoTest.Cfg("hostwait", "600")), t0 = Time.realtimeSinceStartup;
         while (!Joined && Time.realtimeSinceStartup - t0 < wait) yield return Util.Wait(1f);
