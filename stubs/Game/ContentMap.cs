@@ -48,6 +48,7 @@ namespace Il2CppScheduleOne
             deck.AddComponent<MeshRenderer>().sharedMaterial = road;
             foreach (var x in new[] { -20.5f, -16.5f })
                 MapNode(overpass, "RoadBlocker4_LOD0", new Vector3(x, 10.08f, 143.5f)).AddComponent<MeshRenderer>().sharedMaterial = road;
+            BuildOverpass(overpass, deck.transform, road);
 
             // What the closed bridge copies: a safety barrier and a traffic cone.
             var concrete = MapMaterial("Concrete");
