@@ -23,10 +23,12 @@ namespace Il2CppScheduleOne
             BuildMap();
             BuildPeople();
             BuildProperty();
+            BuildParts();
         }
         static partial void BuildMap();
         static partial void BuildPeople();
         static partial void BuildProperty();
+        static partial void BuildParts();
     }
 
     public static class GameHost
@@ -226,6 +228,7 @@ namespace Il2CppScheduleOne
             phone.AddComponent<UI.Phone.Phone>();
             phone.AddComponent<UI.Phone.ContactsApp.ContactsApp>();
             phone.AddComponent<UI.Phone.Delivery.DeliveryApp>();
+            phone.AddComponent<UI.Phone.MapApp.MapApp>();
         }
     }
 }
