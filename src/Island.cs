@@ -514,6 +514,8 @@ namespace Breakwater
             try { Visitors.Setup(); } catch (Exception ex) { BreakwaterMod.Log.Error("visitors: " + ex); }
             tPeople = phase.ElapsedMilliseconds;
 
+            // The summary counts the natives, so it waits for their load, which has run meanwhile.
+            while (!NativesDone) yield return null;
             Step(99, "finishing");
             try { GC.Collect(); } catch { }
             sw.Stop();
