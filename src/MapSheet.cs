@@ -40,6 +40,8 @@ public static class MapSheet
     /// </summary>
     public static void Update(string islandDir)
     {
+        // The sheet belongs to a loaded island; Unload clears it.
+        if (Island.Root == null) return;
         var app = App();
         if (app == null) { Report = "map: no map app yet"; return; }
         if (island == null)
