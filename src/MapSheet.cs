@@ -59,10 +59,15 @@ public static class MapSheet
             var img = island.GetComponent<RawImage>();
             if (img != null) img.color = discovered ? Color.white : Grey;
             if (hidden != null) hidden.gameObject.SetActive(!discovered);
+            ShowsIsland = discovered;
+            Describe();
         }
-        ShowsIsland = discovered;
+    }
+
+    static void Describe()
+    {
         Report = $"island sheet: tabs {TabNames[0]} / {TabNames[1]}, showing {TabNames[tab]}, the island "
-            + (discovered ? "shown" : "greyed until discovered") + (picture == null ? " (no map.png, drawn plain)" : "");
+            + (ShowsIsland ? "shown" : "greyed until discovered") + (picture == null ? " (no map.png, drawn plain)" : "");
     }
 
     /// <summary>
@@ -153,6 +158,7 @@ public static class MapSheet
         island.gameObject.SetActive(which == 1);
         var on = which == 1 ? island : app.MapImage != null ? app.MapImage.rectTransform : null;
         if (on != null && app.ContentRect != null) app.ContentRect.anchoredPosition = -on.anchoredPosition;
+        Describe();
     }
 
     public static void Clear()
