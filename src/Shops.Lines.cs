@@ -13,15 +13,6 @@ namespace Breakwater;
 /// </summary>
 public static partial class Shops
 {
-	/// <summary> The shop copies made for counters with their own stock; Clear destroys them. </summary>
-	private static readonly List<GameObject> made = new List<GameObject>();
-
-	/// <summary> Each own line by its counter's name, with the items it carries. </summary>
-	public static readonly Dictionary<string, List<string>> Lines = new Dictionary<string, List<string>>();
-
-	/// <summary> The own lines as Resolve prints them after the native shops. </summary>
-	public static string LineReport = "";
-
 	/// <summary>
 	/// The counter's own copy of the first native shop its pattern matches, named after the counter,
 	/// with its description, and with only the listings its stock names. "stock" is a comma-separated

@@ -221,6 +221,8 @@ public static partial class Shops
 		resolved = false;
 	}
 
+	public static string LineReport = "";
+
 	private static IslandNpcs.Rec ClerkOf(Counter c)
 	{
 		foreach (var n in IslandNpcs.All)
@@ -423,5 +425,8 @@ public static partial class Shops
 		LineReport = "";
 	}
 
+	private static readonly List<GameObject> made = new List<GameObject>();
 	public static string Report = "shops not loaded";
+
+	public static readonly Dictionary<string, List<string>> Lines = new Dictionary<string, List<string>>();
 }
