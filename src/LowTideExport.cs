@@ -916,6 +916,19 @@ namespace Breakwater
         };
         public static string LastDispatch = "";
 
-        public static void OnDamage(NPCHealth health, ref float damage, ref bool isLethal) { throw new NotImplementedException(); }
+        /// <summary>
+        /// The prefix on the game's NPC damage. In the challenge Ballast takes 2.5 times less; any
+        /// other blow to a Low Tide member is one the club sees (Gangs.Hurt).
+        /// </summary>
+        public static void OnDamage(NPCHealth health, ref float damage, ref bool isLethal)
+        {
+            if (health == null || health.IsDead) return;
+            IslandNpcs.Rec hurt = null;
+            foreach (var r in Gangs.Members("lowtide")) if (r.npc != null && r.npc.Health == health) { hurt = r; break; }
+            if (hurt == null) return;
+            // Guests go by the shared flag, as AllowFire does.
+            if ((ChallengeOn || S.challengeOn && !Coop.IsHost) && ReferenceEquals(hurt, Ballast())) { damage /= 2.5f; return; }
+            Gangs.Hurt(hurt, isLethal && damage >= health.Health);
+        }
     }
 }

@@ -54,6 +54,8 @@ namespace Il2CppScheduleOne
             var registry = persistent.AddComponent<Registry>();
             registry.ItemRegistry.Add(new ItemFramework.CashDefinition { ID = "cash", Name = "Cash" });
             registry.ItemRegistry.Add(new Product.Packaging.PackagingDefinition { ID = "baggie", Name = "Baggie", Quantity = 1 });
+            registry.ItemRegistry.Add(new Product.ProductDefinition { ID = "meth", Name = "Meth", DrugType = Product.EDrugType.Methamphetamine, MarketValue = 70f });
+            registry.ItemRegistry.Add(new Product.ProductDefinition { ID = "cocaine", Name = "Cocaine", DrugType = Product.EDrugType.Cocaine, MarketValue = 150f });
             registry.ItemRegistry.Add(new ItemFramework.BuildableItemDefinition { ID = "launderingstation", Name = "Laundering Station" });
             SaveManager.Saving += SaveGame;
             var net = new GameObject("NetworkManager");
