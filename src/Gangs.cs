@@ -229,11 +229,16 @@ public static class Gangs
             return;
         }
         var off = pl.transform.position - spot; off.y = 0f;
-        if (off.magnitude < EscapeRange) { escapeSince = -1f; return; }
-        if (escapeSince < 0f) escapeSince = Time.unscaledTime;
+        if (off.magnitude < EscapeRange)
+        {
+            // Back within reach before the time is up: they come on again.
+            if (escapeSince >= 0f) { escapeSince = -1f; Engage("rats", null, pl.transform.position, AttackRange, RatsCap, pl); }
+            return;
+        }
+        // Out of reach they break off; kept away long enough, it is over.
+        if (escapeSince < 0f) { escapeSince = Time.unscaledTime; StandDown("rats"); }
         else if (Time.unscaledTime - escapeSince >= EscapeTime)
         {
-            StandDown("rats");
             State = Phase.Idle;
             Incident = "you got away from the Street Rats";
         }

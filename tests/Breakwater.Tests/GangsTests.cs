@@ -142,12 +142,14 @@ public class GangsTests : IDisposable
         Assert.Equal(Gangs.Phase.Attack, Gangs.State);
         Assert.Equal(1, Gangs.Attacks);
         Assert.InRange(InCombat("rats"), 1, 5);
-        // Out of reach, but not for long enough.
+        // Out of reach they break off, but not for long enough; back in reach they come on again.
         Player.Local.Health.RecoverHealth(100f);
         Player.Local.transform.position = sale + Vector3.forward * 60f;
         Game.Frames(15 * 60);
+        Assert.Equal(0, InCombat("rats"));
         Player.Local.transform.position = sale + Vector3.forward * 10f;
         Game.Frames(60);
+        Assert.InRange(InCombat("rats"), 1, 5);
         Player.Local.transform.position = sale + Vector3.forward * 60f;
         Game.Frames(15 * 60);
         Assert.Equal(Gangs.Phase.Attack, Gangs.State);
