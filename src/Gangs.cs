@@ -103,11 +103,11 @@ public static class Gangs
         WatchSales(pl);
         if (State == Phase.Demand && Time.unscaledTime - demandAt >= Grace) Attack(pl);
         else if (State == Phase.Attack) WatchAttack(pl);
-        // During the challenge the crew only watches.
-        if (LowTide.S.stance == "hostile" && !LowTideExport.ChallengeOn)
+        // During the challenge the crew only watches; a downed player is left where he lies.
+        if (LowTide.S.stance == "hostile" && !LowTideExport.ChallengeOn && Alive(pl))
         {
             int before = Fighting("lowtide"), now = Engage("lowtide", null, pl.transform.position, SightRange, McCap, pl);
-            if (now > before) Incident = $"Low Tide saw you: {now} of them come for you";
+            if (now > before) Note($"Low Tide saw you: {now} of them come for you");
         }
     }
 
@@ -141,7 +141,7 @@ public static class Gangs
         demandAt = Time.unscaledTime;
         escapeSince = -1f;
         State = Phase.Demand;
-        Incident = $"{w.Name} saw the sale: ${BribeCash:N0} or {BribeProduct} packages for protection";
+        Note($"{w.Name} saw the sale: ${BribeCash:N0} or {BribeProduct} packages for protection");
         return true;
     }
 
@@ -188,7 +188,7 @@ public static class Gangs
         quietUntil = GameMinutes + QuietMinutes;
         lastCash = Cash;
         lastPackages = Packages(0);
-        Incident = $"paid {witness?.Name ?? "the Rats"} {how}; they leave your sales alone for six hours";
+        Note($"paid {witness?.Name ?? "the Rats"} {how}; they leave your sales alone for six hours");
         witness = null;
         return true;
     }
@@ -213,19 +213,17 @@ public static class Gangs
         Attacks++;
         escapeSince = -1f;
         int n = Engage("rats", null, pl.transform.position, AttackRange, RatsCap, pl);
-        Incident = $"unpaid: {n} of the Street Rats attack";
+        Note($"unpaid: {n} of the Street Rats attack");
     }
 
     static void WatchAttack(Player pl)
     {
-        bool down = false;
-        try { down = !pl.Health.IsAlive; } catch { }
-        if (down)
+        if (!Alive(pl))
         {
             var (took, n) = Rob();
             StandDown("rats");
             State = Phase.Idle;
-            Incident = $"the Street Rats robbed you: ${took:N0} and {n} packages";
+            Note($"the Street Rats robbed you: ${took:N0} and {n} packages");
             return;
         }
         var off = pl.transform.position - spot; off.y = 0f;
@@ -240,7 +238,7 @@ public static class Gangs
         else if (Time.unscaledTime - escapeSince >= EscapeTime)
         {
             State = Phase.Idle;
-            Incident = "you got away from the Street Rats";
+            Note("you got away from the Street Rats");
         }
     }
 
@@ -268,7 +266,14 @@ public static class Gangs
         if (killed) LowTide.S.vendetta = true;
         McDefences++;
         int n = Engage("lowtide", victim, victim.go.transform.position, DefendRange, McCap, pl);
-        Incident = $"{victim.Name} {(killed ? "killed" : "hurt")}: {n} of Low Tide come to defend their own";
+        Note($"{victim.Name} {(killed ? "killed" : "hurt")}: {n} of Low Tide come to defend their own");
+    }
+
+    /// <summary>What happened last, kept for the reports and written to the log.</summary>
+    static void Note(string what)
+    {
+        Incident = what;
+        BreakwaterMod.Log.Msg("gangs: " + what);
     }
 
     static float Cash
@@ -296,6 +301,11 @@ public static class Gangs
             else if (t > 0) p.SetQuantity(p.Quantity - t);
         }
         return n;
+    }
+
+    static bool Alive(Player pl)
+    {
+        try { return pl.Health.IsAlive; } catch { return true; }
     }
 
     static bool Able(IslandNpcs.Rec r)
