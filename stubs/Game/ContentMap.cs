@@ -2,10 +2,12 @@
 // name or type, in its plainest form. The overpass deck that the bridge measures and its road
 // blockers, the barrier and cone the closed bridge copies, the Slums gas station that the gas
 // marts copy with the Gas-Mart (West) shop, a street light, the spray surface that graffiti copies,
-// the ambient sound sources, and the lit material the island's materials are made from.
+// the ambient sound sources, the lit material the island's materials are made from, and the
+// game's baked navmesh of the mainland.
 using Il2CppScheduleOne.Graffiti;
 using Il2CppScheduleOne.UI.Shop;
 using UnityEngine;
+using UnityEngine.AI;
 
 namespace Il2CppScheduleOne
 {
@@ -49,6 +51,7 @@ namespace Il2CppScheduleOne
             foreach (var x in new[] { -20.5f, -16.5f })
                 MapNode(overpass, "RoadBlocker4_LOD0", new Vector3(x, 10.08f, 143.5f)).AddComponent<MeshRenderer>().sharedMaterial = road;
             BuildOverpass(overpass, deck.transform, road);
+
 
             // What the closed bridge copies: a safety barrier and a traffic cone.
             var concrete = MapMaterial("Concrete");
@@ -98,6 +101,15 @@ namespace Il2CppScheduleOne
             wall.BottomLeftPoint = MapNode(wallGo.transform, "BottomLeftPoint", new Vector3(1f, -0.75f, 0.01f)).transform;
             foreach (var part in new[] { "IntObj", "Canvas", "Camera" }) MapNode(wallGo.transform, part, Vector3.zero);
             wall.NPCStandPoint = MapNode(wallGo.transform, "NPC Stand Point", new Vector3(0f, -1.5f, 0.8f)).transform;
+
+            // The game's own baked navmesh: the map's colliders (the overpass, its ramp and deck
+            // among them) and the mainland's ground at y 0, up to z 140.
+            var sources = new Il2CppSystem.Collections.Generic.List<NavMeshBuildSource>();
+            NavMeshBuilder.CollectSources(map.transform, ~0, NavMeshCollectGeometry.PhysicsColliders, 0, new Il2CppSystem.Collections.Generic.List<NavMeshBuildMarkup>(), sources);
+            sources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Box, size = new Vector3(800f, 1f, 540f), transform = Matrix4x4.Translate(new Vector3(0f, -0.45f, -130f)) });
+            var surface = MapNode(hp, "NavMesh", Vector3.zero).AddComponent<Unity.AI.Navigation.NavMeshSurface>();
+            surface.navMeshData = NavMeshBuilder.BuildNavMeshData(NavMesh.GetSettingsByIndex(0), sources, new Bounds(new Vector3(0f, 0f, -130f), new Vector3(800f, 40f, 560f)), Vector3.zero, Quaternion.identity);
+            surface.AddData();
         }
     }
 }

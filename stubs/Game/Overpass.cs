@@ -1,7 +1,8 @@
 // Stand-in for the game's IL2CPP assemblies: the overpass parts that the mod's overpass collision
 // and surface look up under Map/Hyland Point/Overpass, in their plainest form. The deck slabs at
 // the ramp junction, whose boxes stand above their visible road; the centre wall along the deck;
-// the ramp from the mainland road up to a landing beside the deck, with its concrete side walls;
+// the ramp from the mainland road up to a landing beside the deck, with its concrete side walls,
+// and the junction floor from the landing to the deck;
 // and the road at the ramp's foot.
 using UnityEngine;
 
@@ -44,6 +45,10 @@ namespace Il2CppScheduleOne
             var landing = MapNode(ramp, "Ramp Landing", new Vector3(-4f, 0f, -85f));
             MapBox(landing, new Vector3(0f, 9.95f, 0f), new Vector3(9.8f, 0.5f, 11f));
             landing.AddComponent<MeshRenderer>().sharedMaterial = road;
+
+            // The junction floor between the landing and the deck (x -14.5..-8.5, z -95..-80), its top
+            // at y 10.1.
+            MapBox(MapNode(deck, "Ramp Junction", new Vector3(7f, 0f, -115.5f)), new Vector3(0f, 9.85f, 0f), new Vector3(6f, 0.5f, 15f));
 
             // The mainland road at the ramp's foot, its top at y 0.05.
             MapBox(MapNode(MapNode(overpass.parent, "Roads", Vector3.zero).transform, "Ramp Foot Road", new Vector3(-3f, 0f, -36f)),

@@ -1,8 +1,9 @@
 // Stand-in for the Unity engine (UnityEngine.AI, Unity.AI.Navigation): a plain navmesh. Sampling
 // finds the point itself. A path is straight, and complete only where the navmesh joins its two ends:
-// each built source is a box (its bounds, clipped to the build's bounds), boxes that touch are joined,
-// a link joins the boxes at its two ends, and a point that no built box holds is on the game's own
-// navmesh. Data, links and their instances are valid handles. Agents walk straight at their speed.
+// each built source is a box (its bounds, clipped to the build's bounds), boxes of one navmesh that
+// touch are joined, a link joins the boxes at its two ends, and the points that no box holds are
+// joined to each other only. Data, links and their instances are valid handles; a NavMeshSurface adds
+// its data until it is destroyed. Agents walk straight at their speed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -128,8 +129,9 @@ namespace UnityEngine.AI
             return true;
         }
 
-        // Box 0 stands for the game's own navmesh; boxes 1.. are the built ones, in data order.
-        static List<Bounds> boxes;
+        // Box 0 stands for the points that no box holds; boxes 1.. are the built ones, with the
+        // navmesh each belongs to.
+        static List<(Bounds box, NavMeshData of)> boxes;
         static int[] joins;
         static int Root(int i) { while (joins[i] != i) i = joins[i] = joins[joins[i]]; return i; }
         static void Join(int i, int j) => joins[Root(i)] = Root(j);
@@ -138,7 +140,7 @@ namespace UnityEngine.AI
             bool any = false;
             for (int i = 1; i < boxes.Count; i++)
             {
-                var b = boxes[i]; b.Expand(new Vector3(reach, 2f, reach));
+                var b = boxes[i].box; b.Expand(new Vector3(reach, 2f, reach));
                 if (b.Contains(p)) { any = true; yield return Root(i); }
             }
             if (!any) yield return Root(0);
@@ -148,13 +150,13 @@ namespace UnityEngine.AI
         {
             if (boxes == null)
             {
-                boxes = new List<Bounds> { default };
-                foreach (var d in data.Values) boxes.AddRange(d.pieces);
+                boxes = new List<(Bounds, NavMeshData)> { default };
+                foreach (var d in data.Values) boxes.AddRange(d.pieces.Select(p => (p, d)));
                 joins = Enumerable.Range(0, boxes.Count).ToArray();
                 for (int i = 1; i < boxes.Count; i++)
                 {
-                    var bi = boxes[i]; bi.Expand(new Vector3(0.5f, 0.75f, 0.5f));
-                    for (int j = i + 1; j < boxes.Count; j++) if (bi.Intersects(boxes[j])) Join(i, j);
+                    var bi = boxes[i].box; bi.Expand(new Vector3(0.5f, 0.75f, 0.5f));
+                    for (int j = i + 1; j < boxes.Count; j++) if (boxes[j].of == boxes[i].of && bi.Intersects(boxes[j].box)) Join(i, j);
                 }
                 foreach (var l in links.Values)
                     foreach (int s in Holding(l.startPosition, l.width / 2).ToList())
@@ -298,6 +300,10 @@ namespace Unity.AI.Navigation
         public UnityEngine.LayerMask layerMask = -1;
         public UnityEngine.AI.NavMeshCollectGeometry useGeometry;
         public UnityEngine.AI.NavMeshData navMeshData;
+        UnityEngine.AI.NavMeshDataInstance added;
+        public void AddData() { RemoveData(); if (navMeshData != null) added = UnityEngine.AI.NavMesh.AddNavMeshData(navMeshData); }
+        public void RemoveData() { if (added.valid) added.Remove(); added = default; }
+        protected internal override void OnDestroyed() => RemoveData();
     }
 
     public class NavMeshLink : UnityEngine.Behaviour

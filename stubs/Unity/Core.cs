@@ -13,7 +13,14 @@ namespace UnityEngine
 
     public class Object : Il2CppSystem.Object
     {
-        internal static readonly List<Object> Live = new List<Object>();
+        internal static readonly LiveObjects Live = new LiveObjects();
+        /// <summary>Every object not destroyed; Version counts its changes.</summary>
+        internal sealed class LiveObjects : List<Object>
+        {
+            internal int Version;
+            public new void Add(Object o) { Version++; base.Add(o); }
+            public new bool Remove(Object o) { Version++; return base.Remove(o); }
+        }
         internal bool destroyed;
         string objName = "";
         public HideFlags hideFlags;
@@ -179,7 +186,7 @@ namespace UnityEngine
             var go = o as GameObject ?? (o as Component)?.gameObject;
             return go == null || go.sceneHandle != 0;
         }
-        static bool ActiveEnough(Object o)
+        internal static bool ActiveEnough(Object o)
         {
             if (o is GameObject g) return g.activeInHierarchy;
             if (o is Component c) return c.gameObject.activeInHierarchy && (!(c is Behaviour b) || b.enabled);

@@ -308,13 +308,25 @@ namespace UnityEngine
         public static bool GetIgnoreLayerCollision(int a, int b) => ignored.Contains((Math.Min(a, b), Math.Max(a, b)));
         public static void IgnoreLayerCollision(int a, int b, bool ig = true) { var k = (Math.Min(a, b), Math.Max(a, b)); if (ig) ignored.Add(k); else ignored.Remove(k); }
 
-        static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q) =>
-            Object.FindObjectsOfType<Collider>().Where(c => c.Queryable(mask, q));
+        // The colliders among the live objects, found again only when those change.
+        static Collider[] known = new Collider[0];
+        static int knownAt = -1;
+        static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q)
+        {
+            if (knownAt != Object.Live.Version) { known = Object.Live.OfType<Collider>().ToArray(); knownAt = Object.Live.Version; }
+            return known.Where(c => Object.Alive(c) && Object.InScene(c) && Object.ActiveEnough(c) && c.Queryable(mask, q));
+        }
 
         public static RaycastHit[] RaycastAll(Ray r, float maxDist = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var l = new List<RaycastHit>();
-            foreach (var c in Colliders(mask, q)) if (c.Cast(r, maxDist, out var h)) l.Add(h);
+            foreach (var c in Colliders(mask, q))
+            {
+                // A ray that misses the collider's bounds misses the collider.
+                var b = c.bounds; b.Expand(0.01f);
+                if (!b.Contains(r.origin) && (!b.IntersectRay(r, out var d) || d > maxDist)) continue;
+                if (c.Cast(r, maxDist, out var h)) l.Add(h);
+            }
             return l.OrderBy(h => h.distance).ToArray();
         }
         public static RaycastHit[] RaycastAll(Vector3 o, Vector3 d, float maxDist = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastAll(new Ray(o, d), maxDist, mask, q);
