@@ -531,5 +531,141 @@ public static class Properties
         NightLights.IndoorGate = null; Report = "properties not built";
     }
 
-    public static void Build(string islandDir) { throw new NotImplementedException(); }
+    // Each unit of properties.json becomes a copy of the game's Storage Unit (or of the Laundromat
+    // for a business), stripped of its contents, with its own grids, bounds, sale sign and light
+    // switch. The copies wake outside the holder, join the game's property lists and the realtor's
+    // lists, and are spawned on the server.
+    public static void Build(string islandDir)
+    {
+        Units.Clear(); NotBuilt.Clear(); gateCache.Clear();
+        SpawnReport = "not spawned yet"; SwitchesSpawned = 0;
+        var file = System.IO.Path.Combine(islandDir, "properties.json");
+        if (!System.IO.File.Exists(file)) { Report = "properties: no properties.json"; BreakwaterMod.Log.Msg(Report); return; }
+        var su = Native("storageunit");
+        var shop = Native("laundromat");
+        if (su == null || su.Grids == null || su.Grids.Count == 0 || su.Grids[0].Tiles.Count == 0)
+        { Report = "properties: the game's Storage Unit (with a grid) was not found"; BreakwaterMod.Log.Msg(Report); return; }
+        if (shop?.TryCast<Il2CppScheduleOne.Property.Business>() == null) shop = null;
+
+        // The templates wait under an inactive holder, so nothing of them wakes.
+        holder = new GameObject("BW property templates");
+        holder.SetActive(false);
+        var gridTemplate = Object.Instantiate(su.Grids[0].gameObject, holder.transform).transform;
+        var tileTemplate = Object.Instantiate(su.Grids[0].Tiles[0].gameObject, holder.transform).transform;
+        // The grid copy keeps none of the Storage Unit's tiles; BuildGrids lays its own.
+        for (int i = gridTemplate.childCount - 1; i >= 0; i--)
+            if (gridTemplate.GetChild(i).GetComponent<Tile>() != null) Object.DestroyImmediate(gridTemplate.GetChild(i).gameObject);
+        var suSwitch = su.GetComponentInChildren<ModularSwitch>(true);
+        switchTemplate = suSwitch != null ? Object.Instantiate(suSwitch.gameObject, holder.transform).GetComponent<ModularSwitch>() : null;
+        signTemplate = su.ForSaleSign != null ? Object.Instantiate(su.ForSaleSign, holder.transform) : null;
+        signHeight = 0;
+        if (su.ForSaleSign != null && Physics.Raycast(su.ForSaleSign.transform.position + Vector3.up, Vector3.down, out var ground, 5f))
+            signHeight = su.ForSaleSign.transform.position.y - ground.point.y;
+        int boundsLayer = su.BoundingBox != null ? su.BoundingBox.gameObject.layer : 0;
+
+        using var doc = JsonDocument.Parse(System.IO.File.ReadAllText(file));
+        var units = doc.RootElement.GetProperty("units");
+        var sb = new StringBuilder();
+        foreach (var entry in units.EnumerateObject())
+        {
+            var id = entry.Name; var el = entry.Value;
+            if (id == RoofUnit) continue;
+            if (Held.TryGetValue(id, out var why)) { NotBuilt[id] = why; continue; }
+            var code = CodeOf(id);
+            if (Native(code) != null) { NotBuilt[id] = "the game already has a property " + code; continue; }
+            bool business = el.TryGetProperty("business", out var b) && b.ValueKind == JsonValueKind.True;
+            if (business && shop == null) { NotBuilt[id] = "no business of the game's to copy"; continue; }
+            var u = new Unit
+            {
+                id = id, code = code, kind = Str(el, "kind"),
+                name = GameName.TryGetValue(id, out var gn) ? gn : Str(el, "name"),
+                price = Num(el, "price"), launder = Num(el, "launder"), staff = (int)Num(el, "staff"),
+                business = business,
+                ownedByDefault = el.TryGetProperty("ownedByDefault", out var o) && o.ValueKind == JsonValueKind.True,
+            };
+            Anchor(el, "interior_spawn", out u.interiorSpawn, out var inYaw);
+            u.hasOutside = Anchor(el, "spawn", out u.outsideSpawn, out var outYaw);
+            u.hasSign = Anchor(el, "sign", out u.signGround, out var signYaw);
+            u.signFacing = Facing(signYaw) * Vector3.forward;
+
+            // The copy, parked in the holder while it is stripped and renamed
+            var src = business ? shop : su;
+            var go = Object.Instantiate(src.gameObject, holder.transform);
+            go.name = id;
+            for (int i = go.transform.childCount - 1; i >= 0; i--) Object.DestroyImmediate(go.transform.GetChild(i).gameObject);
+            go.transform.position = u.interiorSpawn; go.transform.rotation = Quaternion.identity;
+            var p = go.GetComponent<Il2CppScheduleOne.Property.Property>();
+            p.propertyCode = code; p.propertyName = u.name; p.Price = u.price;
+            p.EmployeeCapacity = u.staff; p.OwnedByDefault = u.ownedByDefault;
+            var biz = p.TryCast<Il2CppScheduleOne.Property.Business>();
+            if (biz != null) biz.LaunderCapacity = u.launder;
+            p.InteriorSpawnPoint = Child(go.transform, "InteriorSpawnPoint", u.interiorSpawn, Facing(inYaw));
+            p.SpawnPoint = u.hasOutside ? Child(go.transform, "SpawnPoint", u.outsideSpawn, Facing(outYaw)) : p.InteriorSpawnPoint;
+            p.NPCSpawnPoint = p.SpawnPoint;
+            p.PoI = Anchor(el, "poi", out var poi, out var poiYaw) ? Child(go.transform, "PoI", poi, Facing(poiYaw)).gameObject : null;
+            p.ListingPoster = null; p.Container = null;
+            p.ForSaleSign = null;
+            if (u.hasSign && signTemplate != null)
+            {
+                var sign = Object.Instantiate(signTemplate, go.transform);
+                sign.name = "ForSaleSign";
+                sign.transform.position = u.signGround + Vector3.up * signHeight;
+                sign.transform.rotation = Facing(signYaw);
+                p.ForSaleSign = sign;
+            }
+            if (switchTemplate != null)
+            {
+                var sgo = Object.Instantiate(switchTemplate.gameObject, go.transform);
+                sgo.name = "Light switch";
+                sgo.transform.position = u.interiorSpawn + Vector3.up * 1.2f;
+                u.sw = sgo.GetComponent<ModularSwitch>();
+            }
+            p.Grids = new Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Tiles.Grid>();
+            BuildGrids(el, "", u, go, gridTemplate, tileTemplate, p, p.Grids);
+            ReadBounds(el, u.bounds);
+            u.prop = p; u.root = go;
+            Units.Add(u);
+        }
+
+        // The roof terrace is the penthouse's: its grids and its volume go to that unit.
+        var roofOwner = Find(RoofOwner);
+        if (units.TryGetProperty(RoofUnit, out var roof))
+        {
+            if (roofOwner == null) NotBuilt[RoofUnit] = RoofOwner + " is not built";
+            else
+            {
+                BuildGrids(roof, "roof ", roofOwner, roofOwner.root, gridTemplate, tileTemplate, roofOwner.prop, roofOwner.prop.Grids);
+                ReadBounds(roof, roofOwner.bounds);
+            }
+        }
+
+        foreach (var u in Units)
+        {
+            var boxes = new List<BoxCollider>();
+            foreach (var (min, max) in u.bounds)
+            {
+                var box = Child(u.root.transform, "BoundingBox", (min + max) * 0.5f, Quaternion.identity).gameObject.AddComponent<BoxCollider>();
+                box.gameObject.layer = boundsLayer;
+                box.size = max - min; box.isTrigger = true;
+                boxes.Add(box);
+            }
+            u.prop.BoundingBox = boxes.Count > 0 ? boxes[0] : null;
+            u.prop.propertyBoundsColliders = boxes.ToArray();
+            // Out of the holder: the copy wakes and joins the game's property lists.
+            u.root.transform.SetParent(null, true);
+            sb.Append($"\n  {u.id} '{u.name}' ({u.code}, {u.kind}{(u.business ? $", business laundering ${u.launder:N0}" : "")}) ${u.price:N0}, {u.bounds.Count} volumes{(u.hasSign ? "" : ", no sign")}");
+            AfterAwake(u, sb);
+            if (u.signReport.Length > 0) sb.Append(" | " + u.signReport);
+        }
+
+        NightLights.IndoorGate = LightGate;
+        AddToRealtor();
+        MelonLoader.MelonCoroutines.Start(SpawnWhenServer());
+        Report = $"properties: {Units.Count} units built from the Storage Unit{(shop != null ? " and the " + shop.PropertyName : "")}"
+            + (NotBuilt.Count > 0 ? $"; not built: {string.Join(", ", NotBuilt.Keys)}" : "") + sb;
+        BreakwaterMod.Log.Msg(Report);
+        BreakwaterMod.Log.Msg(RealtorReport);
+        try { Blunder.Setup(islandDir); } catch (Exception ex) { BreakwaterMod.Log.Error("blunder: " + ex); }
+        try { Scamazon.Setup(islandDir); } catch (Exception ex) { BreakwaterMod.Log.Error("scamazon: " + ex); }
+    }
 }

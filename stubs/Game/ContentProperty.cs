@@ -110,10 +110,10 @@ namespace Il2CppScheduleOne
             var props = Node("PROPERTY_CHOICE", "Which property?");
             var biz = Node("BUSINESS_CHOICE", "Which business?");
             var confirm = Node("CONFIRM", "That'll be <PRICE>. Deal?");
-            entry.choices = new[] { Choice(entry, "", "A property", props), Choice(entry, "", "A business", biz) };
+            entry.choices = new[] { Choice(entry, "", "I'd like to purchase a property", props), Choice(entry, "", "I'd like to purchase a business", biz) };
             props.choices = new[] { Choice(props, "storageunit", "Storage Unit (<PRICE>)", confirm), Choice(props, "", "Back", entry) };
             biz.choices = new[] { Choice(biz, "laundromat", "Laundromat (<PRICE>)", confirm), Choice(biz, "", "Back", entry) };
-            confirm.choices = new[] { Choice(confirm, "", "Deal", entry) };
+            confirm.choices = new[] { Choice(confirm, "CONFIRM_CHOICE", "Deal", entry) };
 
             // The estate agent who has that conversation, in her office on the mainland.
             var office = new GameObject("Estate agency");
