@@ -268,8 +268,8 @@ public static class Blunder
     private static Properties.Unit? unit;
     private static readonly Dictionary<IntPtr, BlunderModel.Op?> live = new();
     private static bool wasSaving;
-    private static Vector3 terminal, terminalLook;
-    private static bool hasTerminal;
+    internal static Vector3 terminal, terminalLook;
+    internal static bool hasTerminal;
 
     public static bool Near, Open;
     private static int pct = 0;

@@ -1,7 +1,12 @@
+using Il2CppInterop.Runtime;
 using UnityEngine;
 using UnityEngine.UI;
+using Il2CppScheduleOne;
+using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI;
+using Il2CppTMPro;
+using Object = UnityEngine.Object;
 
 namespace Breakwater;
 
@@ -9,16 +14,171 @@ namespace Breakwater;
 /// at levels 1-2, at the depot's dispatch desk from level 3.</summary>
 public static class ScamazonTerminal
 {
-    public static string Report;
-    public static string Message;
+    public static string Report = "scamazon terminal not built";
+    public static string Message = "";
     public static LaunderingInterface UI;
     public static GameObject Root;
     public static bool AtDepot;
-    public static List<Button> FundButtons;
+    public static List<Button> FundButtons = new();
 
-    public static void Build(Business business) { throw new NotImplementedException(); }
-    public static void Update() { throw new NotImplementedException(); }
-    public static void Place(bool atWarehouse) { throw new NotImplementedException(); }
-    public static void Clear() { throw new NotImplementedException(); }
-    public static void ShowTab(int tab) { throw new NotImplementedException(); }
+    // Tab 0 is the game's own laundering screen; tabs 1-3 are ours, laid over its canvas.
+    private static readonly string[] TabNames = { "Laundering", "Company", "Crew", "Funds" };
+    private static readonly List<GameObject> pages = new();
+    private static readonly List<GameObject> native = new();
+    private static TextMeshProUGUI company, crew, funds, answer;
+    // The six fund buttons: a small and a large payment into each fund.
+    private static readonly (Scamazon.Fund fund, float amount)[] Plan =
+    {
+        (Scamazon.Fund.Payroll, 1000f), (Scamazon.Fund.Payroll, 5000f),
+        (Scamazon.Fund.Development, 1000f), (Scamazon.Fund.Development, 5000f),
+        (Scamazon.Fund.Locker, 1000f), (Scamazon.Fund.Locker, 5000f),
+    };
+    // The screen stands this far past the desk worker's spot, on the desk top.
+    private const float DeskReach = 0.6f;
+    private static float nextText;
+
+    public static void Build(Business business)
+    {
+        Clear();
+        // The station the players build carries the screen (see LaunderProbe).
+        var def = Registry.GetItem("launderingstation")?.TryCast<BuildableItemDefinition>();
+        var station = def?.BuiltItem != null ? def.BuiltItem.transform : null;
+        var li = station != null ? station.GetComponentInChildren<LaunderingInterface>(true) : null;
+        if (li == null) { Report = "scamazon terminal: no laundering station screen to copy"; return; }
+        Root = new GameObject("BW Scamazon terminal");
+        // The copy keeps the height and turn the screen has on the game's station.
+        var copy = Object.Instantiate(li.gameObject, Root.transform);
+        copy.name = li.gameObject.name;
+        copy.transform.localPosition = station.InverseTransformPoint(li.transform.position);
+        copy.transform.localRotation = Quaternion.Inverse(station.rotation) * li.transform.rotation;
+        UI = copy.GetComponent<LaunderingInterface>();
+        UI.Business = business;
+        Tabs(UI.canvas != null ? UI.canvas.transform : copy.transform);
+        Root.SetActive(false);
+        Place(Scamazon.AtWarehouse);
+        ShowTab(0);
+    }
+
+    private static void Tabs(Transform canvas)
+    {
+        native.Clear();
+        for (int i = 0; i < canvas.childCount; i++) native.Add(canvas.GetChild(i).gameObject);
+        var font = UI.launderCapacityLabel != null ? UI.launderCapacityLabel.font : null;
+        var strip = Node(canvas, "BW tabs", new Vector2(0f, 230f), new Vector2(600f, 40f));
+        for (int i = 0; i < TabNames.Length; i++)
+        {
+            int t = i;
+            Btn(strip.transform, "Tab " + TabNames[i], TabNames[i], new Vector2(-225f + 150f * i, 0f), font, () => ShowTab(t));
+        }
+        for (int i = 1; i < TabNames.Length; i++) pages.Add(Node(canvas, "BW " + TabNames[i], new Vector2(0f, -20f), new Vector2(600f, 420f)));
+        company = Label(pages[0].transform, "Text", new Vector2(0f, 0f), new Vector2(560f, 400f), font);
+        crew = Label(pages[1].transform, "Text", new Vector2(0f, 0f), new Vector2(560f, 400f), font);
+        funds = Label(pages[2].transform, "Text", new Vector2(0f, 120f), new Vector2(560f, 160f), font);
+        for (int i = 0; i < Plan.Length; i++)
+        {
+            var (fund, amount) = Plan[i];
+            var b = Btn(pages[2].transform, $"Fund {fund} {amount:F0}", $"{fund} +${amount:N0}",
+                new Vector2(i % 2 == 0 ? -140f : 140f, 10f - 60f * (i / 2)), font, () => Pay(fund, amount));
+            FundButtons.Add(b);
+        }
+        answer = Label(pages[2].transform, "Answer", new Vector2(0f, -180f), new Vector2(560f, 50f), font);
+    }
+
+    private static GameObject Node(Transform parent, string name, Vector2 at, Vector2 size)
+    {
+        var go = new GameObject(name);
+        var rt = go.AddComponent<RectTransform>();
+        rt.SetParent(parent, false);
+        rt.anchoredPosition = at; rt.sizeDelta = size;
+        return go;
+    }
+
+    private static TextMeshProUGUI Label(Transform parent, string name, Vector2 at, Vector2 size, TMP_FontAsset font)
+    {
+        var t = Node(parent, name, at, size).AddComponent<TextMeshProUGUI>();
+        if (font != null) t.font = font;
+        t.fontSize = 20; t.alignment = TextAlignmentOptions.TopLeft; t.color = Color.white;
+        return t;
+    }
+
+    private static Button Btn(Transform parent, string name, string text, Vector2 at, TMP_FontAsset font, Action click)
+    {
+        var go = Node(parent, name, at, new Vector2(260f, 44f));
+        go.AddComponent<Image>().color = new Color(0.16f, 0.2f, 0.28f, 1f);
+        var b = go.AddComponent<Button>();
+        var l = Label(go.transform, "Label", Vector2.zero, new Vector2(250f, 40f), font);
+        l.text = text; l.alignment = TextAlignmentOptions.Center;
+        b.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(click));
+        return b;
+    }
+
+    private static void Pay(Scamazon.Fund fund, float amount)
+    {
+        Message = Scamazon.Deposit(fund, amount);
+        if (answer != null) answer.text = Message;
+        Texts();
+    }
+
+    public static void ShowTab(int tab)
+    {
+        if (UI == null) return;
+        tab = Mathf.Clamp(tab, 0, TabNames.Length - 1);
+        foreach (var go in native) if (go != null) go.SetActive(tab == 0);
+        for (int i = 0; i < pages.Count; i++) pages[i].SetActive(tab == i + 1);
+        Texts();
+    }
+
+    // What tabs 1-3 say about the company, as it stands now.
+    private static void Texts()
+    {
+        var m = Scamazon.M;
+        if (company == null || m == null) return;
+        company.text = $"Scamazon - level {m.level}, {ScamazonModel.LevelName[m.level - 1]}\n"
+            + $"Laundering ${m.LaunderCap:N0} a day\nNext: {m.NextLevel()}\n"
+            + $"Deliveries {m.deliveries}, wages paid ${m.totalWages:N0}, development spent ${m.totalDev:N0}";
+        var sb = new System.Text.StringBuilder($"Wages ${m.Wages:N0} a day; {(m.staffedToday ? "the crew is at work" : "the crew stayed home (payroll unpaid)")}\n");
+        foreach (var s in IslandNpcs.ScamazonStaff)
+            sb.Append($"{s.name}, {s.role}: {(Scamazon.Hired(s.hireLevel) ? $"${s.wage:N0} a day" : $"joins at level {s.hireLevel}")}\n");
+        crew.text = sb.ToString();
+        funds.text = $"Payroll locker ${m.payroll:N0} ({m.payroll / Mathf.Max(1f, m.Wages):F1} days of wages)\n"
+            + $"Development fund ${m.devPool:N0} waiting (up to ${m.DailyDevLimit:N0} a day)\n"
+            + (m.level >= 3 ? $"Cash locker ${m.lockerCash:N0}, supplier debt ${m.debt:N0}" : "The cash locker opens with the warehouse (level 3)")
+            + $"\nCash on you ${Scamazon.Cash:N0}";
+    }
+
+    // On the desk where the desk worker stands: the garage workbench, or the depot's dispatch desk.
+    public static void Place(bool atWarehouse)
+    {
+        if (Root == null) return;
+        var (pos, face) = Scamazon.Post("desk", 0);
+        if (pos == Vector3.zero) { Report = "scamazon terminal: no desk to stand on"; return; }
+        face.y = 0f; face.Normalize();
+        Root.transform.position = pos + face * DeskReach;
+        // The screen faces the worker: its forward points back at the desk spot.
+        Root.transform.rotation = Quaternion.LookRotation(-face);
+        AtDepot = atWarehouse;
+        Report = $"scamazon terminal: the game's laundering screen on the {(atWarehouse ? "depot's dispatch desk" : "garage desk")} at {Util.V(Root.transform.position)}, {FundButtons.Count} fund buttons";
+    }
+
+    public static void Update()
+    {
+        if (Root == null || UI == null) return;
+        // Shown while the company is the player's; it follows the company to the depot.
+        bool show = Scamazon.M != null;
+        if (Root.activeSelf != show) Root.SetActive(show);
+        if (!show) { if (UI.IsOpen) UI.OnClose(); return; }
+        if (AtDepot != Scamazon.AtWarehouse) Place(Scamazon.AtWarehouse);
+        if (UI.IsOpen && Time.unscaledTime >= nextText) { nextText = Time.unscaledTime + 0.5f; Texts(); }
+    }
+
+    public static void Clear()
+    {
+        if (Root != null) Object.Destroy(Root);
+        Root = null; UI = null; AtDepot = false;
+        FundButtons = new List<Button>();
+        pages.Clear(); native.Clear();
+        company = crew = funds = answer = null;
+        Message = "";
+        Report = "scamazon terminal not built";
+    }
 }

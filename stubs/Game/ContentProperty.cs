@@ -79,7 +79,7 @@ namespace Il2CppScheduleOne
             {
                 var station = new GameObject("LaunderingStation");
                 station.SetActive(false);
-                var built = station.AddComponent<EntityFramework.BuildableItem>();
+                var built = station.AddComponent<EntityFramework.GridItem>();
                 var screen = MapNode(station.transform, "Interface", new Vector3(0f, 1.1f, 0f));
                 var li = screen.AddComponent<UI.LaunderingInterface>();
                 li.Business = null;
@@ -87,6 +87,8 @@ namespace Il2CppScheduleOne
                 li.intObj = MapNode(screen.transform, "IntObj", Vector3.zero).AddComponent<Interaction.InteractableObject>();
                 li.canvas = MapNode(screen.transform, "Canvas", new Vector3(0f, 0.1f, -0.05f)).AddComponent<Canvas>();
                 li.canvas.enabled = false;
+                li.launderCapacityLabel = MapNode(li.canvas.transform, "CapacityLabel", new Vector3(0f, 0.1f, 0f)).AddComponent<Il2CppTMPro.TextMeshProUGUI>();
+                li.amountSlider = MapNode(li.canvas.transform, "AmountSlider", new Vector3(0f, -0.05f, 0f)).AddComponent<UnityEngine.UI.Slider>();
                 def.BuiltItem = built;
             }
 

@@ -14,7 +14,7 @@ namespace Breakwater.Tests;
 public class PropertiesTests
 {
     // Buys the unit from the realtor as a player does: the entry choice, the unit's choice, Deal.
-    static void Buy(string id)
+    internal static void Buy(string id)
     {
         var u = Properties.Find(id);
         NetworkSingleton<MoneyManager>.Instance.CreateOnlineTransaction("test funds", u.price, 1f, "");
@@ -44,6 +44,13 @@ public class PropertiesTests
     {
         Keyboard.Press(Key.E, Time.frameCount + 1);
         Game.Frames(2);
+    }
+
+    // The unit is the player's: bought now unless an earlier test bought it.
+    internal static void Own(string id)
+    {
+        Game.Play();
+        if (!Properties.IsOwned(id)) Buy(id);
     }
 
     static bool Drew(string text) => GUI.LastFrame.Any(l => l.Contains(text));
@@ -142,23 +149,20 @@ public class PropertiesTests
     [Fact]
     public void BuyingTheProcurementWarehouseStartsScamazon()
     {
-        Game.Play();
-        Assert.Null(Scamazon.M);
-        Buy("procurement");
+        Own("procurement");
         Game.Frames(120, () => Scamazon.M != null);
-        Assert.Equal(1, Scamazon.M.level);
+        Assert.NotNull(Scamazon.M);
         Assert.True(Game.Logged("scamazon: Scamazon - The company is yours."));
-        Assert.Equal(1, Scamazon.Rec.Pull()?.level);
+        // Its record is kept in the game's save variables.
+        Assert.Equal(Scamazon.M.level, Scamazon.Rec.Pull()?.level);
     }
 
     [Fact]
     public void BuyingTheChannelOfficeStartsBlunder()
     {
-        Game.Play();
-        Assert.Null(Blunder.M);
-        Buy("channel");
+        Own("channel");
         Game.Frames(120, () => Blunder.M != null);
-        Assert.Equal(1, Blunder.M.Level);
+        Assert.NotNull(Blunder.M);
         Assert.True(Game.Logged("blunder: Blunder Misfits Paper Company - The branch is yours."));
     }
 }
