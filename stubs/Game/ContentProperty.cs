@@ -1,7 +1,8 @@
 // Stand-in for the game's IL2CPP assemblies: the properties and businesses the mod copies or reads
 // in Main, in their plainest form. The Storage Unit (a property for sale with its spawn points,
 // bounding box, build grid, for-sale sign and light switch), the Laundromat (a business that
-// launders), the realtor's conversation that sells them, and the laundering station's built item.
+// launders), the realtor's conversation that sells them, and the built items of the laundering
+// station and a storage rack.
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Misc;
 using Il2CppScheduleOne.Tiles;
@@ -91,6 +92,12 @@ namespace Il2CppScheduleOne
                 li.amountSlider = MapNode(li.canvas.transform, "AmountSlider", new Vector3(0f, -0.05f, 0f)).AddComponent<UnityEngine.UI.Slider>();
                 def.BuiltItem = built;
             }
+
+            // A small storage rack, the plainest item built on a property's grid.
+            if (Registry.GetItem("smallstoragerack") == null) Registry.Instance.ItemRegistry.Add(new ItemFramework.BuildableItemDefinition { ID = "smallstoragerack", Name = "Small Storage Rack" });
+            var rack = new GameObject("SmallStorageRack");
+            rack.SetActive(false);
+            ((ItemFramework.BuildableItemDefinition)Registry.GetItem("smallstoragerack")).BuiltItem = rack.AddComponent<EntityFramework.GridItem>();
 
             // The realtor's conversation: a property list and a business list, each choice leading
             // to the confirmation; Back returns to the start.

@@ -97,7 +97,7 @@ namespace Il2CppScheduleOne
 
         // What a save writes into the game's folder, in the forms the game (and the mod) read back:
         // the persistent variables, the player's place, the special customers' current group, the
-        // NPCs by id and the world's storage by GUID.
+        // NPCs by id, the properties and the world's storage by GUID.
         static void SaveGame(string folder)
         {
             static void Write(string path, object o)
@@ -121,6 +121,7 @@ namespace Il2CppScheduleOne
                 .Select(n => System.Text.Json.JsonSerializer.Serialize(new { ID = n.ID, GUID = n.GUID.ToString() })) });
             Write(Path.Combine(folder, "Graffiti.json"), new { Surfaces = UnityEngine.Object.FindObjectsOfType<Graffiti.WorldSpraySurface>(true)
                 .Where(w => w.DrawingStrokeCount > 0).Select(w => new { GUID = w.BakedGUID, Strokes = w.DrawingStrokeCount }) });
+            Property.Property.SaveAll(folder);
             Write(Path.Combine(folder, "WorldStorageEntities.json"), new { Entities = UnityEngine.Object.FindObjectsOfType<Storage.WorldStorageEntity>(true)
                 .Select(w => System.Text.Json.JsonSerializer.Serialize(new { GUID = w.GUID.ToString(), Items = w.ItemSlots.Count(sl => sl?.ItemInstance != null) })) });
         }

@@ -70,6 +70,7 @@ namespace Il2CppScheduleOne.Persistence
             SceneManager.LoadScene("Main");
             yield return null;
             yield return null;
+            Il2CppScheduleOne.Property.Property.LoadAll(LoadedGameFolderPath);
             IsLoading = false;
             IsGameLoaded = true;
             Singleton<UI.LoadingScreen>.Instance?.Close();
