@@ -1,7 +1,8 @@
 // Stand-in for the game's IL2CPP assemblies: the properties and businesses the mod copies or reads
 // in Main, in their plainest form. The Storage Unit (a property for sale with its spawn points,
 // bounding box, build grid, for-sale sign and light switch), the Laundromat (a business that
-// launders), the realtor's conversation that sells them, and the laundering station's built item.
+// launders), the realtor's conversation that sells them, and the built items of the laundering
+// station and a storage rack.
 using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Misc;
 using Il2CppScheduleOne.Tiles;
@@ -79,7 +80,7 @@ namespace Il2CppScheduleOne
             {
                 var station = new GameObject("LaunderingStation");
                 station.SetActive(false);
-                var built = station.AddComponent<EntityFramework.BuildableItem>();
+                var built = station.AddComponent<EntityFramework.GridItem>();
                 var screen = MapNode(station.transform, "Interface", new Vector3(0f, 1.1f, 0f));
                 var li = screen.AddComponent<UI.LaunderingInterface>();
                 li.Business = null;
@@ -87,8 +88,16 @@ namespace Il2CppScheduleOne
                 li.intObj = MapNode(screen.transform, "IntObj", Vector3.zero).AddComponent<Interaction.InteractableObject>();
                 li.canvas = MapNode(screen.transform, "Canvas", new Vector3(0f, 0.1f, -0.05f)).AddComponent<Canvas>();
                 li.canvas.enabled = false;
+                li.launderCapacityLabel = MapNode(li.canvas.transform, "CapacityLabel", new Vector3(0f, 0.1f, 0f)).AddComponent<Il2CppTMPro.TextMeshProUGUI>();
+                li.amountSlider = MapNode(li.canvas.transform, "AmountSlider", new Vector3(0f, -0.05f, 0f)).AddComponent<UnityEngine.UI.Slider>();
                 def.BuiltItem = built;
             }
+
+            // A small storage rack, the plainest item built on a property's grid.
+            if (Registry.GetItem("smallstoragerack") == null) Registry.Instance.ItemRegistry.Add(new ItemFramework.BuildableItemDefinition { ID = "smallstoragerack", Name = "Small Storage Rack" });
+            var rack = new GameObject("SmallStorageRack");
+            rack.SetActive(false);
+            ((ItemFramework.BuildableItemDefinition)Registry.GetItem("smallstoragerack")).BuiltItem = rack.AddComponent<EntityFramework.GridItem>();
 
             // The realtor's conversation: a property list and a business list, each choice leading
             // to the confirmation; Back returns to the start.
@@ -110,10 +119,10 @@ namespace Il2CppScheduleOne
             var props = Node("PROPERTY_CHOICE", "Which property?");
             var biz = Node("BUSINESS_CHOICE", "Which business?");
             var confirm = Node("CONFIRM", "That'll be <PRICE>. Deal?");
-            entry.choices = new[] { Choice(entry, "", "A property", props), Choice(entry, "", "A business", biz) };
+            entry.choices = new[] { Choice(entry, "", "I'd like to purchase a property", props), Choice(entry, "", "I'd like to purchase a business", biz) };
             props.choices = new[] { Choice(props, "storageunit", "Storage Unit (<PRICE>)", confirm), Choice(props, "", "Back", entry) };
             biz.choices = new[] { Choice(biz, "laundromat", "Laundromat (<PRICE>)", confirm), Choice(biz, "", "Back", entry) };
-            confirm.choices = new[] { Choice(confirm, "", "Deal", entry) };
+            confirm.choices = new[] { Choice(confirm, "CONFIRM_CHOICE", "Deal", entry) };
 
             // The estate agent who has that conversation, in her office on the mainland.
             var office = new GameObject("Estate agency");
