@@ -510,5 +510,6 @@ public static class Scamazon
     }
     public static string LoadReport = "";
     public static string Report = "scamazon not set up";
-    public static (string item, int quantity)[] ConsignmentSmall;
+    // One stack: an order the courier brings.
+    public static (string item, int quantity)[] ConsignmentSmall = { ("soil", 5) };
 }

@@ -501,7 +501,4 @@ public static partial class ScamazonShop
         Report = "scamazon shop not built"; AppReport = ""; Last = ""; DeliveryReport = "";
     }
 
-    private static void Add(ShopListing l, string gateVar, bool illegal, ref Pack pack) { throw new NotImplementedException(); }
-
-    public static bool SubmitPre(DeliveryShop __instance) { throw new NotImplementedException(); }
 }

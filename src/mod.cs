@@ -305,5 +305,26 @@ public static class Util
         if (go != null) UnityEngine.Object.Destroy(go);
     }
 
-    public static void Consignment((string item, int quantity)[] items) { throw new NotImplementedException(); }
+    /// <summary>
+    /// A Scamazon order placed as the player would in the phone's Delivery app: each item's quantity
+    /// put in the Scamazon entry's cart, the company's dock chosen, and the order submitted.
+    /// </summary>
+    public static void Consignment((string item, int quantity)[] items)
+    {
+        var entry = ScamazonShop.AppShop;
+        if (entry == null) { R("consignment: no Scamazon entry in the Delivery app"); return; }
+        var asked = new System.Collections.Generic.List<string>();
+        foreach (var (item, quantity) in items)
+            foreach (var e in entry.listingEntries)
+                if (e?.Listing?.Item != null && e.Listing.Item.ID == item) { e.SelectedQuantity = quantity; asked.Add(quantity + " x " + item); }
+        // The dock of where the company is: the warehouse's from level 3, the garage's before.
+        var docks = Properties.Find(Scamazon.UnitId)?.prop?.LoadingDocks;
+        Il2CppScheduleOne.Delivery.LoadingDock dock = null;
+        if (docks != null)
+            foreach (var d in docks)
+                if (d != null && (dock == null || d.name.Contains("warehouse") == Scamazon.AtWarehouse && dock.name.Contains("warehouse") != Scamazon.AtWarehouse)) dock = d;
+        entry.DestinationDock = dock;
+        entry.SubmitOrder();
+        R($"consignment: {string.Join(", ", asked)} ordered from Scamazon to {(dock != null ? dock.name : "no dock")}; {ScamazonShop.Last}");
+    }
 }

@@ -60,7 +60,12 @@ namespace Il2CppScheduleOne.Delivery
         public LoadingDock Destination;
         public DeliveryVehicle ActiveVehicle;
 
-        public void SetStatus(EDeliveryStatus status) => Status = status;
+        public void SetStatus(EDeliveryStatus status)
+        {
+            Status = status;
+            if (status == EDeliveryStatus.InProgress) ActiveVehicle?.Arrive(this);
+            else if (status == EDeliveryStatus.Delivered) ActiveVehicle?.Leave(this);
+        }
     }
 
     public partial class DeliveryManager

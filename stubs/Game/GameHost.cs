@@ -23,10 +23,12 @@ namespace Il2CppScheduleOne
             BuildMap();
             BuildPeople();
             BuildProperty();
+            BuildDelivery();
         }
         static partial void BuildMap();
         static partial void BuildPeople();
         static partial void BuildProperty();
+        static partial void BuildDelivery();
     }
 
     public static class GameHost

@@ -287,7 +287,7 @@ namespace Il2CppScheduleOne.UI.Phone.Delivery
             float total = 0f;
             foreach (var e in listingEntries)
             {
-                if (e == null || e.Listing == null || e.SelectedQuantity <= 0) continue;
+                if (e == null || e.Listing == null || e.SelectedQuantity <= 0 || !e.Listing.IsUnlocked) continue;
                 if (e.Listing.Item != null) items.Add(e.Listing.Item.GetDefaultInstance(e.SelectedQuantity));
                 total += e.Listing.Price * e.SelectedQuantity;
                 e.SelectedQuantity = 0;
