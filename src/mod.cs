@@ -314,6 +314,8 @@ public static class Util
         var entry = ScamazonShop.AppShop;
         if (entry == null) { R("consignment: no Scamazon entry in the Delivery app"); return; }
         var asked = new System.Collections.Generic.List<string>();
+        // Only these items: whatever was left in the cart is taken out first.
+        foreach (var e in entry.listingEntries) if (e != null) e.SelectedQuantity = 0;
         foreach (var (item, quantity) in items)
             foreach (var e in entry.listingEntries)
                 if (e?.Listing?.Item != null && e.Listing.Item.ID == item) { e.SelectedQuantity = quantity; asked.Add(quantity + " x " + item); }

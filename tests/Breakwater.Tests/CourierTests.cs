@@ -1,5 +1,6 @@
 using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone.Delivery;
@@ -8,19 +9,40 @@ using Xunit;
 
 namespace Breakwater.Tests;
 
-public class CourierTests
+/// <summary>Scamazon's orders and its bicycle courier. A test that buys the company gives it up
+/// after, so no other test meets it owned.</summary>
+public class CourierTests : IDisposable
 {
     static DeliveryManager Dm => NetworkSingleton<DeliveryManager>.Instance;
 
-    /// <summary>The company at the level, with the phone's Scamazon entry made and lit up.</summary>
+    public void Dispose()
+    {
+        var p = Properties.Find(Scamazon.UnitId)?.prop;
+        if (p == null || !p.IsOwned) return;
+        typeof(Il2CppScheduleOne.Property.Property).GetProperty("IsOwned")!.SetValue(p, false);
+        // Scamazon drops the record of a company the save does not own on its next poll.
+        Game.Frames(70, () => Scamazon.M == null);
+    }
+
+    /// <summary>The company bought from the realtor and set at the level, the phone's Scamazon
+    /// entry made and lit up for it.</summary>
     static ScamazonModel Company(int level, float locker = 0f)
     {
         Game.Play();
-        Courier.Clear();
-        Courier.Load(Island.Root.transform);
+        var u = Properties.Find(Scamazon.UnitId);
+        var money = NetworkSingleton<MoneyManager>.Instance;
+        money.CreateOnlineTransaction("test funds", Mathf.Max(0f, u.price - money.onlineBalance), 1f, "");
+        var agent = UnityEngine.Object.FindObjectOfType<DialogueHandler_EstateAgent>();
+        agent.StartDialogue(PropertyTest.Realtor());
+        foreach (Func<DialogueChoiceData, bool> f in new Func<DialogueChoiceData, bool>[] {
+            c => c.ChoiceText.Contains("purchase a business"), c => c.ChoiceLabel == u.code, c => c.ChoiceLabel == "CONFIRM_CHOICE" })
+            agent.ChoiceSelected(agent.CurrentChoices.ToArray().ToList().FindIndex(new Predicate<DialogueChoiceData>(f)));
+        Game.Frames(120, () => Scamazon.M != null);
+        var m = Scamazon.M;
+        m.level = level; m.lockerCash = locker;
         foreach (var d in Dm.Deliveries.ToArray()) Dm.CompleteDelivery(d.DeliveryID);
-        var m = Scamazon.M = new ScamazonModel { level = level, lockerCash = locker };
-        ScamazonShop.Update();
+        // The shop follows the company on its next poll.
+        Game.Frames(70);
         Assert.NotNull(ScamazonShop.AppShop);
         return m;
     }
@@ -28,6 +50,7 @@ public class CourierTests
     static DeliveryShop Cart(params (string item, int quantity)[] items)
     {
         var entry = ScamazonShop.AppShop;
+        foreach (var e in entry.listingEntries) e.SelectedQuantity = 0;
         foreach (var (item, q) in items)
             entry.listingEntries.First(e => e.Listing.Item.ID == item).SelectedQuantity = q;
         return entry;
