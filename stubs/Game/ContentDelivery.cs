@@ -21,6 +21,7 @@ namespace Il2CppScheduleOne
             return new ShopListing { Item = def, Price = price };
         }
 
+        static partial void BuildDelivery();
         static partial void BuildDelivery()
         {
             // Dan's Hardware: its shop and the van parked beside it, a storage of 8 slots.

@@ -28,7 +28,6 @@ namespace Il2CppScheduleOne
         static partial void BuildMap();
         static partial void BuildPeople();
         static partial void BuildProperty();
-        static partial void BuildDelivery();
     }
 
     public static class GameHost
