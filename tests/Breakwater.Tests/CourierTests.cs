@@ -1,6 +1,5 @@
 using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Dialogue;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone.Delivery;
@@ -17,6 +16,9 @@ public class CourierTests : IDisposable
 
     public void Dispose()
     {
+        // The orders were paid online: the balance is put back above zero for the next purchase.
+        var money = NetworkSingleton<MoneyManager>.Instance;
+        if (money != null && money.onlineBalance < 0f) money.CreateOnlineTransaction("test funds", -money.onlineBalance, 1f, "");
         var p = Properties.Find(Scamazon.UnitId)?.prop;
         if (p == null || !p.IsOwned) return;
         typeof(Il2CppScheduleOne.Property.Property).GetProperty("IsOwned")!.SetValue(p, false);
@@ -24,22 +26,14 @@ public class CourierTests : IDisposable
         Game.Frames(70, () => Scamazon.M == null);
     }
 
-    /// <summary>The company bought from the realtor and set at the level, the phone's Scamazon
-    /// entry made and lit up for it.</summary>
+    /// <summary>The company bought from the realtor and set at the level with empty books, the
+    /// phone's Scamazon entry made and lit up for it.</summary>
     static ScamazonModel Company(int level, float locker = 0f)
     {
-        Game.Play();
-        var u = Properties.Find(Scamazon.UnitId);
-        var money = NetworkSingleton<MoneyManager>.Instance;
-        money.CreateOnlineTransaction("test funds", Mathf.Max(0f, u.price - money.onlineBalance), 1f, "");
-        var agent = UnityEngine.Object.FindObjectOfType<DialogueHandler_EstateAgent>();
-        agent.StartDialogue(PropertyTest.Realtor());
-        foreach (Func<DialogueChoiceData, bool> f in new Func<DialogueChoiceData, bool>[] {
-            c => c.ChoiceText.Contains("purchase a business"), c => c.ChoiceLabel == u.code, c => c.ChoiceLabel == "CONFIRM_CHOICE" })
-            agent.ChoiceSelected(agent.CurrentChoices.ToArray().ToList().FindIndex(new Predicate<DialogueChoiceData>(f)));
+        PropertiesTests.Own(Scamazon.UnitId);
         Game.Frames(120, () => Scamazon.M != null);
         var m = Scamazon.M;
-        m.level = level; m.lockerCash = locker;
+        m.level = level; m.lockerCash = locker; m.debt = 0f; m.devPool = 0f; m.premiumPaid = 0f; m.suspended = false;
         foreach (var d in Dm.Deliveries.ToArray()) Dm.CompleteDelivery(d.DeliveryID);
         // The shop follows the company on its next poll.
         Game.Frames(70);
