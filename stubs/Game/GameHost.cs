@@ -24,6 +24,7 @@ namespace Il2CppScheduleOne
             BuildPeople();
             BuildProperty();
             BuildParts();
+            BuildDelivery();
         }
         static partial void BuildMap();
         static partial void BuildPeople();
