@@ -16,7 +16,7 @@ public class ContactsTests
         // Customers, dealers, staff, ambient people and office workers have circles; visitors not.
         string[] roles = { "customer", "dealer", "staff", "ambient", "office" };
         Assert.Equal(IslandNpcs.All.Count(n => n.npc != null && roles.Contains(n.role)), IslandRegion.Circles);
-        Assert.True(UnityEngine.UI.Button.ClickByText("Breakwater"));
+        UnityEngine.GameObject.Find("Player_Local/Phone/Regions/Breakwater").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Assert.True(IslandRegion.TabShown);
         Assert.Equal(IslandRegion.Circles, IslandRegion.CirclesAssigned);
         Assert.False(app.RegionUIs[0].Container.gameObject.activeSelf);

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using HarmonyLib;
 using Il2CppScheduleOne;
 using UnityEngine;
 using Xunit;
@@ -9,10 +8,6 @@ namespace Breakwater.Tests;
 public class OverpassTests
 {
     static Collider Part(string name) => GameObject.Find("Map/Hyland Point/Overpass/" + name).GetComponent<Collider>();
-
-    // The parts of the unload that are not written yet throw; here the unload goes on past them.
-    static readonly Type[] Unwritten = { typeof(Club), typeof(IslandPolice), typeof(Natives), typeof(MapSheet), typeof(Gangs), typeof(Courier) };
-    static Exception PastUnwritten(Exception __exception) => __exception is NotImplementedException ? null : __exception;
 
     /// <summary>Unloads the island as the F8 key does, leaves Main, and plays it again with a new island load.</summary>
     static void Fresh()
@@ -27,8 +22,6 @@ public class OverpassTests
     public void IslandDataBelowZ100ResurfacesTheOverpassAndUnloadTurnsItBack()
     {
         Game.Start();
-        var harmony = new Harmony("breakwater.tests.overpass");
-        foreach (var t in Unwritten) harmony.Patch(AccessTools.Method(t, "Clear"), finalizer: new HarmonyMethod(typeof(OverpassTests), nameof(PastUnwritten)));
         string manifest = Path.Combine(Island.IslandDir, "manifest.json"), kept = File.ReadAllText(manifest);
         string chunk = Path.Combine(Island.IslandDir, "chunks", "ground_overpass.bwm");
         try
@@ -63,7 +56,6 @@ public class OverpassTests
             File.WriteAllText(manifest, kept);
             File.Delete(chunk);
             Fresh();
-            harmony.UnpatchAll("breakwater.tests.overpass");
         }
         // It starts at z 166: the old deck stays.
         Assert.StartsWith("overpass not resurfaced", OverpassCollision.ResurfaceReport);
