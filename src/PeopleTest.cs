@@ -342,7 +342,9 @@ public static class PoliceTest
         Util.R(IslandPolice.Report);
         var st = IslandPolice.Station;
         var main = IslandPolice.Mainland;
-        var home = IL2.PlayerScripts.Player.Local.transform.position;
+        // The run starts and ends downtown on the mainland, wherever the world left the player.
+        var home = new Vector3(40f, 1f, 25f);
+        Go(home);
         try
         {
             int listed = 0, inIsland = 0, inMain = 0;

@@ -53,10 +53,13 @@ public static class RegionTest
             + $" meeting places: {IslandRegion.Places.Count} on the island; {who?.Name ?? "no islander customer"} is sent to '{mine?.LocationName}', "
             + $"{other?.NPC.FullName ?? "no mainland customer"} to '{theirs?.LocationName}'; asked {IslandRegion.MeetHits - hits}, answered with ours {IslandRegion.MeetIsland - island}");
 
-        // The station: standing on the island, the island's; back home, not the island's.
-        Vector3 home = Player.Local.transform.position;
+        // The station: standing on the island, the island's; downtown on the mainland, not the
+        // island's. The gate is lifted meanwhile, so a closed bridge does not send the player back.
+        Vector3 home = new Vector3(40f, 1f, 25f);
         Vector3 there = mine != null ? mine.transform.position : new Vector3(40f, 0f, 410f);
         int asked = IslandRegion.StationHits, onIsland = IslandRegion.StationIsland;
+        bool bypass = Gate.DevBypass;
+        Gate.DevBypass = true;
         Go(there, there + Vector3.forward);
         yield return Util.Wait(2f);
         PoliceStation near = null, far = null;
@@ -64,6 +67,7 @@ public static class RegionTest
         Go(home, home + Vector3.forward);
         yield return Util.Wait(2f);
         try { far = PoliceStation.GetClosestPoliceStation(Player.Local.transform.position); } catch { }
+        Gate.DevBypass = bypass;
         var ourStation = IslandPolice.Station;
         bool right = ourStation != null && near != null && near.Pointer == ourStation.Pointer && far != null && far.Pointer != ourStation.Pointer;
         Util.R((right && IslandRegion.StationIsland - onIsland == 1 ? "PASS" : "FAIL")
