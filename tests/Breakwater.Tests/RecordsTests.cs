@@ -149,6 +149,8 @@ public class RecordsTests
             Gate.DevBypass = false;
             File.Delete(flag);
             on.SetValue(null, null);
+            // An island loaded by F8 is built after the phone's parts; the next Play starts afresh.
+            Game.Leave();
         }
     }
 }
