@@ -50,7 +50,7 @@ namespace UnityEngine
         public bool enabled { get => en; set => en = value; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         internal bool Queryable(int mask, QueryTriggerInteraction q) =>
-            en && gameObject.activeInHierarchy && (mask & (1 << gameObject.layer)) != 0 && !(isTrigger && q == QueryTriggerInteraction.Ignore);
+            en && (mask & (1 << gameObject.layer)) != 0 && !(isTrigger && q == QueryTriggerInteraction.Ignore) && gameObject.activeInHierarchy;
         /// <summary>The nearest hit of a world-space ray within maxDist.</summary>
         internal virtual bool Cast(Ray r, float maxDist, out RaycastHit hit) { hit = default; return false; }
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -314,7 +314,7 @@ namespace UnityEngine
         static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q)
         {
             if (knownAt != Object.Live.Version) { known = Object.Live.OfType<Collider>().ToArray(); knownAt = Object.Live.Version; }
-            return known.Where(c => Object.Alive(c) && Object.InScene(c) && Object.ActiveEnough(c) && c.Queryable(mask, q));
+            return known.Where(c => Object.Alive(c) && c.Queryable(mask, q) && Object.InScene(c));
         }
 
         public static RaycastHit[] RaycastAll(Ray r, float maxDist = float.PositiveInfinity, int mask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
