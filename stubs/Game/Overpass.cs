@@ -25,8 +25,9 @@ namespace Il2CppScheduleOne
                 slab.AddComponent<MeshRenderer>().sharedMaterial = road;
             }
 
-            // The centre wall between the lanes, 0.9 m high on the deck, z -90..140.
-            MapBox(MapNode(overpass, "Overpass Centre Wall", new Vector3(-18.5f, 0f, 25f)), new Vector3(0f, 10.53f, 0f), new Vector3(0.3f, 0.9f, 230f));
+            // The centre wall between the lanes, 0.9 m high on the deck, z -90..130: the deck's last
+            // 16 m before the gap are open across, where the slice mode walks and samples its middle.
+            MapBox(MapNode(overpass, "Overpass Centre Wall", new Vector3(-18.5f, 0f, 20f)), new Vector3(0f, 10.53f, 0f), new Vector3(0.3f, 0.9f, 220f));
 
             // The ramp, 9.8 m wide along x -4: from the road at (z -42.5, y 0.05) up to y 10.2 at
             // z -79.5, then a landing to z -90.5. The slope's box reaches 1 m under the road at its foot.
