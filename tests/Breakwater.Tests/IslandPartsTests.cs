@@ -55,7 +55,7 @@ public class IslandPartsTests
             Gate.TestDiscovered = 0;
             Game.Frames(10);
             Assert.False(MapSheet.ShowsIsland);
-            Assert.True(Button.ClickByText("Breakwater"));
+            app.transform.Find("Map tabs/Breakwater").GetComponent<Button>().onClick.Invoke();
             Assert.True(sheet.gameObject.activeSelf);
             Assert.False(app.MapImage.gameObject.activeSelf);
             Assert.NotEqual(Color.white, sheet.GetComponent<RawImage>().color);
@@ -63,7 +63,7 @@ public class IslandPartsTests
             Game.Frames(10);
             Assert.True(MapSheet.ShowsIsland);
             Assert.Equal(Color.white, sheet.GetComponent<RawImage>().color);
-            Assert.True(Button.ClickByText("Hyland Point"));
+            app.transform.Find("Map tabs/Hyland Point").GetComponent<Button>().onClick.Invoke();
             Assert.False(sheet.gameObject.activeSelf);
             Assert.True(app.MapImage.gameObject.activeSelf);
         }
