@@ -1,0 +1,100 @@
+using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.PlayerScripts;
+using Il2CppScheduleOne.UI.Shop;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+namespace Breakwater.Tests;
+
+/// <summary>The island's shop counters and gas marts: E at a counter opens the game's shop, and a
+/// gas mart's counter serves only while its clerk stands at the till.</summary>
+public class ShopsTests : IDisposable
+{
+    // The island is shut while the bridge is down; the gate lets the player in for these tests.
+    public ShopsTests() => Gate.DevBypass = true;
+    public void Dispose()
+    {
+        Shops.CloseAll();
+        Gate.DevBypass = false;
+    }
+
+    static void Stand(Vector3 at, Vector3 facing)
+    {
+        facing.y = 0;
+        PlayerSingleton<PlayerMovement>.Instance.Teleport(at, Quaternion.LookRotation(facing), true);
+        Game.Frames(3);
+    }
+
+    static void PressE()
+    {
+        Keyboard.Press(Key.E, Time.frameCount + 1);
+        Game.Frames(2);
+    }
+
+    static bool Drew(string text) => GUI.LastFrame.Any(l => l.Contains(text));
+
+    static ShopInterface OpenShop() => ShopInterface.AllShops.ToArray().SingleOrDefault(s => s.IsOpen);
+
+    static void Ready()
+    {
+        Game.Play();
+        Game.Frames(600, () => IslandNpcs.Ready && Shops.Resolved == Shops.Count);
+        Shops.CloseAll();
+    }
+
+    [Fact]
+    public void EAtACounterOpensTheGamesShop()
+    {
+        Ready();
+        // Neptune Pavilion, the first counter of shops.json, B(111, 398, -3.45).
+        var (name, at, attached) = Shops.All().First();
+        Assert.Equal("Neptune Pavilion", name);
+        Assert.True(attached);
+        Stand(at + Vector3.right, Vector3.left);
+        Assert.True(Drew("E   Browse Neptune Pavilion"));
+        Assert.Null(OpenShop());
+        PressE();
+        Assert.Equal("gas_mart_west", OpenShop().ShopCode);
+        Assert.True(Game.Logged("shop counter 'Neptune Pavilion' opened native shop"));
+        // While the shop is open the prompt is gone; out of reach there is none either.
+        Assert.False(Drew("E   Browse"));
+        Shops.CloseAll();
+        Stand(at + Vector3.right * 4f, Vector3.left);
+        Assert.False(Drew("Neptune Pavilion"));
+        PressE();
+        Assert.Null(OpenShop());
+    }
+
+    [Fact]
+    public void AGasMartCounterServesOnlyWhileItsClerkIsAtTheTill()
+    {
+        Ready();
+        Assert.Equal(2, GasMarts.All.Count);
+        Assert.Equal("Dale Fenner", GasMarts.Clerks[0].who);
+        var time = NetworkSingleton<TimeManager>.Instance;
+        time.SetTime(1200);
+        var mart = GasMarts.All[0];
+        var dale = IslandNpcs.All.First(r => r.Name == "Dale Fenner");
+        Game.Frames(1500, () => (dale.go.transform.position - mart.stand).magnitude < 2.5f);
+        Assert.InRange((dale.go.transform.position - mart.stand).magnitude, 0f, 2.5f);
+        // In front of the till, looking at him: he serves, and E opens the game's Gas-Mart.
+        var face = mart.face * Vector3.forward;
+        Stand(mart.stand + face * 1.9f, -face);
+        Assert.True(Drew("E   Talk to Dale - buy"));
+        PressE();
+        Assert.Equal("gas_mart_west", OpenShop().ShopCode);
+        Shops.CloseAll();
+        // Looking away nothing is offered; at the other mart, whose clerk starts at 14:00, nobody
+        // is at the till and E does nothing.
+        Stand(mart.stand + face * 1.9f, face);
+        Assert.False(Drew("Talk to Dale"));
+        var other = GasMarts.All[1];
+        var oface = other.face * Vector3.forward;
+        Stand(other.stand + oface * 1.9f, -oface);
+        Assert.True(Drew("Nobody at the till"));
+        PressE();
+        Assert.Null(OpenShop());
+    }
+}
