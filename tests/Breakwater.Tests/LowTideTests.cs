@@ -34,7 +34,6 @@ public class LowTideTests : IDisposable
     public void Dispose()
     {
         Reset();
-        Game.Frames(70);
         Gate.DevBypass = false;
     }
 

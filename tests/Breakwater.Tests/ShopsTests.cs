@@ -72,7 +72,7 @@ public class ShopsTests : IDisposable
     {
         Ready();
         Assert.Equal(2, GasMarts.All.Count);
-        Assert.Equal("Dale Fenner", GasMarts.Clerks[0].who);
+        Assert.Equal(("Dale Fenner", 6 * 60, 14 * 60), GasMarts.Clerks[0]);
         var time = NetworkSingleton<TimeManager>.Instance;
         time.SetTime(1200);
         var mart = GasMarts.All[0];
@@ -86,15 +86,15 @@ public class ShopsTests : IDisposable
         PressE();
         Assert.Equal("gas_mart_west", OpenShop().ShopCode);
         Shops.CloseAll();
-        // Looking away nothing is offered; at the other mart, whose clerk starts at 14:00, nobody
-        // is at the till and E does nothing.
+        // Looking away nothing is offered; with the clerk knocked out nobody is at the till and E
+        // does nothing.
         Stand(mart.stand + face * 1.9f, face);
         Assert.False(Drew("Talk to Dale"));
-        var other = GasMarts.All[1];
-        var oface = other.face * Vector3.forward;
-        Stand(other.stand + oface * 1.9f, -oface);
+        dale.npc.Health.KnockOut();
+        Stand(mart.stand + face * 1.9f, -face);
         Assert.True(Drew("Nobody at the till"));
         PressE();
+        dale.npc.Health.Revive();
         Assert.Null(OpenShop());
     }
 }
