@@ -14,7 +14,7 @@ namespace Breakwater.Tests;
 
 /// <summary>Low Tide's business: the first meeting, the mailbox orders, the export boats, the
 /// leadership challenge and running the club. Each test starts from an empty record at noon and
-/// leaves one behind.</summary>
+/// leaves an empty one behind.</summary>
 public class LowTideTests : IDisposable
 {
     // The island is shut while the bridge is down; the gate lets the player in for these tests.
