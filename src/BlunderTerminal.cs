@@ -31,21 +31,9 @@ public static class BlunderTerminal
     public static void Build(Business business)
     {
         Clear();
-        // The station the players build carries the screen (see LaunderProbe).
-        var def = Registry.GetItem("launderingstation")?.TryCast<BuildableItemDefinition>();
-        var station = def?.BuiltItem != null ? def.BuiltItem.transform : null;
-        var li = station != null ? station.GetComponentInChildren<LaunderingInterface>(true) : null;
-        if (li == null) { Report = "blunder terminal: no laundering station screen to copy"; return; }
-        Root = new GameObject("BW Blunder terminal");
-        // The copy keeps the height and turn the screen has on the game's station, which stands on
-        // the floor as the anchor does.
-        var copy = Object.Instantiate(li.gameObject, Root.transform);
-        copy.name = li.gameObject.name;
-        copy.transform.localPosition = station.InverseTransformPoint(li.transform.position);
-        copy.transform.localRotation = Quaternion.Inverse(station.rotation) * li.transform.rotation;
-        UI = copy.GetComponent<LaunderingInterface>();
-        UI.Business = business;
-        Tabs(UI.canvas != null ? UI.canvas.transform : copy.transform);
+        UI = CopyScreen("BW Blunder terminal", business, out Root);
+        if (UI == null) { Report = "blunder terminal: no laundering station screen to copy"; return; }
+        Tabs(UI.canvas != null ? UI.canvas.transform : UI.transform);
         Root.SetActive(false);
         if (Blunder.hasTerminal)
         {
@@ -86,7 +74,29 @@ public static class BlunderTerminal
         staff = Label(pages[2].transform, "Text", Vector2.zero, new Vector2(560f, 400f), font);
     }
 
-    private static GameObject Node(Transform parent, string name, Vector2 at, Vector2 size)
+    /// <summary>A copy of the screen on the game's laundering station, bound to the business, under a new
+    /// root of the given name; null when the game has no station to copy.</summary>
+    internal static LaunderingInterface CopyScreen(string rootName, Business business, out GameObject root)
+    {
+        root = null;
+        // The station the players build carries the screen (see LaunderProbe).
+        var def = Registry.GetItem("launderingstation")?.TryCast<BuildableItemDefinition>();
+        var station = def?.BuiltItem != null ? def.BuiltItem.transform : null;
+        var li = station != null ? station.GetComponentInChildren<LaunderingInterface>(true) : null;
+        if (li == null) return null;
+        root = new GameObject(rootName);
+        // The copy keeps the height and turn the screen has on the game's station, which stands on
+        // the floor as the anchor does.
+        var copy = Object.Instantiate(li.gameObject, root.transform);
+        copy.name = li.gameObject.name;
+        copy.transform.localPosition = station.InverseTransformPoint(li.transform.position);
+        copy.transform.localRotation = Quaternion.Inverse(station.rotation) * li.transform.rotation;
+        var ui = copy.GetComponent<LaunderingInterface>();
+        ui.Business = business;
+        return ui;
+    }
+
+    internal static GameObject Node(Transform parent, string name, Vector2 at, Vector2 size)
     {
         var go = new GameObject(name);
         var rt = go.AddComponent<RectTransform>();
@@ -95,7 +105,7 @@ public static class BlunderTerminal
         return go;
     }
 
-    private static TextMeshProUGUI Label(Transform parent, string name, Vector2 at, Vector2 size, TMP_FontAsset font)
+    internal static TextMeshProUGUI Label(Transform parent, string name, Vector2 at, Vector2 size, TMP_FontAsset font)
     {
         var t = Node(parent, name, at, size).AddComponent<TextMeshProUGUI>();
         if (font != null) t.font = font;
@@ -103,12 +113,12 @@ public static class BlunderTerminal
         return t;
     }
 
-    private static Button Btn(Transform parent, string name, string text, Vector2 at, TMP_FontAsset font, Action click)
+    internal static Button Btn(Transform parent, string name, string text, Vector2 at, TMP_FontAsset font, Action click, float width = 120f)
     {
-        var go = Node(parent, name, at, new Vector2(120f, 44f));
+        var go = Node(parent, name, at, new Vector2(width, 44f));
         go.AddComponent<Image>().color = new Color(0.16f, 0.2f, 0.28f, 1f);
         var b = go.AddComponent<Button>();
-        var l = Label(go.transform, "Label", Vector2.zero, new Vector2(110f, 40f), font);
+        var l = Label(go.transform, "Label", Vector2.zero, new Vector2(width - 10f, 40f), font);
         l.text = text; l.alignment = TextAlignmentOptions.Center;
         b.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(click));
         return b;

@@ -1,8 +1,6 @@
-using Il2CppInterop.Runtime;
 using UnityEngine;
 using UnityEngine.UI;
 using Il2CppScheduleOne;
-using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Property;
 using Il2CppScheduleOne.UI;
 using Il2CppTMPro;
@@ -40,20 +38,9 @@ public static class ScamazonTerminal
     public static void Build(Business business)
     {
         Clear();
-        // The station the players build carries the screen (see LaunderProbe).
-        var def = Registry.GetItem("launderingstation")?.TryCast<BuildableItemDefinition>();
-        var station = def?.BuiltItem != null ? def.BuiltItem.transform : null;
-        var li = station != null ? station.GetComponentInChildren<LaunderingInterface>(true) : null;
-        if (li == null) { Report = "scamazon terminal: no laundering station screen to copy"; return; }
-        Root = new GameObject("BW Scamazon terminal");
-        // The copy keeps the height and turn the screen has on the game's station.
-        var copy = Object.Instantiate(li.gameObject, Root.transform);
-        copy.name = li.gameObject.name;
-        copy.transform.localPosition = station.InverseTransformPoint(li.transform.position);
-        copy.transform.localRotation = Quaternion.Inverse(station.rotation) * li.transform.rotation;
-        UI = copy.GetComponent<LaunderingInterface>();
-        UI.Business = business;
-        Tabs(UI.canvas != null ? UI.canvas.transform : copy.transform);
+        UI = BlunderTerminal.CopyScreen("BW Scamazon terminal", business, out Root);
+        if (UI == null) { Report = "scamazon terminal: no laundering station screen to copy"; return; }
+        Tabs(UI.canvas != null ? UI.canvas.transform : UI.transform);
         Root.SetActive(false);
         Place(Scamazon.AtWarehouse);
         ShowTab(0);
@@ -84,33 +71,14 @@ public static class ScamazonTerminal
         answer = Label(pages[2].transform, "Answer", new Vector2(0f, -180f), new Vector2(560f, 50f), font);
     }
 
-    private static GameObject Node(Transform parent, string name, Vector2 at, Vector2 size)
-    {
-        var go = new GameObject(name);
-        var rt = go.AddComponent<RectTransform>();
-        rt.SetParent(parent, false);
-        rt.anchoredPosition = at; rt.sizeDelta = size;
-        return go;
-    }
+    private static GameObject Node(Transform parent, string name, Vector2 at, Vector2 size) => BlunderTerminal.Node(parent, name, at, size);
 
-    private static TextMeshProUGUI Label(Transform parent, string name, Vector2 at, Vector2 size, TMP_FontAsset font)
-    {
-        var t = Node(parent, name, at, size).AddComponent<TextMeshProUGUI>();
-        if (font != null) t.font = font;
-        t.fontSize = 20; t.alignment = TextAlignmentOptions.TopLeft; t.color = Color.white;
-        return t;
-    }
+    private static TextMeshProUGUI Label(Transform parent, string name, Vector2 at, Vector2 size, TMP_FontAsset font) =>
+        BlunderTerminal.Label(parent, name, at, size, font);
 
-    private static Button Btn(Transform parent, string name, string text, Vector2 at, TMP_FontAsset font, Action click)
-    {
-        var go = Node(parent, name, at, new Vector2(260f, 44f));
-        go.AddComponent<Image>().color = new Color(0.16f, 0.2f, 0.28f, 1f);
-        var b = go.AddComponent<Button>();
-        var l = Label(go.transform, "Label", Vector2.zero, new Vector2(250f, 40f), font);
-        l.text = text; l.alignment = TextAlignmentOptions.Center;
-        b.onClick.AddListener(DelegateSupport.ConvertDelegate<UnityEngine.Events.UnityAction>(click));
-        return b;
-    }
+    // The fund buttons carry their amount, so every button here is wider than Blunder's.
+    private static Button Btn(Transform parent, string name, string text, Vector2 at, TMP_FontAsset font, Action click) =>
+        BlunderTerminal.Btn(parent, name, text, at, font, click, 260f);
 
     private static void Pay(Scamazon.Fund fund, float amount)
     {
