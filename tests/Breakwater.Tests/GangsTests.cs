@@ -183,6 +183,8 @@ public class GangsTests : IDisposable
     public void BallastTakesLessInTheChallengeAndAKillOfAMemberIsAVendetta()
     {
         Fresh();
+        // The player far off downtown, so no blow before the last one counts as the player's.
+        Player.Local.transform.position = new Vector3(40f, 1f, 25f);
         var ballast = LowTideExport.Ballast();
         var rook = Gangs.Members("lowtide").First(r => r.Name.Contains("Rook"));
         LowTideExport.ChallengeOn = true;
