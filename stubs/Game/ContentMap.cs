@@ -102,11 +102,12 @@ namespace Il2CppScheduleOne
             foreach (var part in new[] { "IntObj", "Canvas", "Camera" }) MapNode(wallGo.transform, part, Vector3.zero);
             wall.NPCStandPoint = MapNode(wallGo.transform, "NPC Stand Point", new Vector3(0f, -1.5f, 0.8f)).transform;
 
+            // The mainland's ground at y 0, up to z 140, that the player stands on.
+            MapBox(MapNode(hp, "Ground", Vector3.zero), new Vector3(0f, -0.45f, -130f), new Vector3(800f, 1f, 540f));
             // The game's own baked navmesh: the map's colliders (the overpass, its ramp and deck
-            // among them) and the mainland's ground at y 0, up to z 140.
+            // among them, and the ground).
             var sources = new Il2CppSystem.Collections.Generic.List<NavMeshBuildSource>();
             NavMeshBuilder.CollectSources(map.transform, ~0, NavMeshCollectGeometry.PhysicsColliders, 0, new Il2CppSystem.Collections.Generic.List<NavMeshBuildMarkup>(), sources);
-            sources.Add(new NavMeshBuildSource { shape = NavMeshBuildSourceShape.Box, size = new Vector3(800f, 1f, 540f), transform = Matrix4x4.Translate(new Vector3(0f, -0.45f, -130f)) });
             var surface = MapNode(hp, "NavMesh", Vector3.zero).AddComponent<Unity.AI.Navigation.NavMeshSurface>();
             surface.navMeshData = NavMeshBuilder.BuildNavMeshData(NavMesh.GetSettingsByIndex(0), sources, new Bounds(new Vector3(0f, 0f, -130f), new Vector3(800f, 40f, 560f)), Vector3.zero, Quaternion.identity);
             surface.AddData();

@@ -46,12 +46,23 @@ namespace Il2CppScheduleOne.PlayerScripts
     {
         public bool CanMove = true;
         public Il2CppScheduleOne.Vehicles.LandVehicle CurrentVehicle;
+        // Falling speed, m/s downward as a negative number.
+        float fall;
         public void Teleport(Vector3 p) => Teleport(p, transform.rotation, false);
         public void Teleport(Vector3 p, Quaternion r) => Teleport(p, r, false);
         public void Teleport(Vector3 p, Quaternion r, bool keepVelocity)
         {
             transform.position = p;
             transform.rotation = Quaternion.Euler(0, r.eulerAngles.y, 0);
+            if (!keepVelocity) fall = 0f;
+        }
+        /// <summary>Gravity: a player on foot who can move falls until the controller stands on ground.</summary>
+        public override void Update()
+        {
+            var cc = GetComponent<CharacterController>();
+            if (!CanMove || CurrentVehicle != null || cc == null) return;
+            fall += Physics.gravity.y * Time.deltaTime;
+            if (cc.Move(Vector3.up * fall * Time.deltaTime) == CollisionFlags.Below) fall = 0f;
         }
     }
 

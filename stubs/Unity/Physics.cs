@@ -262,11 +262,13 @@ namespace UnityEngine
         {
             var p = transform.position + motion;
             velocity = Time.deltaTime > 0 ? motion / Time.deltaTime : Vector3.zero;
-            // Rests on the ground below if there is any within a step.
+            // Rests on the nearest ground below if there is any within a step, or within the
+            // distance it fell.
             var foot = p + center - Vector3.up * (height * 0.5f);
+            float drop = Mathf.Max(0f, -motion.y);
             // The controller's own capsule is not ground.
-            var ground = Physics.RaycastAll(foot + Vector3.up * (stepOffset + 0.05f), Vector3.down, stepOffset + 0.15f, Physics.AllLayers, QueryTriggerInteraction.Ignore)
-                .Where(h => h.collider != this).ToArray();
+            var ground = Physics.RaycastAll(foot + Vector3.up * (stepOffset + 0.05f + drop), Vector3.down, stepOffset + 0.15f + drop, Physics.AllLayers, QueryTriggerInteraction.Ignore)
+                .Where(h => h.collider != this).OrderBy(h => h.distance).ToArray();
             isGrounded = ground.Length > 0;
             if (isGrounded) p.y = ground[0].point.y - center.y + height * 0.5f;
             transform.position = p;
