@@ -91,9 +91,9 @@ public class PlacesTests : IDisposable
         Stand(new Vector3(135f, -1.8f, 468f), Vector3.forward);
         Game.Frames(400, () => Ambience.State().Contains("town playing 0.40") && Ambience.State().Contains("arcade playing 0.50"));
         Assert.Contains("arcade playing 0.50", Ambience.State());
-        // 15 m past the town's edge, out of the arcade's reach: the town is down to 40 %, the
-        // arcade stops.
-        Stand(new Vector3(251f, -1.8f, 468f), Vector3.forward);
+        // On the docks 15 m past the town's edge, out of the arcade's reach: the town is down to
+        // 40 %, the arcade stops.
+        Stand(new Vector3(100f, -1.8f, 337f), Vector3.forward);
         Game.Frames(400, () => Ambience.State().Contains("town playing 0.16") && Ambience.State().Contains("arcade silent"));
         Assert.Contains("town playing 0.16", Ambience.State());
         Assert.Contains("arcade silent 0.00", Ambience.State());

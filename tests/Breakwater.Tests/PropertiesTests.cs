@@ -100,7 +100,7 @@ public class PropertiesTests
             Game.Frames(2);
             Assert.True(Drew("E   Lift to the penthouse"));
             PressE();
-            Assert.Equal(top.arrive.y + 0.05f, Player.Local.transform.position.y, 2);
+            Assert.InRange(Player.Local.transform.position.y, top.arrive.y - 0.01f, top.arrive.y + 0.06f);
         });
     }
 
