@@ -52,15 +52,7 @@ public static class BlunderTerminal
 
     private static void Tabs(Transform canvas)
     {
-        native.Clear();
-        for (int i = 0; i < canvas.childCount; i++) native.Add(canvas.GetChild(i).gameObject);
-        var font = UI.launderCapacityLabel != null ? UI.launderCapacityLabel.font : null;
-        var strip = Node(canvas, "BW tabs", new Vector2(0f, 230f), new Vector2(600f, 40f));
-        for (int i = 0; i < TabNames.Length; i++)
-        {
-            int t = i;
-            Btn(strip.transform, "Tab " + TabNames[i], TabNames[i], new Vector2(-225f + 150f * i, 0f), font, () => ShowTab(t));
-        }
+        var font = TabStrip(UI, canvas, TabNames, native, pages, ShowTab);
         // The share of each deposit that funds the branch's operations, set before confirming.
         var box = Node(canvas, "BW operations share", new Vector2(0f, -250f), new Vector2(600f, 50f));
         native.Add(box);
@@ -68,7 +60,6 @@ public static class BlunderTerminal
         share = Label(box.transform, "Share", Vector2.zero, new Vector2(300f, 44f), font);
         share.alignment = TextAlignmentOptions.Center;
         Btn(box.transform, "Share up", $"+{PctStep}%", new Vector2(220f, 0f), font, () => SetPct(Pct + PctStep));
-        for (int i = 1; i < TabNames.Length; i++) pages.Add(Node(canvas, "BW " + TabNames[i], new Vector2(0f, -20f), new Vector2(600f, 420f)));
         company = Label(pages[0].transform, "Text", Vector2.zero, new Vector2(560f, 400f), font);
         operations = Label(pages[1].transform, "Text", Vector2.zero, new Vector2(560f, 400f), font);
         staff = Label(pages[2].transform, "Text", Vector2.zero, new Vector2(560f, 400f), font);
@@ -94,6 +85,30 @@ public static class BlunderTerminal
         var ui = copy.GetComponent<LaunderingInterface>();
         ui.Business = business;
         return ui;
+    }
+
+    /// <summary>Keeps the canvas's own children as tab 0, adds a strip of tab buttons that call show and
+    /// an empty page for each further tab, and gives the font of the screen's labels.</summary>
+    internal static TMP_FontAsset TabStrip(LaunderingInterface ui, Transform canvas, string[] names, List<GameObject> native, List<GameObject> pages, Action<int> show, float width = 120f)
+    {
+        native.Clear();
+        for (int i = 0; i < canvas.childCount; i++) native.Add(canvas.GetChild(i).gameObject);
+        var font = ui.launderCapacityLabel != null ? ui.launderCapacityLabel.font : null;
+        var strip = Node(canvas, "BW tabs", new Vector2(0f, 230f), new Vector2(600f, 40f));
+        for (int i = 0; i < names.Length; i++)
+        {
+            int t = i;
+            Btn(strip.transform, "Tab " + names[i], names[i], new Vector2(-225f + 150f * i, 0f), font, () => show(t), width);
+        }
+        for (int i = 1; i < names.Length; i++) pages.Add(Node(canvas, "BW " + names[i], new Vector2(0f, -20f), new Vector2(600f, 420f)));
+        return font;
+    }
+
+    /// <summary>Shows the game's own screen for tab 0, else the page of that tab.</summary>
+    internal static void ShowPage(List<GameObject> native, List<GameObject> pages, int tab)
+    {
+        foreach (var go in native) if (go != null) go.SetActive(tab == 0);
+        for (int i = 0; i < pages.Count; i++) pages[i].SetActive(tab == i + 1);
     }
 
     internal static GameObject Node(Transform parent, string name, Vector2 at, Vector2 size)
@@ -134,9 +149,7 @@ public static class BlunderTerminal
     public static void ShowTab(int tab)
     {
         if (UI == null) return;
-        tab = Mathf.Clamp(tab, 0, TabNames.Length - 1);
-        foreach (var go in native) if (go != null) go.SetActive(tab == 0);
-        for (int i = 0; i < pages.Count; i++) pages[i].SetActive(tab == i + 1);
+        ShowPage(native, pages, Mathf.Clamp(tab, 0, TabNames.Length - 1));
         Texts();
     }
 

@@ -48,16 +48,7 @@ public static class ScamazonTerminal
 
     private static void Tabs(Transform canvas)
     {
-        native.Clear();
-        for (int i = 0; i < canvas.childCount; i++) native.Add(canvas.GetChild(i).gameObject);
-        var font = UI.launderCapacityLabel != null ? UI.launderCapacityLabel.font : null;
-        var strip = Node(canvas, "BW tabs", new Vector2(0f, 230f), new Vector2(600f, 40f));
-        for (int i = 0; i < TabNames.Length; i++)
-        {
-            int t = i;
-            Btn(strip.transform, "Tab " + TabNames[i], TabNames[i], new Vector2(-225f + 150f * i, 0f), font, () => ShowTab(t));
-        }
-        for (int i = 1; i < TabNames.Length; i++) pages.Add(Node(canvas, "BW " + TabNames[i], new Vector2(0f, -20f), new Vector2(600f, 420f)));
+        var font = BlunderTerminal.TabStrip(UI, canvas, TabNames, native, pages, ShowTab, 260f);
         company = Label(pages[0].transform, "Text", new Vector2(0f, 0f), new Vector2(560f, 400f), font);
         crew = Label(pages[1].transform, "Text", new Vector2(0f, 0f), new Vector2(560f, 400f), font);
         funds = Label(pages[2].transform, "Text", new Vector2(0f, 120f), new Vector2(560f, 160f), font);
@@ -70,8 +61,6 @@ public static class ScamazonTerminal
         }
         answer = Label(pages[2].transform, "Answer", new Vector2(0f, -180f), new Vector2(560f, 50f), font);
     }
-
-    private static GameObject Node(Transform parent, string name, Vector2 at, Vector2 size) => BlunderTerminal.Node(parent, name, at, size);
 
     private static TextMeshProUGUI Label(Transform parent, string name, Vector2 at, Vector2 size, TMP_FontAsset font) =>
         BlunderTerminal.Label(parent, name, at, size, font);
@@ -90,9 +79,7 @@ public static class ScamazonTerminal
     public static void ShowTab(int tab)
     {
         if (UI == null) return;
-        tab = Mathf.Clamp(tab, 0, TabNames.Length - 1);
-        foreach (var go in native) if (go != null) go.SetActive(tab == 0);
-        for (int i = 0; i < pages.Count; i++) pages[i].SetActive(tab == i + 1);
+        BlunderTerminal.ShowPage(native, pages, Mathf.Clamp(tab, 0, TabNames.Length - 1));
         Texts();
     }
 
