@@ -75,6 +75,24 @@ public static class Game
         if (SceneManager.GetSceneByName(GameHost.MainScene).IsValid()) GameHost.ExitToMenu();
     }
 
+    /// <summary>Puts the player at a point, facing level along a direction, and lets a few frames run.</summary>
+    public static void Stand(Vector3 at, Vector3 facing)
+    {
+        facing.y = 0;
+        Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerMovement>.Instance.Teleport(at, Quaternion.LookRotation(facing), true);
+        Frames(3);
+    }
+
+    /// <summary>Presses a key for the next frame, as the player does.</summary>
+    public static void Press(UnityEngine.InputSystem.Key k)
+    {
+        UnityEngine.InputSystem.Keyboard.Press(k, Time.frameCount + 1);
+        Frames(2);
+    }
+
+    /// <summary>Whether the last frame drew a line holding the text.</summary>
+    public static bool Drew(string text) => GUI.LastFrame.Any(l => l.Contains(text));
+
     public static IEnumerable<string> Log => MelonLogger.Lines;
     public static bool Logged(string part) { lock (MelonLogger.Lines) return MelonLogger.Lines.Any(l => l.Contains(part)); }
 

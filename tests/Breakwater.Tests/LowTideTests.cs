@@ -79,21 +79,13 @@ public class LowTideTests : IDisposable
     // One poll of the club's record: it runs once a second.
     static void Poll() => Game.Frames(65);
 
-    static void Press(Key k)
-    {
-        Keyboard.Press(k, UnityEngine.Time.frameCount + 1);
-        Game.Frames(2);
-    }
-
     // Escape, once the lines are read, ends a talk.
     static void Leave()
     {
         if (!LowTide.Talking) return;
         LowTide.SkipLines();
-        Press(Key.Escape);
+        Game.Press(Key.Escape);
     }
-
-    static bool Drew(string text) => GUI.LastFrame.Any(l => l.Contains(text));
 
     [Fact]
     public void TheFirstMeetingWithBallastEndsInSlipsFirstOrder()
@@ -105,23 +97,22 @@ public class LowTideTests : IDisposable
         if (ballast.npc.isInBuilding) ballast.npc.ExitBuilding(null);
         ballast.sched.DisableSchedule();
         var at = ballast.go.transform.position;
-        PlayerSingleton<PlayerMovement>.Instance.Teleport(at + Vector3.forward * 1.5f, Quaternion.LookRotation(Vector3.back), true);
-        Game.Frames(3);
+        Game.Stand(at + Vector3.forward * 1.5f, Vector3.back);
         Assert.Contains("Ballast", LowTide.NearName);
-        Assert.True(Drew("[T] Talk to Dorran Ballast"));
-        Press(Key.T);
+        Assert.True(Game.Drew("[T] Talk to Dorran Ballast"));
+        Game.Press(Key.T);
         Assert.True(LowTide.Talking);
-        Assert.True(Drew("Looking for somebody?"));
+        Assert.True(Game.Drew("Looking for somebody?"));
         LowTide.SkipLines();
         Game.Frames(2);
         Assert.Equal(4, LowTide.ChoiceCount);
         // "I can supply meth and coke": Slip's offer, then "Send me the details."
-        Press(Key.Digit3);
+        Game.Press(Key.Digit3);
         Assert.Equal(EQuestState.Completed, LowTide.QuestMeet.State);
         LowTide.SkipLines();
         Game.Frames(2);
         Assert.Equal(3, LowTide.ChoiceCount);
-        Press(Key.Digit1);
+        Game.Press(Key.Digit1);
         var s = LowTide.S;
         Assert.Equal(("business", "open", "meth", 10, 350f), (s.stance, s.order, s.drug, s.qty, s.pay));
         Assert.Equal(Today + 2, s.dueDay);
@@ -282,7 +273,7 @@ public class LowTideTests : IDisposable
             // No rematch inside the week.
             LowTide.StartConversation(ballast);
             Game.Frames(2);
-            Assert.True(Drew("I said a week."));
+            Assert.True(Game.Drew("I said a week."));
             Assert.Equal(1, LowTide.ChoiceCount);
             Leave();
         }
@@ -302,7 +293,7 @@ public class LowTideTests : IDisposable
         // The crew answers to the boss; Mooring's talk finishes the last quest.
         LowTide.StartConversation(Member("Rook"));
         Game.Frames(2);
-        Assert.True(Drew("All right, boss."));
+        Assert.True(Game.Drew("All right, boss."));
         Leave();
         LowTide.StartConversation(Member("Mooring"));
         Assert.Equal(2, LowTide.S.keepMoving);

@@ -2,7 +2,6 @@ using System.Reflection;
 using Il2CppFishNet.Object;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Graffiti;
-using Il2CppScheduleOne.PlayerScripts;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
@@ -22,21 +21,6 @@ public class PlacesTests : IDisposable
         Gate.DevBypass = true;
         Game.Frames(90);
     }
-
-    static void Stand(Vector3 at, Vector3 facing)
-    {
-        facing.y = 0;
-        PlayerSingleton<PlayerMovement>.Instance.Teleport(at, Quaternion.LookRotation(facing), true);
-        Game.Frames(3);
-    }
-
-    static void Press(Key k)
-    {
-        Keyboard.Press(k, Time.frameCount + 1);
-        Game.Frames(2);
-    }
-
-    static bool Drew(string text) => GUI.LastFrame.Any(l => l.Contains(text));
 
     [Fact]
     public void TheGraffitiSpotsBecomeSprayWallsOnTheNetwork()
@@ -65,17 +49,17 @@ public class PlacesTests : IDisposable
         {
             if (DevKeys.IsNight()) DevKeys.ToggleDayNight();
             var lamp = Island.Root.GetComponentsInChildren<Light>(true).First(l => l.name == "BW_street_lamp");
-            Stand(lamp.transform.position + new Vector3(3f, -1.4f, 0f), Vector3.forward);
+            Game.Stand(lamp.transform.position + new Vector3(3f, -1.4f, 0f), Vector3.forward);
             Game.Frames(40);
             Assert.False(lamp.enabled);
 
-            Press(Key.F5);
+            Game.Press(Key.F5);
             Assert.True(DevKeys.IsNight());
             Game.Frames(40);
             Assert.True(lamp.enabled);
             Assert.EndsWith("island night lighting ON", Game.Log.Last(l => l.Contains("island night lighting")));
 
-            Press(Key.F5);
+            Game.Press(Key.F5);
             Game.Frames(40);
             Assert.False(lamp.enabled);
             Assert.EndsWith("island night lighting OFF", Game.Log.Last(l => l.Contains("island night lighting")));
@@ -88,12 +72,12 @@ public class PlacesTests : IDisposable
     {
         OnIsland();
         // The arcade, inside the town's field: both play.
-        Stand(new Vector3(135f, -1.8f, 468f), Vector3.forward);
+        Game.Stand(new Vector3(135f, -1.8f, 468f), Vector3.forward);
         Game.Frames(400, () => Ambience.State().Contains("town playing 0.40") && Ambience.State().Contains("arcade playing 0.50"));
         Assert.Contains("arcade playing 0.50", Ambience.State());
         // On the docks 15 m past the town's edge, out of the arcade's reach: the town is down to
         // 40 %, the arcade stops.
-        Stand(new Vector3(100f, -1.8f, 337f), Vector3.forward);
+        Game.Stand(new Vector3(100f, -1.8f, 337f), Vector3.forward);
         Game.Frames(400, () => Ambience.State().Contains("town playing 0.16") && Ambience.State().Contains("arcade silent"));
         Assert.Contains("town playing 0.16", Ambience.State());
         Assert.Contains("arcade silent 0.00", Ambience.State());
@@ -111,26 +95,26 @@ public class PlacesTests : IDisposable
         {
             var (_, centre, normal) = Doors.All().First(d => d.Item1 == name);
             var outside = centre + normal * 1.5f; outside.y = centre.y - 1.05f;
-            Stand(outside, centre - outside);
+            Game.Stand(outside, centre - outside);
         }
 
         var open = Door("public");
         Before(open);
-        Assert.True(Drew("E   Open door"));
-        Press(Key.E);
+        Assert.True(Game.Drew("E   Open door"));
+        Game.Press(Key.E);
         Game.Frames(30);
         Assert.Equal(Doors.OpenAngle, Mathf.Abs(Doors.AngleOf(open)));
-        Assert.True(Drew("E   Close door"));
-        Press(Key.E);
+        Assert.True(Game.Drew("E   Close door"));
+        Game.Press(Key.E);
         Game.Frames(30);
         Assert.Equal(0f, Doors.AngleOf(open));
 
         var shut = Door("private");
         Before(shut);
-        Assert.True(Drew("Locked (not yours)"));
-        Press(Key.E);
+        Assert.True(Game.Drew("Locked (not yours)"));
+        Game.Press(Key.E);
         Assert.Equal(0f, Doors.AngleOf(shut));
-        Assert.True(Drew(": Locked") && !Drew("Locked (not yours)"));
+        Assert.True(Game.Drew(": Locked") && !Game.Drew("Locked (not yours)"));
     }
 
     [Fact]

@@ -33,27 +33,12 @@ public class PropertiesTests
         Assert.Fail("no such choice");
     }
 
-    static void Stand(Vector3 at, Vector3 facing)
-    {
-        facing.y = 0;
-        PlayerSingleton<PlayerMovement>.Instance.Teleport(at, Quaternion.LookRotation(facing), true);
-        Game.Frames(3);
-    }
-
-    static void PressE()
-    {
-        Keyboard.Press(Key.E, Time.frameCount + 1);
-        Game.Frames(2);
-    }
-
     // The unit is the player's: bought now unless an earlier test bought it.
     internal static void Own(string id)
     {
         Game.Play();
         if (!Properties.IsOwned(id)) Buy(id);
     }
-
-    static bool Drew(string text) => GUI.LastFrame.Any(l => l.Contains(text));
 
     static void OnIsland(Action a)
     {
@@ -91,15 +76,15 @@ public class PropertiesTests
         {
             var lobby = Lift.All().First(s => s.name == "lobby");
             var top = Lift.All().First(s => s.name == "penthouse");
-            Stand(lobby.call, Vector3.forward);
-            Assert.True(Drew("Penthouse - residents only (buy it from Ray's Real Estate)"));
-            PressE();
+            Game.Stand(lobby.call, Vector3.forward);
+            Assert.True(Game.Drew("Penthouse - residents only (buy it from Ray's Real Estate)"));
+            Game.Press(Key.E);
             Assert.True(Player.Local.transform.position.y < 10f);
 
             Buy("signal-penthouse");
             Game.Frames(2);
-            Assert.True(Drew("E   Lift to the penthouse"));
-            PressE();
+            Assert.True(Game.Drew("E   Lift to the penthouse"));
+            Game.Press(Key.E);
             Assert.InRange(Player.Local.transform.position.y, top.arrive.y - 0.01f, top.arrive.y + 0.06f);
         });
     }
@@ -112,16 +97,16 @@ public class PropertiesTests
             var name = Doors.Access().First(d => d.Item3 == "property:cottage").Item1;
             var (_, centre, normal) = Doors.All().First(d => d.Item1 == name);
             var outside = centre + normal * 1.5f; outside.y = centre.y - 1.05f;
-            Stand(outside, centre - outside);
-            Assert.True(Drew("Locked (not yours)"));
-            PressE();
+            Game.Stand(outside, centre - outside);
+            Assert.True(Game.Drew("Locked (not yours)"));
+            Game.Press(Key.E);
             Game.Frames(30);
             Assert.Equal(0f, Doors.AngleOf(name));
 
             Buy("cottage");
             Game.Frames(2);
-            Assert.True(Drew("E   Open door"));
-            PressE();
+            Assert.True(Game.Drew("E   Open door"));
+            Game.Press(Key.E);
             Game.Frames(30);
             Assert.NotEqual(0f, Doors.AngleOf(name));
         });
@@ -133,7 +118,7 @@ public class PropertiesTests
         OnIsland(() =>
         {
             var u = Properties.Find("motel");
-            Stand(u.interiorSpawn + Vector3.up * 0.1f, Vector3.forward);
+            Game.Stand(u.interiorSpawn + Vector3.up * 0.1f, Vector3.forward);
             int Lit() => NightLights.IndoorLights().Count(l => Properties.UnitAt(l.transform.position) == u && l.enabled);
             Assert.Single(NightLights.IndoorLights(), l => Properties.UnitAt(l.transform.position) == u);
             bool on = u.sw.isOn;

@@ -1,6 +1,5 @@
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.GameTime;
-using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.UI.Shop;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -20,21 +19,6 @@ public class ShopsTests : IDisposable
         Gate.DevBypass = false;
     }
 
-    static void Stand(Vector3 at, Vector3 facing)
-    {
-        facing.y = 0;
-        PlayerSingleton<PlayerMovement>.Instance.Teleport(at, Quaternion.LookRotation(facing), true);
-        Game.Frames(3);
-    }
-
-    static void PressE()
-    {
-        Keyboard.Press(Key.E, Time.frameCount + 1);
-        Game.Frames(2);
-    }
-
-    static bool Drew(string text) => GUI.LastFrame.Any(l => l.Contains(text));
-
     static ShopInterface OpenShop() => ShopInterface.AllShops.ToArray().SingleOrDefault(s => s.IsOpen);
 
     static void Ready()
@@ -52,18 +36,18 @@ public class ShopsTests : IDisposable
         var (name, at, attached) = Shops.All().First();
         Assert.Equal("Neptune Pavilion", name);
         Assert.True(attached);
-        Stand(at + Vector3.right, Vector3.left);
-        Assert.True(Drew("E   Browse Neptune Pavilion"));
+        Game.Stand(at + Vector3.right, Vector3.left);
+        Assert.True(Game.Drew("E   Browse Neptune Pavilion"));
         Assert.Null(OpenShop());
-        PressE();
+        Game.Press(Key.E);
         Assert.Equal("gas_mart_west", OpenShop().ShopCode);
         Assert.True(Game.Logged("shop counter 'Neptune Pavilion' opened native shop"));
         // While the shop is open the prompt is gone; out of reach there is none either.
-        Assert.False(Drew("E   Browse"));
+        Assert.False(Game.Drew("E   Browse"));
         Shops.CloseAll();
-        Stand(at + Vector3.right * 4f, Vector3.left);
-        Assert.False(Drew("Neptune Pavilion"));
-        PressE();
+        Game.Stand(at + Vector3.right * 4f, Vector3.left);
+        Assert.False(Game.Drew("Neptune Pavilion"));
+        Game.Press(Key.E);
         Assert.Null(OpenShop());
     }
 
@@ -81,19 +65,19 @@ public class ShopsTests : IDisposable
         Assert.InRange((dale.go.transform.position - mart.stand).magnitude, 0f, 2.5f);
         // In front of the till, looking at him: he serves, and E opens the game's Gas-Mart.
         var face = mart.face * Vector3.forward;
-        Stand(mart.stand + face * 1.9f, -face);
-        Assert.True(Drew("E   Talk to Dale - buy"));
-        PressE();
+        Game.Stand(mart.stand + face * 1.9f, -face);
+        Assert.True(Game.Drew("E   Talk to Dale - buy"));
+        Game.Press(Key.E);
         Assert.Equal("gas_mart_west", OpenShop().ShopCode);
         Shops.CloseAll();
         // Looking away nothing is offered; with the clerk knocked out nobody is at the till and E
         // does nothing.
-        Stand(mart.stand + face * 1.9f, face);
-        Assert.False(Drew("Talk to Dale"));
+        Game.Stand(mart.stand + face * 1.9f, face);
+        Assert.False(Game.Drew("Talk to Dale"));
         dale.npc.Health.KnockOut();
-        Stand(mart.stand + face * 1.9f, -face);
-        Assert.True(Drew("Nobody at the till"));
-        PressE();
+        Game.Stand(mart.stand + face * 1.9f, -face);
+        Assert.True(Game.Drew("Nobody at the till"));
+        Game.Press(Key.E);
         dale.npc.Health.Revive();
         Assert.Null(OpenShop());
     }
