@@ -35,8 +35,10 @@ public class CourierTests : IDisposable
         var m = Scamazon.M;
         m.level = level; m.lockerCash = locker; m.debt = 0f; m.devPool = 0f; m.premiumPaid = 0f; m.suspended = false;
         foreach (var d in Dm.Deliveries.ToArray()) Dm.CompleteDelivery(d.DeliveryID);
-        // The shop follows the company on its next poll.
+        // The shop follows the company on its next poll; the app entry, made again after a
+        // scene load, is tried at most once every 5 seconds.
         Game.Frames(70);
+        Game.Frames(300, () => ScamazonShop.AppShop != null);
         Assert.NotNull(ScamazonShop.AppShop);
         return m;
     }
