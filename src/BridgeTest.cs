@@ -114,7 +114,7 @@ public static class BridgeTest
             }
             // Keep the clock from running far past the departure while the walk is still on.
             if (Visitors.Minutes0() > v.leave + 600)
-                PeopleTest.Clock(v.leave / 60 * 100 + v.leave % 60 + 30);
+                PeopleTest.Clock((v.leave + 30) / 60 * 100 + (v.leave + 30) % 60);
         }
         Util.R((v.st == Visitors.St.AtCafe ? "PASS" : "FAIL") +
                $" {v.r.Name} walks from the mainland to the Square Cafe: {v.st} after" +
@@ -159,6 +159,9 @@ public static class BridgeTest
         bool shot = false;
         var track = new StringBuilder();
         var side = BridgeWalkers.SideOf(r.go.transform.position);
+        // Where the walker's day sends them from the departure hour, for the island end of the trip.
+        Vector3 goal = Vector3.zero;
+        foreach (var (tr, at) in IslandNpcs.Targets(clock / 100 * 60)) if (tr == r) goal = at;
         while (Time.realtimeSinceStartup - t0 < 330f)
         {
             yield return Util.Wait(5f);
@@ -179,9 +182,9 @@ public static class BridgeTest
                 bool moving = false;
                 try { moving = r.npc.Movement.IsMoving; } catch { }
                 // The trip ends as soon as the mainland is reached. On the island it ends within 6
-                // m of work spot 0 or once the walker stops.
+                // m of where their day sends them or once the walker stops.
                 if (want == BridgeWalkers.Side.Mainland ||
-                    (p - BridgeWalkers.WorkSpot(0)).magnitude < 6f || !moving) break;
+                    (p - goal).magnitude < 6f || !moving) break;
             }
         }
         Vector3 pos = r.go.transform.position;

@@ -205,14 +205,16 @@ public static class GapProbe
                 ts.Append($" [{off.LastName} {(off.transform.position - Player.Local.transform.position).magnitude:F0} m '{behaviour}']");
             }
             Util.R($"after the game's own police call: island pool {poolBefore} -> {IslandPolice.Station.OfficerPool.Count}, mainland pool {stolen.OfficerPool.Count}, pursuit {Player.Local.CrimeData.CurrentPursuitLevel};{ts}");
-            var map2 = Singleton<Map>.Instance;
-            // This restores the mainland station taken above. It runs only when the report line
-            // before it succeeds.
-            map2.PoliceStation = stolen;
-            // This clears the pursuit that the test Vandalism call raised.
-            Player.Local.CrimeData.SetPursuitLevel(Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.None);
         }
         catch (Exception e) { Util.R("after police call: " + e.Message.Split('\n')[0]); }
+        finally
+        {
+            // This restores the mainland station taken above, whether or not the report line
+            // before it succeeds.
+            try { var map2 = Singleton<Map>.Instance; map2.PoliceStation = stolen; } catch {}
+            // This clears the pursuit that the test Vandalism call raised.
+            try { Player.Local.CrimeData.SetPursuitLevel(Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.None); } catch {}
+        }
 
         // 3. The contacts app as the player sees it on the phone.
         try

@@ -380,7 +380,7 @@ namespace Breakwater
             string pfile = Path.Combine(islandDir, "island-people.json");
             if (File.Exists(pfile))
             {
-                JsonDocument doc = JsonDocument.Parse(File.ReadAllText(pfile));
+                using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(pfile));
                 foreach (JsonProperty a in doc.RootElement.GetProperty("anchors").EnumerateObject())
                 {
                     // Anchors give only x and z, so every one starts at -3.5 and is marked as
@@ -423,9 +423,9 @@ namespace Breakwater
                 {
                     try
                     {
-                        JsonDocument xdoc = JsonDocument.Parse(File.ReadAllText(xfile));
+                        using JsonDocument xdoc = JsonDocument.Parse(File.ReadAllText(xfile));
                         foreach (JsonElement person in xdoc.RootElement.GetProperty("people").EnumerateArray())
-                            olooks.Add(person);
+                            olooks.Add(person.Clone());
                         ScamazonStaff.Clear();
                         foreach (JsonElement s in xdoc.RootElement.GetProperty("staff").EnumerateArray())
                             ScamazonStaff.Add((s.GetProperty("name").GetString(),
@@ -443,7 +443,7 @@ namespace Breakwater
                 {
                     try
                     {
-                        JsonDocument gdoc = JsonDocument.Parse(File.ReadAllText(gfile));
+                        using JsonDocument gdoc = JsonDocument.Parse(File.ReadAllText(gfile));
                         foreach (JsonProperty s in gdoc.RootElement.GetProperty("spots").EnumerateObject())
                         {
                             JsonElement e = s.Value;
@@ -453,7 +453,7 @@ namespace Breakwater
                         }
                         foreach (JsonElement person in gdoc.RootElement.GetProperty("people").EnumerateArray())
                         {
-                            olooks.Add(person);
+                            olooks.Add(person.Clone());
                             Gang[person.GetProperty("name").GetString()] = person.GetProperty("gang").GetString();
                         }
                         GangBikes.Clear();
@@ -470,7 +470,7 @@ namespace Breakwater
                     {
                         try
                         {
-                            JsonDocument cdoc = JsonDocument.Parse(File.ReadAllText(cfile));
+                            using JsonDocument cdoc = JsonDocument.Parse(File.ReadAllText(cfile));
                             int ci = 0;
                             GasMarts.Clerks.Clear();
                             foreach (JsonElement cl in cdoc.RootElement.GetProperty("clerks").EnumerateArray())
@@ -495,10 +495,10 @@ namespace Breakwater
                 {
                     try
                     {
-                        JsonDocument vdoc = JsonDocument.Parse(File.ReadAllText(vfile));
+                        using JsonDocument vdoc = JsonDocument.Parse(File.ReadAllText(vfile));
                         var mainland = new List<JsonElement>();
                         foreach (JsonElement v in vdoc.RootElement.GetProperty("people").EnumerateArray())
-                            mainland.Add(v);
+                            mainland.Add(v.Clone());
                         List<(Vector3 at, Vector3 face)> doors = MainlandDoors(mainland.Count);
                         // People beyond the number of doors found are not added at all.
                         for (int k = 0; k < mainland.Count && k < doors.Count; k++)
@@ -632,7 +632,7 @@ namespace Breakwater
                 }
 
                 var actNames = new List<string>();
-                JsonDocument ddoc = JsonDocument.Parse(File.ReadAllText(bfile));
+                using JsonDocument ddoc = JsonDocument.Parse(File.ReadAllText(bfile));
                 foreach (JsonProperty a in ddoc.RootElement.GetProperty("activities").EnumerateObject())
                 { var c = a.Value; Spot(a.Name, Util.FromBlender(new Vector3(c[0].GetSingle(), c[1].GetSingle(), c[2].GetSingle())), hasY: true); actNames.Add(a.Name); }
                 // The building itself as a home: parked inside it until their staff level comes (Park).
@@ -690,10 +690,13 @@ namespace Breakwater
                     // Both partners share the same other, so they get the same afternoon spot.
                     string spot1 = actNames.Count > 0 ? actNames[(other + 3) % actNames.Count] : null;
                     // The partner of each talk is a neighbour in the list, so both are at the same talk at the same minute.
-                    string talk0 = staff[(k % 2 == 0) ? Math.Min(k + 1, staff.Count - 1) : k - 1].id;
+                    // With an odd number of staff the last has no morning partner and talks with no one.
+                    string talk0 = (k % 2 == 0) ? (k + 1 < staff.Count ? staff[k + 1].id : null) : staff[k - 1].id;
                     // An odd k talks with k + 1 and an even k with k - 1, wrapping, so the last
-                    // and the first form a pair.
-                    string talk1 = staff[(k % 2 == 1) ? (k + 1) % staff.Count : (k + staff.Count - 1) % staff.Count].id;
+                    // and the first form a pair; with an odd number of staff the first has no
+                    // afternoon partner.
+                    string talk1 = (k % 2 == 1) ? staff[(k + 1) % staff.Count].id
+                        : k > 0 || staff.Count % 2 == 0 ? staff[(k + staff.Count - 1) % staff.Count].id : null;
                     string at = seated ? "sit" : "stand";
                     // A standing worker waits at the spot named "ACTIVITY_bullpen_talk", which the
                     // staff file has to list. Schedule looks it up directly, and a missing one
@@ -748,8 +751,10 @@ namespace Breakwater
                 // The last slot's gap wraps round to the first. Ending at 17:00 (1020) with the
                 // first slot at 09:00 (540) gives (540 - 1020) mod 1440 = 960 minutes, so one home
                 // slot runs from 17:00 to 09:00 across midnight.
+                // Only the last slot wraps: a slot that ends after the next one starts (two
+                // starting at the same minute) leaves no gap.
                 int to = noHome[(i + 1) % noHome.Count].start;
-                int gap = ((to - from) % 1440 + 1440) % 1440;
+                int gap = i + 1 < noHome.Count && to < from ? 0 : ((to - from) % 1440 + 1440) % 1440;
                 // A gap under thirty minutes gets no slot of its own.
                 if (gap >= 30) r.slots.Add(new Slot { start = ((from) % 1440 + 1440) % 1440, end = to, kind = "home", spot = r.home });
             }
@@ -830,7 +835,7 @@ namespace Breakwater
             {
                 // The shirt is grey unless a top colour is given.
                 Color c = new Color(0.72f, 0.72f, 0.72f);
-                if (!string.IsNullOrEmpty(r.topHex)) ColorUtility.TryParseHtmlString(r.topHex, out c);
+                if (!string.IsNullOrEmpty(r.topHex) && ColorUtility.TryParseHtmlString(r.topHex, out Color parsed)) c = parsed;
                 var props = new Il2CppReferenceArray<SerializedColorProperty>(1);
                 var main = new SerializedColorProperty();
                 main.PropertyId = "MainColor";

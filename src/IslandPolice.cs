@@ -391,7 +391,7 @@ public static partial class IslandPolice
                         // is stored only if someone joined, so an unstaffed shift is retried on
                         // the next tick.
                         if (n >= heads) break;
-                        if (o == null || Busy(o)) continue;
+                        if (o == null || Busy(o) || Chasing(o)) continue;
                         try { if (o.isInBuilding) o.ExitBuilding(o.CurrentBuilding); } catch { }
                         try { o.Activate(); o.AutoDeactivate = false; } catch { }
                         o.StartFootPatrol(group, false);
@@ -412,9 +412,9 @@ public static partial class IslandPolice
                 foreach (var kv in assigned)
                     if (kv.Value == route) freed.Add(kv.Key);
                 foreach (var key in freed) assigned.Remove(key);
-                // the shift is over: back to their posts
+                // the shift is over: back to their posts, all but those chasing the player
                 foreach (var o in Moved)
-                    if (o != null && !Busy(o))
+                    if (o != null && !Busy(o) && !Chasing(o))
                     {
                         var idx = Moved.IndexOf(o);
                         if (idx < posts.Count)
@@ -431,6 +431,11 @@ public static partial class IslandPolice
     ///     Whether the officer is walking one of the patrol routes.
     /// </summary>
     private static bool Busy(PoliceOfficer o) => assigned.ContainsKey(o.Pointer);
+
+    /// <summary>
+    ///     Whether the officer is in pursuit of the player, dispatched by AnswerOnIsland.
+    /// </summary>
+    private static bool Chasing(PoliceOfficer o) => o.PursuitBehaviour != null && o.PursuitBehaviour.Enabled;
 
     /// <summary>
     ///     Keep the station with the man: index 0 is the one the pursuit logic

@@ -277,7 +277,7 @@ public static class PeopleTest
         int indoors = IslandNpcs.Count("resident", IslandNpcs.Indoors);
         // With 10 residents at least 5 must be indoors.
         Util.R((indoors >= resOut / 2 ? "PASS" : "FAIL") + $" residents indoors at 03:00: {indoors} of {resOut}");
-        Clock(20 * 60);
+        Clock(2000);
         yield return Util.Wait(1f);
         IslandNpcs.EnforceAll();
         yield return Util.Wait(3f);

@@ -44,10 +44,10 @@ public static class Portraits
             catch { }
             // The 2x2 size is only a start; LoadImage resizes the texture to the PNG.
             far = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!ImageConversion.LoadImage(far, File.ReadAllBytes(ff))) return false;
+            if (!ImageConversion.LoadImage(far, File.ReadAllBytes(ff))) { Object.Destroy(far); far = null; return false; }
             far.name = "BW far " + r.id; far.filterMode = FilterMode.Bilinear; far.wrapMode = TextureWrapMode.Clamp;
             var mt = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!ImageConversion.LoadImage(mt, File.ReadAllBytes(fm))) return false;
+            if (!ImageConversion.LoadImage(mt, File.ReadAllBytes(fm))) { Object.Destroy(mt); Object.Destroy(far); far = null; return false; }
             mt.name = "BW mugshot " + r.id; mt.wrapMode = TextureWrapMode.Clamp;
             mug = Sprite.Create(mt, new Rect(0, 0, mt.width, mt.height), new Vector2(0.5f, 0.5f), 100f); mug.name = "BW mugshot " + r.id;
             return true;

@@ -24,6 +24,7 @@ public class PoliceTests
         Go(new Vector3(0f, 1f, 0f));
         Game.Frames(180);
         Gate.DevBypass = false;
+        IslandPolice.ClockOverride = -1;
     }
 
     [Fact]
@@ -67,6 +68,8 @@ public class PoliceTests
         Game.Play();
         var station = IslandPolice.Station;
         int dispatches = IslandPolice.Dispatches;
+        // At noon the island's patrol routes are on shift.
+        IslandPolice.ClockOverride = 720;
         OnIsland(60);
         Player.Local.CrimeData.SetPursuitLevel(PlayerCrimeData.EPursuitLevel.Arresting);
         Game.Frames(180);
@@ -74,7 +77,12 @@ public class PoliceTests
         Assert.Equal(station.Pointer, PoliceStation.GetClosestPoliceStation(Player.Local.transform.position).Pointer);
         // Arresting sends two of the island's officers, out of its own pool.
         Assert.Equal(IslandPolice.Moved.Count - 2, station.OfficerPool.Count);
-        Assert.Equal(2, IslandPolice.Moved.Count(o => o.PursuitBehaviour.Target == Player.Local));
+        var chasers = IslandPolice.Moved.Where(o => o.PursuitBehaviour.Target == Player.Local).ToList();
+        Assert.Equal(2, chasers.Count);
+        // The routes are staffed again on the next ticks, by the officers not chasing the player.
+        Game.Frames(300);
+        Assert.Contains("on patrol", IslandPolice.PatrolReport);
+        Assert.All(chasers, o => Assert.Null(o.FootPatrolGroup));
         Home();
         Assert.Equal(IslandPolice.Mainland.Pointer, PoliceStation.GetClosestPoliceStation(Player.Local.transform.position).Pointer);
     }
