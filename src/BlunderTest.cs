@@ -97,6 +97,8 @@ public static class BlunderTest
         if (prop == null) { Util.R(Fail + " the office is not a property"); yield break; }
         var business = prop.prop.TryCast<Business>();
         Util.R((business != null ? Pass : Fail) + $" office is a native business: code {prop.code}, price ${prop.prop.Price:N0}, staff slots {prop.prop.EmployeeCapacity}, capacity ${business?.LaunderCapacity:N0}");
+        // Everything after this reads and drives the business.
+        if (business == null) yield break;
 
         var agent = UnityEngine.Object.FindObjectOfType<DialogueHandler_EstateAgent>();
         var realtor = PropertyTest.Realtor();

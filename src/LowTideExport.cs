@@ -583,11 +583,11 @@ namespace Breakwater
             if (boatDay && clock >= 1200 && S.lastDispatchDay != today) Dispatch(today);
 
             // cash comes out on the right day at 09:00
-            if (S.payA > 0.5f && (today > S.payADay || (today == S.payADay && clock >= 900)))
+            // A payout that could not be put on the table stays in A for the next try.
+            if (S.payA > 0.5f && (today > S.payADay || (today == S.payADay && clock >= 900)) && Pay(S.payA))
             {
                 // Slot B moves up into A once A is paid. A second boat that lands while A is still
                 // waiting adds to B, and B's day becomes that of the latest boat.
-                Pay(S.payA);
                 S.payA = S.payB;
                 S.payADay = S.payBDay;
                 S.payB = 0f;
@@ -772,16 +772,18 @@ namespace Breakwater
             }
         }
 
-        static void Pay(float amount)
+        static bool Pay(float amount)
         {
-            if (amount < 0.5f) return;
+            if (amount < 0.5f) return true;
             // cashReady only grows when the insert succeeded, so the table and the counter stay in
             // step.
             if (PutCash(amount))
             {
                 S.cashReady += amount;
                 LowTide.Notify("Mooring", "Your money's ready. Briefcases on the table in the dock office.");
+                return true;
             }
+            return false;
         }
 
         static float TableCash()

@@ -153,11 +153,15 @@ public static class LowTideTest {
             + $" Ballast's conversation, business, Slip's order accepted: answers {answers}, offer choices {offered}, order {LowTide.S.qty} x {LowTide.S.drug} for ${LowTide.S.pay:N0}, due day {LowTide.S.dueDay}; {Q(qSal)} | {Q(qRun)}");
 
         // The delivery, in the mailbox.
-        Il2CppScheduleOne.Product.ProductDefinition prod = null;
+        // The export further down takes meth, whatever Slip's order is for.
+        Il2CppScheduleOne.Product.ProductDefinition prod = null, meth = null;
         var want = LowTide.S.drug == "meth"
             ? Il2CppScheduleOne.Product.EDrugType.Methamphetamine : Il2CppScheduleOne.Product.EDrugType.Cocaine;
         foreach (var p in Resources.FindObjectsOfTypeAll<Il2CppScheduleOne.Product.ProductDefinition>()) {
-            try { if (p != null && p.DrugType == want) { prod = p; break; } } catch { }
+            try {
+                if (p != null && p.DrugType == want && prod == null) prod = p;
+                if (p != null && p.DrugType == Il2CppScheduleOne.Product.EDrugType.Methamphetamine && meth == null) meth = p;
+            } catch { }
         }
         if (prod == null) { Util.R($"FAIL no product definition of {LowTide.S.drug}"); yield break; }
         int put = 0;
@@ -215,7 +219,7 @@ public static class LowTideTest {
         LowTide.S.stance = news;
 
         // The export business.
-        yield return Export(prod);
+        yield return Export(meth);
 
         // Low Tide's record and the export container must reach the game's own save files.
         try { SaveManager.Instance.Save(); } catch (Exception e) { Util.R("FAIL save: " + e.Message); }

@@ -347,7 +347,7 @@ public static class PropertyProbe
             else Util.R("no Properties folder at " + propDir);
             // If the folder is missing, GetDirectories throws and the catch below logs it.
             foreach (string d in System.IO.Directory.GetDirectories(propDir))
-                if (d.ToLower().Contains("bw"))
+                if (System.IO.Path.GetFileName(d).ToLower().Contains("bw"))
                     foreach (string file in System.IO.Directory.GetFiles(d, "*", System.IO.SearchOption.AllDirectories))
                     {
                         // Newlines are flattened so each file fits on one log line. The path is

@@ -346,8 +346,7 @@ public static class Scamazon
             float before = M.payroll;
             // PassDay advances lastSettledDay, which ends the loop.
             bool staffed = M.PassDay(M.lastSettledDay + 1).Item1;
-            workedDays++;
-            if (staffed) wages += before - M.payroll; else unpaidDays++;
+            if (staffed) { wages += before - M.payroll; workedDays++; } else unpaidDays++;
         }
         if (wages > 0) Notify("Scamazon payroll", $"-${wages:N0} wages from the payroll locker ({workedDays} day(s)); ${M.payroll:N0} left");
         if (unpaidDays > 0) Notify("Scamazon", $"The payroll locker could not cover ${M.Wages:N0} in wages: the crew stayed home ({unpaidDays} day(s)). Fill it at the dispatch desk.");
@@ -397,9 +396,9 @@ public static class Scamazon
         if (M.level < 3) return;   // the locker and the statement come with level 3
         int today = Today, t = ClockTime;
         // Issued at most once a day via lastStatementDay, and only when debt is owed; it falls due
-        // two days later at 1200.
+        // two days later at 1200, unless a statement is still open, whose due day stands.
         if (DayOfWeek == 0 && t >= 1200 && M.lastStatementDay != today)
-        { M.lastStatementDay = today; if (M.debt > 0.5f) { M.statement = M.debt; M.statementDueDay = today + 2; Notify("Scamazon supplier statement", $"${M.statement:N0} owed for last week's supplies. Due Wednesday 12:00 - pay into the cash locker at the dispatch desk."); } }
+        { M.lastStatementDay = today; if (M.debt > 0.5f) { if (M.statement <= 0.5f) M.statementDueDay = today + 2; M.statement = M.debt; Notify("Scamazon supplier statement", $"${M.statement:N0} owed for last week's supplies. Due Wednesday 12:00 - pay into the cash locker at the dispatch desk."); } }
         // Overdue means an open statement after its due day, or on the due day from 1200 on.
         bool overdue = M.statement > 0.5f && (today > M.statementDueDay || (today == M.statementDueDay && t >= 1200));
         if (overdue && !M.suspended) { M.suspended = true; Notify("Scamazon", $"The supplier statement (${M.statement:N0}) is overdue: no new illegal orders until it is paid."); }

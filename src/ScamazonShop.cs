@@ -170,9 +170,10 @@ public static partial class ScamazonShop
         // Falls back to the first entry when none is named for Dan.
         if (dan == null && app.deliveryShops.Count > 0) dan = app.deliveryShops[0];
         if (dan == null) { AppReport = "delivery app: no shop entry to copy"; return; }
+        UnityEngine.GameObject go = null;
         try
         {
-            var go = UnityEngine.Object.Instantiate(dan.gameObject, dan.transform.parent);
+            go = UnityEngine.Object.Instantiate(dan.gameObject, dan.transform.parent);
             go.name = ScamazonShop.ShopName;
             var entry = go.GetComponent<DeliveryShop>();
             entry.MatchingShopInterfaceName = ScamazonShop.ShopName;
@@ -193,7 +194,12 @@ public static partial class ScamazonShop
             AppShop = entry;
             AppReport = $"delivery app: Scamazon entry made from '{dan.MatchingShopInterfaceName}', {entry.listingEntries?.Count} listing rows";
         }
-        catch (System.Exception e) { AppReport = "delivery app: " + e.Message.Split('\n')[0]; }
+        catch (System.Exception e)
+        {
+            AppReport = "delivery app: " + e.Message.Split('\n')[0];
+            // A half-made copy leaves the app and the scene, so the next try starts clean.
+            if (go != null) { try { app.deliveryShops.Remove(go.GetComponent<DeliveryShop>()); } catch { } UnityEngine.Object.Destroy(go); }
+        }
         BreakwaterMod.Log.Msg("scamazon " + AppReport);
     }
 
@@ -480,7 +486,14 @@ public static partial class ScamazonShop
     /// <summary>take down the docks and the shop copy</summary>
     public static void Clear()
     {
-        foreach (var g in madeDocks) if (g != null) UnityEngine.Object.Destroy(g);
+        foreach (var g in madeDocks)
+            if (g != null)
+            {
+                // The property lets go of the copies, so a later Docks_Setup makes new ones.
+                var np = g.GetComponent<Il2CppScheduleOne.Delivery.LoadingDock>()?.ParentProperty;
+                if (np != null) np.LoadingDocks = new Il2CppReferenceArray<Il2CppScheduleOne.Delivery.LoadingDock>(0);
+                UnityEngine.Object.Destroy(g);
+            }
         madeDocks.Clear();
         Docks = 0;
         ClearShop();

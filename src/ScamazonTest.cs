@@ -171,6 +171,8 @@ namespace Breakwater
             var biz = prop.prop.TryCast<Business>();
             var bizOk = biz != null && Mathf.Abs(prop.prop.Price - 25000f) < 1f;
             Util.R((bizOk ? "PASS" : "FAIL") + $" Scamazon is a native business: code {prop.code}, name '{prop.name}', price ${prop.prop.Price:N0}, staff slots {prop.prop.EmployeeCapacity}");
+            // The capacity checks below read the business.
+            if (biz == null) yield break;
 
             var agent = UnityEngine.Object.FindObjectOfType<DialogueHandler_EstateAgent>();
             var conv = Realtor();
@@ -404,11 +406,13 @@ namespace Breakwater
                     yield return Util.ScreenShot(shots == 0 ? "courier-riding-side" : "courier-riding-front");
                     shots++;
                     var shotPos = Courier.BikePos;
-                    var cbic = GameObject.Find("BW courier bicycle").transform;
+                    // As above, the side and ahead found before stand when the bicycle cannot be found.
+                    Vector3 cright = side, cfwd = fwd;
+                    try { var cbic = GameObject.Find("BW courier bicycle").transform; cright = cbic.right; cfwd = cbic.forward; } catch { }
                     Util.CamShot($"courier-cam-side-{shots}",
-                        shotPos + cbic.right * 3.2f + cbic.forward * 0.6f + Vector3.up * 1.3f, shotPos + Vector3.up * 0.9f);
+                        shotPos + cright * 3.2f + cfwd * 0.6f + Vector3.up * 1.3f, shotPos + Vector3.up * 0.9f);
                     Util.CamShot($"courier-cam-front-{shots}",
-                        shotPos + cbic.forward * 4.5f + cbic.right * 1.2f + Vector3.up * 1.6f, shotPos + Vector3.up * 0.9f);
+                        shotPos + cfwd * 4.5f + cright * 1.2f + Vector3.up * 1.6f, shotPos + Vector3.up * 0.9f);
                     Util.R("courier bones " + Courier.BoneReport);
                     Util.R("courier " + Courier.RiderDiag() + "; player at " + Util.V(Player.Local.transform.position));
                 }

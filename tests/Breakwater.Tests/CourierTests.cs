@@ -1,5 +1,6 @@
 using Il2CppScheduleOne.Delivery;
 using Il2CppScheduleOne.DevUtilities;
+using Il2CppScheduleOne.GameTime;
 using Il2CppScheduleOne.Money;
 using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone.Delivery;
@@ -96,6 +97,34 @@ public class CourierTests : IDisposable
         Assert.Contains(why, ScamazonShop.Last);
         Assert.Equal(online, NetworkSingleton<MoneyManager>.Instance.onlineBalance, 2);
         Assert.Equal(0f, m.premiumPaid);
+    }
+
+    [Fact]
+    public void AnOverdueStatementStopsIllegalOrdersUntilPaidThroughTheNextWeeksStatement()
+    {
+        var m = Company(3);
+        var clock = NetworkSingleton<TimeManager>.Instance;
+        int day = Scamazon.DayOffset, week = Scamazon.DayOfWeekOffset;
+        try
+        {
+            // Monday after noon with $500 owed: the statement, due two days on.
+            m.debt = 500f;
+            clock.SetTime(1230);
+            Scamazon.DayOfWeekOffset = (7 - (int)clock.CurrentDay) % 7;
+            Game.Frames(70, () => m.statement > 0f);
+            Assert.Equal(Scamazon.Today + 2, m.statementDueDay);
+            // Thursday it is overdue, and the next Monday's statement leaves it so.
+            foreach (int days in new[] { 3, 4 })
+            {
+                Scamazon.DayOffset += days;
+                Scamazon.DayOfWeekOffset += days;
+                Game.Frames(140);
+                Assert.True(m.suspended);
+            }
+            // The illegal listings stay dark.
+            Assert.False(ScamazonShop.AppShop.listingEntries.First(e => e.Listing.Item.ID == "seeds").Listing.IsUnlocked);
+        }
+        finally { Scamazon.DayOffset = day; Scamazon.DayOfWeekOffset = week; }
     }
 
     [Theory]
