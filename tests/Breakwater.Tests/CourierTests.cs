@@ -107,8 +107,9 @@ public class CourierTests : IDisposable
         int day = Scamazon.DayOffset, week = Scamazon.DayOfWeekOffset;
         try
         {
-            // Monday after noon with $500 owed: the statement, due two days on.
-            m.debt = 500f;
+            // Monday after noon with $500 owed and no statement yet today: the statement, due two
+            // days on.
+            m.debt = 500f; m.statement = 0f; m.lastStatementDay = -1;
             clock.SetTime(1230);
             Scamazon.DayOfWeekOffset = (7 - (int)clock.CurrentDay) % 7;
             Game.Frames(70, () => m.statement > 0f);
