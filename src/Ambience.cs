@@ -169,6 +169,8 @@ public static class Ambience
                 // Pool names that are not loaded are dropped silently. A record needs a main clip
                 // or at least one pool clip.
                 if (r.clips != null) foreach (var n in r.clips) if (clips.TryGetValue(n, out var c)) s.pool.Add(c);
+                // Gulls with no pool clips call their main clip.
+                if (r.kind == "gulls" && s.pool.Count == 0 && loaded != null) s.pool.Add(loaded);
                 if (loaded == null && s.pool.Count == 0) { sb.Append($"{r.id}: nothing to play; "); continue; }
 
                 var go = new GameObject("BW_ambience_" + r.id);

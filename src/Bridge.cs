@@ -114,7 +114,7 @@ public static class Bridge
         var mr = Span.AddComponent<MeshRenderer>();
         var rn = hg.collider.GetComponentInParent<Renderer>();
         // Material from the renderer of the surveyed native deck, else from the new deck.
-        var dr = hn.collider != null
+        var dr = nativeActive
             ? hn.collider.GetComponent<Renderer>() ?? hn.collider.GetComponentInParent<Renderer>()
             : null;
         Material deckMaterial = dr != null ? dr.sharedMaterial : rn != null ? rn.sharedMaterial : null;

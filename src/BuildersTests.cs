@@ -32,6 +32,7 @@ public static class BuildersTests
     public static IEnumerator Run()
     {
         pass = fail = warn = 0;
+        log.Clear().Append("night\tstatus\n");
         yield return Island.Load();
         // Waits at most 100 × 0.2 s = 20 s for NativeState.Ready, then carries on whether or not
         // it became ready.
@@ -384,9 +385,9 @@ public static class BuildersTests
             maxZ = Mathf.Max(maxZ, p.z);
             trail.AppendLine($"{Time.realtimeSinceStartup - t0:F0}\t{p.x:F1}\t{p.y:F2}\t{p.z:F1}");
             File.WriteAllText(Path.Combine(BreakwaterMod.Dir, "npc-trail.tsv"), trail.ToString());
-            // Any z above 205 counts as the island. The square counts as reached within 6 m, and
-            // that ends the walk.
-            if (p.z > 205) reachedIsland = true;
+            // The island is the island region, past the bridge. The square counts as reached
+            // within 6 m, and that ends the walk.
+            if (IslandRegion.OnIsland(p)) reachedIsland = true;
             if (Vector3.Distance(p, Square) < 6f) { reachedSquare = true; break; }
             // Follow six metres behind the NPC, looking the way it walks.
             try { pm.Teleport(p - npc.transform.forward * 6f + Vector3.up * 0.3f, Quaternion.LookRotation(npc.transform.forward), true); }

@@ -97,7 +97,7 @@ public static class GasMarts
         if (sp == null) return false;
         var (r, pos) = Place(src, k);
         // The source's points are moved into the copy by the copy's matrix against the source's.
-        var m = Matrix4x4.TRS(pos, r, Vector3.one) * src.transform.worldToLocalMatrix;
+        var m = Matrix4x4.TRS(pos, r, src.transform.lossyScale) * src.transform.worldToLocalMatrix;
         stand = m.MultiplyPoint3x4(sp.position);
         Vector3 to = (counter != null ? m.MultiplyPoint3x4(counter.position) : stand + r * Vector3.forward) - stand;
         // Flattened so only yaw remains. When the counter is within about 0.1 m of the stand
@@ -127,9 +127,9 @@ public static class GasMarts
         for (int k = 0; k < Sites.Length; k++) try
         {
         var (rot, pos) = Place(src, k);
-        // Each copy gets its own moved roots. Otherwise a second site would reuse the first site's
-        // roots.
-        roots.Clear();
+        // Each copy gets its own moved roots and counts. Otherwise a second site would reuse the
+        // first site's roots.
+        roots.Clear(); extracted = rerooted = 0;
 
         // Instantiated under an inactive holder so nothing runs before we have stripped it: instantiating an
         // active object fires its Awake/OnEnable.

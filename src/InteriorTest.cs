@@ -169,6 +169,7 @@ namespace Breakwater
                 Util.R((standing ? "PASS" : "FAIL") + $" interior {name}: {tiles} build tiles;" + tr);
                 if (standing) interiorsOk++;
             }
+            doc.Dispose();
             Util.R((interiorsOk == interiors ? "PASS" : "FAIL")
                 + $" interiors standing: {interiorsOk} of {interiors}; build tiles {totalTiles}, without floor {gapTiles}");
 

@@ -1079,8 +1079,9 @@ namespace Breakwater
                     var tri = pieces.Item1;
                     // If the game has no "Path" area, pavement pieces are not added.
                     if (tri.Count == 0 || pieces.Item2 < 0) continue;
-                    var sub = new Mesh { name = "BW nav area " + pieces.Item2 + " " + mf.name };
-                    // The full vertex array is copied, but only the matching triangles are used.
+                    var sub = new Mesh { name = "BW nav area " + pieces.Item2 + " " + mf.name, indexFormat = mesh.indexFormat };
+                    // The full vertex array is copied, but only the matching triangles are used;
+                    // the chunk's index format lets every vertex be reached.
                     sub.SetVertices(mesh.vertices);
                     sub.SetTriangles(tri.ToArray(), 0);
                     sub.RecalculateBounds();

@@ -54,6 +54,8 @@ public static class LoadHold
     public static void Reset()
     {
         if (blocked) Block(false);
+        // The player the hold blocked may be gone with its scene; the next hold starts afresh.
+        blocked = false;
         active = false;
         forced = false;
         fadeAt = -1f;

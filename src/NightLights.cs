@@ -288,7 +288,7 @@ namespace Breakwater
                             tex.Apply(true, true);
                             Island.Own(tex);
                             textured++;
-                        } else tex = null;
+                        } else { UnityEngine.Object.Destroy(tex); tex = null; }
                     }
                 }
                 glow.Add((m, em, tex));
@@ -417,7 +417,7 @@ namespace Breakwater
             }
             lights.Clear(); indoor.Clear(); glow.Clear(); byName.Clear();
             lenses.Clear(); bulbs.Clear(); bulbMat = null; wanted = null; lensOn = null;
-            root = null; state = null; Report = "";
+            root = null; state = null; Report = ""; NativeLamp = "";
         }
     }
 }

@@ -33,7 +33,7 @@ namespace Breakwater
             }
             // With no walls made this is a FAIL, not an empty pass.
             Util.R(((Graffiti.Made.Count > 0 && onList == Graffiti.Made.Count && onNet == Graffiti.Made.Count) ? "PASS" : "FAIL")
-                + $" island spray walls: {Graffiti.Made.Count} made, {onList} in the game's list of {mgr.WorldSpraySurfaces.Count}, {onNet} on the network");
+                + $" island spray walls: {Graffiti.Made.Count} made, {onList} in the game's list of {mgr?.WorldSpraySurfaces.Count}, {onNet} on the network");
             string netLine = Graffiti.NetCheck(out int netRows, out int netSpawned);
             Util.R(((netRows > 0 && netSpawned == netRows) ? "PASS" : "FAIL") + " " + netLine);
 
