@@ -854,9 +854,10 @@ namespace Breakwater
             }
             catch (Exception ex) { if (!texCacheWarned) { texCacheWarned = true; BreakwaterMod.Log.Warning("texture cache (read): " + ex.Message); } }
             var tex = new Texture2D(2, 2, TextureFormat.RGBA32, true, linear);
-            // A PNG that fails to decode returns null, and the caller caches that null.
+            // A PNG that fails to decode returns null, and the caller caches that null; the empty
+            // texture goes.
             if (!ImageConversion.LoadImage(tex, File.ReadAllBytes(path)))
-                return null;
+            { UnityEngine.Object.Destroy(tex); return null; }
             tex.name = "BW_" + name;
             tex.wrapMode = TextureWrapMode.Repeat;
             // If compression fails, the texture stays uncompressed RGBA32.
