@@ -37,7 +37,7 @@ public static class GasProbe
             var m = GasMarts.All[i];
             // Clerks pair with marts by index; a mart with no matching entry gets "?", which is
             // meant to find no record and fail at 999 m.
-            string clerkName = i < GasMarts.Clerks.Count ? GasMarts.Clerks[i].Item1 : "?";
+            string clerkName = i < GasMarts.Clerks.Count ? GasMarts.Clerks[i].who : "?";
             IslandNpcs.Rec clerk = null;
             // If two records share the name, the last one wins.
             foreach (var rec in IslandNpcs.All) if (rec.Name == clerkName) clerk = rec;
@@ -107,10 +107,10 @@ public static class GasProbe
             yield return Util.Wait(4f);
             long heapBefore = GC.GetTotalMemory(false);
             int gen0 = GC.CollectionCount(0), gen2 = GC.CollectionCount(2);
-            int ig0 = 0;
+            int il2cppGen0 = 0;
             // If the IL2CPP collection count cannot be read, both readings stay 0 and the reported
             // difference is 0.
-            try { ig0 = Il2CppSystem.GC.CollectionCount(0); } catch { }
+            try { il2cppGen0 = Il2CppSystem.GC.CollectionCount(0); } catch { }
             int slow = 0, n = 0;
             float worst = 0f;
             // Frames are counted one per yield over a 20 s real-time window, after 4 s to settle.
@@ -129,11 +129,11 @@ public static class GasProbe
                 if (g.go != null)
                     foreach (var lt in g.go.GetComponentsInChildren<Light>(true))
                         if (lt.enabled && lt.gameObject.activeInHierarchy) lights++;
-            int ig2 = 0;
-            try { ig2 = Il2CppSystem.GC.CollectionCount(0); } catch { }
+            int il2cppGen0After = 0;
+            try { il2cppGen0After = Il2CppSystem.GC.CollectionCount(0); } catch { }
             // Integer division rounds the heap down to whole MB, e.g. 157286400 bytes gives 150
             // MB.
-            Util.R($"frames on the Strip, gas marts {label}: {slow} of {n} over 40 ms, worst {worst:F0} ms (copies' lights on {lights}); .NET collections {GC.CollectionCount(0) - gen0} (full {GC.CollectionCount(2) - gen2}), game (IL2CPP) collections {ig2 - ig0}, .NET heap {heapBefore / 1048576} MB -> {GC.GetTotalMemory(false) / 1048576} MB");
+            Util.R($"frames on the Strip, gas marts {label}: {slow} of {n} over 40 ms, worst {worst:F0} ms (copies' lights on {lights}); .NET collections {GC.CollectionCount(0) - gen0} (full {GC.CollectionCount(2) - gen2}), game (IL2CPP) collections {il2cppGen0After - il2cppGen0}, .NET heap {heapBefore / 1048576} MB -> {GC.GetTotalMemory(false) / 1048576} MB");
         }
 
         // Door access report.
@@ -159,9 +159,9 @@ public static class GasProbe
             // A null shop name becomes empty, so the lowercase call cannot throw.
             string sn = sh.ShopName ?? "";
             if (!sn.ToLowerInvariant().Contains("gas")) continue;
-            var sb2 = new StringBuilder($"shop '{sn}' code '{sh.ShopCode}' at {Util.V(sh.transform.position)} path {Util.Path(sh.transform)}; ");
+            var shopInfo = new StringBuilder($"shop '{sn}' code '{sh.ShopCode}' at {Util.V(sh.transform.position)} path {Util.Path(sh.transform)}; ");
             var up = sh.transform;
-            for (int i = 0; i < 6 && up.parent != null; i++) { up = up.parent; sb2.Append($"\n   up {i + 1}: {up.name} at {Util.V(up.position)} children {up.childCount}"); }
+            for (int i = 0; i < 6 && up.parent != null; i++) { up = up.parent; shopInfo.Append($"\n   up {i + 1}: {up.name} at {Util.V(up.position)} children {up.childCount}"); }
             foreach (var io in UnityEngine.Object.FindObjectsOfType<InteractableObject>())
             {
                 if (io == null) continue;
@@ -169,16 +169,16 @@ public static class GasProbe
                 // Squared distances avoid a square root: 15 m for interactables, 20 m for NPCs
                 // below.
                 if (d.sqrMagnitude > 15f * 15f) continue;
-                sb2.Append($"\n   interactable '{io.name}' at {Util.V(io.transform.position)} msg '{io.message}' path {Util.Path(io.transform)}");
+                shopInfo.Append($"\n   interactable '{io.name}' at {Util.V(io.transform.position)} msg '{io.message}' path {Util.Path(io.transform)}");
             }
             foreach (var npc in NPCManager.NPCRegistry)
             {
                 if (npc == null) continue;
                 var d = (npc.transform.position - sh.transform.position);
                 if (d.sqrMagnitude > 20f * 20f) continue;
-                sb2.Append($"\n   npc {npc.FirstName} {npc.LastName} ({npc.GetIl2CppType().Name}) at {Util.V(npc.transform.position)}");
+                shopInfo.Append($"\n   npc {npc.FirstName} {npc.LastName} ({npc.GetIl2CppType().Name}) at {Util.V(npc.transform.position)}");
             }
-            Util.R(sb2.ToString());
+            Util.R(shopInfo.ToString());
         }
         // The clerk NPCs and the smallest map groups that enclose them.
         foreach (var npc in NPCManager.NPCRegistry)
@@ -188,7 +188,7 @@ public static class GasProbe
             // Clerks are picked out by their IL2CPP class name alone.
             if (cls != "Fiona" && cls != "Steve") continue;
             var p = npc.transform.position;
-            var sb2 = new StringBuilder($"clerk {npc.FirstName} {npc.LastName} ({cls}) at {Util.V(p)} rot {npc.transform.eulerAngles.y:F0}, in building {npc.isInBuilding}");
+            var clerkInfo = new StringBuilder($"clerk {npc.FirstName} {npc.LastName} ({cls}) at {Util.V(p)} rot {npc.transform.eulerAngles.y:F0}, in building {npc.isInBuilding}");
             try { npc.GetIl2CppType().GetField("Shop"); } catch { }
             var big = new List<(float, string, Vector3, Vector3, int, float)>();
             var mapRoot = GameObject.Find("Map");
@@ -216,17 +216,17 @@ public static class GasProbe
             // Smallest volume first, so the tightest enclosing groups are listed; at most 8 are
             // printed.
             big.Sort((x, y) => x.Item1.CompareTo(y.Item1));
-            int n2 = 0;
+            int listed = 0;
             foreach (var e in big)
             {
-                if (n2++ >= 8) break;
-                sb2.Append($"\n   {e.Item2} size {Util.V(e.Item3)} centre {Util.V(e.Item4)} renderers {e.Item5} rot {e.Item6:F0}");
+                if (listed++ >= 8) break;
+                clerkInfo.Append($"\n   {e.Item2} size {Util.V(e.Item3)} centre {Util.V(e.Item4)} renderers {e.Item5} rot {e.Item6:F0}");
             }
-            Util.R(sb2.ToString());
+            Util.R(clerkInfo.ToString());
         }
         // Buildings on the map whose names hint at a shop, across Hyland Point.
         var hyland = GameObject.Find("Map/Hyland Point");
-        var sb3 = new StringBuilder("map buildings:");
+        var buildings = new StringBuilder("map buildings:");
         if (hyland != null)
             foreach (var tr in hyland.GetComponentsInChildren<Transform>(true))
             {
@@ -234,19 +234,19 @@ public static class GasProbe
                 if (tr.parent == null || tr.parent.parent != hyland.transform) continue;
                 string n = tr.name.ToLowerInvariant();
                 if (!(n.Contains("store") || n.Contains("station") || n.Contains("shop") || n.Contains("mart") || n.Contains("market") || n.Contains("convenience") || n.Contains("fuel") || n.Contains("petrol"))) continue;
-                sb3.Append($"\n   {Util.Path(tr)} at {Util.V(tr.position)} rot {tr.eulerAngles.y:F0}");
+                buildings.Append($"\n   {Util.Path(tr)} at {Util.V(tr.position)} rot {tr.eulerAngles.y:F0}");
             }
-        Util.R(sb3.ToString());
+        Util.R(buildings.ToString());
         // NPC classes other than the common ones.
-        var sb4 = new StringBuilder("npc classes:");
+        var classes = new StringBuilder("npc classes:");
         foreach (var npc in NPCManager.NPCRegistry)
         {
             if (npc == null) continue;
             string cls = npc.GetIl2CppType().Name;
             if (cls == "NPC" || cls == "PoliceOfficer" || cls == "Customer") continue;
-            sb4.Append($" {npc.FirstName} {npc.LastName}={cls}@{Util.V(npc.transform.position)};");
+            classes.Append($" {npc.FirstName} {npc.LastName}={cls}@{Util.V(npc.transform.position)};");
         }
-        Util.R(sb4.ToString());
+        Util.R(classes.ToString());
         // Layout of the reference stores and the NPCs inside them.
         foreach (var path in new[] { "Map/Hyland Point/Region_Westville/Corner Store", "Map/Hyland Point/Region_Downtown/GroceryStore", "Map/Hyland Point/Region_Westville/Slums Gas Station" })
         {
@@ -256,10 +256,10 @@ public static class GasProbe
             // With no renderers, a 1 m box at the store's root stands in for its bounds.
             var b = rends.Length > 0 ? rends[0].bounds : new Bounds(sr.transform.position, Vector3.one);
             foreach (var r in rends) b.Encapsulate(r.bounds);
-            var sb5 = new StringBuilder($"store {path}: at {Util.V(sr.transform.position)} rot {sr.transform.eulerAngles.y:F0} bounds {Util.V(b.min)}-{Util.V(b.max)} renderers {rends.Length} static {sr.isStatic}; children:");
-            for (int i = 0; i < sr.transform.childCount; i++) { var c = sr.transform.GetChild(i); sb5.Append($" [{c.name} {c.GetComponentsInChildren<Renderer>(true).Length}r]"); }
+            var storeInfo = new StringBuilder($"store {path}: at {Util.V(sr.transform.position)} rot {sr.transform.eulerAngles.y:F0} bounds {Util.V(b.min)}-{Util.V(b.max)} renderers {rends.Length} static {sr.isStatic}; children:");
+            for (int i = 0; i < sr.transform.childCount; i++) { var c = sr.transform.GetChild(i); storeInfo.Append($" [{c.name} {c.GetComponentsInChildren<Renderer>(true).Length}r]"); }
             foreach (var io in sr.GetComponentsInChildren<InteractableObject>(true))
-                sb5.Append($"\n   interactable {Util.Path(io.transform).Replace(path, "")} msg '{io.message}'");
+                storeInfo.Append($"\n   interactable {Util.Path(io.transform).Replace(path, "")} msg '{io.message}'");
             // Expand grows the size, so the box reaches 1 m further on each side horizontally and
             // 2 m above and below.
             var grown = b; grown.Expand(new Vector3(2f, 4f, 2f));
@@ -267,12 +267,12 @@ public static class GasProbe
                 if (npc != null && grown.Contains(npc.transform.position))
                 {
                     var comps = new StringBuilder(); foreach (var c in npc.GetComponents<Component>()) comps.Append(c.GetIl2CppType().Name + ",");
-                    sb5.Append($"\n   npc {npc.FirstName} {npc.LastName} ({npc.GetIl2CppType().Name}) at {Util.V(npc.transform.position)}: {comps}");
+                    storeInfo.Append($"\n   npc {npc.FirstName} {npc.LastName} ({npc.GetIl2CppType().Name}) at {Util.V(npc.transform.position)}: {comps}");
                 }
-            Util.R(sb5.ToString());
+            Util.R(storeInfo.ToString());
         }
         // Objects named like workers, cashiers or tills in the main scene, including inactive ones.
-        var sb6 = new StringBuilder("workers/cashiers/clerks:");
+        var workers = new StringBuilder("workers/cashiers/clerks:");
         foreach (var tr in Resources.FindObjectsOfTypeAll<Transform>())
         {
             if (tr == null || tr.gameObject.scene.name != "Main") continue;
@@ -282,12 +282,12 @@ public static class GasProbe
             // mixamo objects.
             if (n.Contains("mixamo") || n.Contains("until")) continue;
             var comps = new StringBuilder(); foreach (var c in tr.GetComponents<Component>()) comps.Append(c.GetIl2CppType().Name + ",");
-            sb6.Append($"\n   {Util.Path(tr)} at {Util.V(tr.position)} active {tr.gameObject.activeInHierarchy} children {tr.childCount}: {comps}");
+            workers.Append($"\n   {Util.Path(tr)} at {Util.V(tr.position)} active {tr.gameObject.activeInHierarchy} children {tr.childCount}: {comps}");
         }
         var slums = GameObject.Find("Map/Hyland Point/Region_Westville/Slums Gas Station");
         if (slums != null)
         {
-            sb6.Append("\n slums gas station tree (2 levels):");
+            workers.Append("\n slums gas station tree (2 levels):");
             foreach (var tr in slums.GetComponentsInChildren<Transform>(true))
             {
                 int depth = 0; var up = tr;
@@ -296,12 +296,12 @@ public static class GasProbe
                 while (up != null && up != slums.transform) { depth++; up = up.parent; }
                 if (depth == 0 || depth > 2) continue;
                 var comps = new StringBuilder(); foreach (var c in tr.GetComponents<Component>()) { string cn = c.GetIl2CppType().Name; if (cn != "Transform" && cn != "MeshFilter" && cn != "MeshRenderer") comps.Append(cn + ","); }
-                sb6.Append($"\n   {new string(' ', depth * 2)}{tr.name} active {tr.gameObject.activeSelf} at {Util.V(tr.position)} {comps}");
+                workers.Append($"\n   {new string(' ', depth * 2)}{tr.name} active {tr.gameObject.activeSelf} at {Util.V(tr.position)} {comps}");
             }
         }
-        Util.R(sb6.ToString());
+        Util.R(workers.ToString());
         // Topmost objects in the main scene whose names say gas/mart.
-        var sb7 = new StringBuilder("scene objects named gas/mart:");
+        var named = new StringBuilder("scene objects named gas/mart:");
         foreach (var tr in Resources.FindObjectsOfTypeAll<Transform>())
         {
             if (tr == null || tr.gameObject.scene.name != "Main") continue;
@@ -315,9 +315,9 @@ public static class GasProbe
             // inside the reported size, even with no renderers.
             var b = new Bounds(tr.position, Vector3.zero);
             foreach (var r in rs) b.Encapsulate(r.bounds);
-            if (sb7.Length < 6000) sb7.Append($"\n   {Util.Path(tr)} at {Util.V(tr.position)} rot {tr.eulerAngles.y:F0} children {tr.childCount} renderers {rs.Length} size {Util.V(b.size)} static {tr.gameObject.isStatic}");
+            if (named.Length < 6000) named.Append($"\n   {Util.Path(tr)} at {Util.V(tr.position)} rot {tr.eulerAngles.y:F0} children {tr.childCount} renderers {rs.Length} size {Util.V(b.size)} static {tr.gameObject.isStatic}");
         }
-        Util.R(sb7.ToString());
+        Util.R(named.ToString());
         yield return Util.Wait(2f);
     }
 }
