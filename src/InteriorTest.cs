@@ -40,13 +40,13 @@ namespace Breakwater
 
             int interiorsOk = 0, interiors = 0, totalTiles = 0, gapTiles = 0;
             // GetProperty throws when "units" is missing, which ends the whole run.
-            foreach (var by in doc.RootElement.GetProperty("units").EnumerateObject())
+            foreach (var entry in doc.RootElement.GetProperty("units").EnumerateObject())
             {
                 interiors++;
-                string name = by.Name;
-                JsonElement unit = by.Value;
+                string name = entry.Name;
+                JsonElement unit = entry.Value;
                 bool standing = true;
-                string tr = "";
+                string detail = "";
 
                 int tiles = 0, gaps = 0, over = 0;
                 var overWho = new System.Collections.Generic.Dictionary<string, int>();
@@ -61,12 +61,12 @@ namespace Breakwater
                         var xa = g.GetProperty("xAxis");
                         var ya = g.GetProperty("yAxis");
                         var rows = g.GetProperty("rows");
-                        float ox = (float)org[0].GetSingle(), oy = (float)org[1].GetSingle(), oz = (float)org[2].GetSingle();
+                        float ox = org[0].GetSingle(), oy = org[1].GetSingle(), oz = org[2].GetSingle();
                         int row = 0;
                         string gname = g.GetProperty("name").GetString();
                         // Built from the first two yAxis components laid in the horizontal plane;
                         // it only orients the blocker box.
-                        var back = Quaternion.LookRotation(new Vector3((float)ya[0].GetSingle(), 0f, (float)ya[1].GetSingle()), Vector3.up);
+                        var back = Quaternion.LookRotation(new Vector3(ya[0].GetSingle(), 0f, ya[1].GetSingle()), Vector3.up);
                         foreach (var r in rows.EnumerateArray())
                         {
                             string line = r.GetString();
@@ -79,8 +79,8 @@ namespace Breakwater
                                 // (0,1), column 4 row 2 sits at origin + (2, 1, 0) before
                                 // conversion.
                                 Vector3 b = new Vector3(
-                                    ox + 0.5f * col * (float)xa[0].GetSingle() + 0.5f * row * (float)ya[0].GetSingle(),
-                                    oy + 0.5f * col * (float)xa[1].GetSingle() + 0.5f * row * (float)ya[1].GetSingle(),
+                                    ox + 0.5f * col * xa[0].GetSingle() + 0.5f * row * ya[0].GetSingle(),
+                                    oy + 0.5f * col * xa[1].GetSingle() + 0.5f * row * ya[1].GetSingle(),
                                     oz);
                                 Vector3 at = Util.FromBlender(b);
                                 // The ray starts 0.6 m above the tile and runs 1 m, so it finds
@@ -119,11 +119,11 @@ namespace Breakwater
                 gapTiles += gaps;
                 // This interior's gaps and covered tiles are still reported but never fail it.
                 bool plain = name == "signal-penthouse";
-                if (gaps > 0) { if (!plain) standing = false; tr += $" {gaps} tiles without a free floor at grid height" + (plain ? " (furniture stands on them);" : ";"); }
+                if (gaps > 0) { if (!plain) standing = false; detail += $" {gaps} tiles without a free floor at grid height" + (plain ? " (furniture stands on them);" : ";"); }
                 // a few covered tiles are allowed; more than about two percent is an obstruction
                 if (over > 0 && !plain && over > tiles / 50 + 2) standing = false;
-                if (over > 0) { tr += $" {over} tiles with something over them ("; int wn = 0; foreach (var who in overWho) { if (wn++ >= 4) break; tr += $"{who.Key} {who.Value}, "; } tr += ")" + (plain ? " - furnished on purpose;" : ";"); }
-                if (gapWhere != "" && !plain) tr += " first:" + gapWhere + ";";
+                if (over > 0) { detail += $" {over} tiles with something over them ("; int wn = 0; foreach (var who in overWho) { if (wn++ >= 4) break; detail += $"{who.Key} {who.Value}, "; } detail += ")" + (plain ? " - furnished on purpose;" : ";"); }
+                if (gapWhere != "" && !plain) detail += " first:" + gapWhere + ";";
 
                 // authored interior marker, in world coordinates
                 Vector3 spawn = Vector3.zero;
@@ -135,8 +135,8 @@ namespace Breakwater
                         if (an.GetProperty("name").GetString() == "interior_spawn")
                         {
                             var pos = an.GetProperty("position");
-                            spawn = Util.FromBlender(new Vector3((float)pos[0].GetSingle(), (float)pos[1].GetSingle(), (float)pos[2].GetSingle()));
-                            yaw = (float)an.GetProperty("yawDeg").GetSingle();
+                            spawn = Util.FromBlender(new Vector3(pos[0].GetSingle(), pos[1].GetSingle(), pos[2].GetSingle()));
+                            yaw = an.GetProperty("yawDeg").GetSingle();
                             has = true;
                         }
                 if (has)
@@ -149,7 +149,7 @@ namespace Breakwater
                         PlayerSingleton<PlayerMovement>.Instance.Teleport(spawn + Vector3.up * 0.1f,
                             Quaternion.LookRotation(new Vector3(Mathf.Cos(yr), 0f, Mathf.Sin(yr))), true);
                     }
-                    catch (Exception e) { tr += " teleport: " + e.Message; }
+                    catch (Exception e) { detail += " teleport: " + e.Message; }
                     yield return Util.Wait(2.2f);
 
                     // he should have stayed on this interior's floor
@@ -161,12 +161,12 @@ namespace Breakwater
                         ? gf.point.y - spawn.y : -99f;
                     // Fails when the floor under him is more than 0.25 m from the marker height or
                     // he drifted more than 1 m sideways.
-                    if (Mathf.Abs(ground) > 0.25f || moved > 1.0f) { standing = false; tr += $" player did not stay at the interior spawn (moved {moved:F2} m, ground under him {ground:F2} m off the marker);"; }
-                    else tr += $" stands at the interior spawn (ground {ground:+0.00;-0.00} m);";
+                    if (Mathf.Abs(ground) > 0.25f || moved > 1.0f) { standing = false; detail += $" player did not stay at the interior spawn (moved {moved:F2} m, ground under him {ground:F2} m off the marker);"; }
+                    else detail += $" stands at the interior spawn (ground {ground:+0.00;-0.00} m);";
                     yield return Util.ScreenShot("interior-" + name);
                 }
 
-                Util.R((standing ? "PASS" : "FAIL") + $" interior {name}: {tiles} build tiles;" + tr);
+                Util.R((standing ? "PASS" : "FAIL") + $" interior {name}: {tiles} build tiles;" + detail);
                 if (standing) interiorsOk++;
             }
             doc.Dispose();
@@ -181,7 +181,7 @@ namespace Breakwater
 
             // Only lobby entries are ridden. With none, both flags stay false and the lift check
             // fails.
-            foreach (var (where, at, _, prompt) in Lift.All())
+            foreach (var (where, at, _, _) in Lift.All())
             {
                 if (where != "lobby") continue;
                 try { PlayerSingleton<PlayerMovement>.Instance.Teleport(at + Vector3.up * 0.1f, Quaternion.identity, true); } catch { }
