@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Il2CppScheduleOne.PlayerScripts;
 using Il2CppScheduleOne.Interaction;
-using BwColor = UnityEngine.Color;
 
 namespace Breakwater;
 
@@ -73,7 +72,7 @@ public static class Doors
     static void HingeByHandle(D d, GameObject go)
     {
         // Leaves named door_<number>a or door_<number>b keep the hinge they were given.
-        if (Regex.IsMatch(name0(d.name), "door_\\d+[ab]\\]?$")) return;
+        if (Regex.IsMatch(NameOrEmpty(d.name), "door_\\d+[ab]\\]?$")) return;
         var mesh = go.GetComponent<MeshFilter>()?.sharedMesh;
         if (mesh == null || !mesh.isReadable) return;
         var axis = d.hinge - d.centre;
@@ -124,7 +123,7 @@ public static class Doors
         }
     }
 
-    static string name0(string n) => n ?? "";
+    static string NameOrEmpty(string n) => n ?? "";
 
     // ------------------------------------------------------------------ access
 
@@ -139,7 +138,7 @@ public static class Doors
             var root = doc.RootElement;
             // Buildings may sit under "buildings" or at the root. lo[1] and hi[1] are z
             // coordinates.
-            if (root.TryGetProperty("buildings", out var b0)) root = b0;
+            if (root.TryGetProperty("buildings", out var buildings)) root = buildings;
             foreach (var p in root.EnumerateObject())
             {
                 var b = p.Value;
@@ -176,13 +175,13 @@ public static class Doors
         // The smallest footprint it stands in decides: public buildings and shops open,
         // a property is ours to unlock, any other building is private, and no building is open.
         if (key == null) d.access = "open";
-        else if (PublicKeys.Contains(key) || Shops.CounterIn(fp(key))) d.access = "public";
+        else if (PublicKeys.Contains(key) || Shops.CounterIn(PaddedFootprint(key))) d.access = "public";
         else if (Properties.Find(key) != null) d.access = "property:" + key;
         else d.access = "private";
         return d.access;
     }
 
-    static (UnityEngine.Vector2, UnityEngine.Vector2) fp(string key)
+    static (UnityEngine.Vector2, UnityEngine.Vector2) PaddedFootprint(string key)
     {
         foreach (var f in footprints)
             if (f.key == key) return (f.lo - UnityEngine.Vector2.one * 0.5f, f.hi + UnityEngine.Vector2.one * 0.5f);
