@@ -36,7 +36,7 @@ public static class Club
         using var doc = JsonDocument.Parse(File.ReadAllText(f));
         var all = doc.RootElement;
         // Buildings may sit under "buildings" or at the root, as Doors reads them.
-        if (all.TryGetProperty("buildings", out var b0)) all = b0;
+        if (all.TryGetProperty("buildings", out var buildings)) all = buildings;
         if (!all.TryGetProperty("union", out var u)) { Report = "club: no union building"; return; }
         var lo = u.GetProperty("lo");
         var hi = u.GetProperty("hi");
