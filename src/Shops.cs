@@ -143,8 +143,7 @@ public static partial class Shops
 		{
 			try
 			{
-				var fs = Resources.FindObjectsOfTypeAll<ShopInterface>();
-				foreach (var si in fs)
+				foreach (var si in Resources.FindObjectsOfTypeAll<ShopInterface>())
 				{
 					if (si != null) all.Add(si);
 				}
@@ -213,7 +212,7 @@ public static partial class Shops
 			var m = GasMarts.All[i];
 			counters.Add(new Counter
 			{
-				r = new Rec { name = m.name, native = "gas_mart_west|Gas-Mart \\(West\\)", radius = 3.2f, clerk = GasMarts.Clerks[i].Item1 },
+				r = new Rec { name = m.name, native = "gas_mart_west|Gas-Mart \\(West\\)", radius = 3.2f, clerk = GasMarts.Clerks[i].who },
 				p = m.stand,
 			});
 		}
@@ -238,16 +237,16 @@ public static partial class Shops
 	private static bool ClerkServes(Counter c, Vector3 pp, out string why)
 	{
 		why = "";
-		var tk = ClerkOf(c);
-		if (tk == null)
+		var clerk = ClerkOf(c);
+		if (clerk == null)
 		{
 			why = "Nobody at the till";
 			return false;
 		}
 		bool dead = false;
-		try { dead = tk.npc.Health.IsDead || tk.npc.Health.IsKnockedOut; }
+		try { dead = clerk.npc.Health.IsDead || clerk.npc.Health.IsKnockedOut; }
 		catch { }
-		Vector3 cp = tk.go.transform.position;
+		Vector3 cp = clerk.go.transform.position;
 		if (dead || (cp - c.p).sqrMagnitude > 6.25f) // within 2.5 m of the counter
 		{
 			why = "Nobody at the till";
