@@ -147,14 +147,14 @@ namespace Breakwater
             // shop by name and check that it reports open.
             Util.R(Shops.Resolve());
             int sOk = 0, sN = 0;
-            foreach (var (name, normal, native) in Shops.All())
+            foreach (var (name, pos, native) in Shops.All())
             {
                 if (!native) { Util.R("INFO shop counter '" + name + "' has no native shop (by design or not found)"); continue; }
                 sN++;
                 try
                 {
                     PlayerSingleton<PlayerMovement>.Instance.Teleport(
-                        normal + Vector3.up * 0.3f, Quaternion.identity, true);
+                        pos + Vector3.up * 0.3f, Quaternion.identity, true);
                 }
                 catch { }
                 yield return Util.Wait(1.5f);
@@ -165,7 +165,7 @@ namespace Breakwater
                 if (sN <= 2) yield return Util.ScreenShot("shop-" + name.Replace(' ', '-'));
                 Shops.CloseAll();
                 yield return Util.Wait(0.8f);
-                Util.R((opened && isOpen ? "PASS" : "FAIL") + $" shop counter '{name}' at {Util.V(normal)}: native shop UI open={isOpen}, player on floor y {Player.Local.transform.position.y:F2}");
+                Util.R((opened && isOpen ? "PASS" : "FAIL") + $" shop counter '{name}' at {Util.V(pos)}: native shop UI open={isOpen}, player on floor y {Player.Local.transform.position.y:F2}");
                 if (opened && isOpen) sOk++;
             }
             // With no native shop at all the summary is FAIL, not a vacuous PASS.
@@ -225,19 +225,19 @@ namespace Breakwater
             // Graffiti on the first few walls.
             Util.R("natives: " + Natives.Report);
             int gN = 0;
-            foreach (var (n, at, n2) in Natives.Walls)
+            foreach (var (n, at, normal) in Natives.Walls)
             {
                 // Only the first three walls are visited.
                 if (++gN > 3) break;
                 // Stand 5 m out along the wall's normal, facing back at it.
-                Vector3 c = at + n2 * 5f;
+                Vector3 c = at + normal * 5f;
                 // Ground is searched from 3 m above to 5 m below. With no hit, the height of the
                 // point along the wall is kept.
                 if (Physics.Raycast(c + Vector3.up * 3f, Vector3.down, out var rh, 8f, Mask, QueryTriggerInteraction.Ignore))
                     c.y = rh.point.y + 0.05f;
                 try
                 {
-                    PlayerSingleton<PlayerMovement>.Instance.Teleport(c, Quaternion.LookRotation(-n2), true);
+                    PlayerSingleton<PlayerMovement>.Instance.Teleport(c, Quaternion.LookRotation(-normal), true);
                 }
                 catch { }
                 yield return Util.Wait(3f);
