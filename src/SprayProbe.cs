@@ -71,8 +71,8 @@ public static class SprayProbe
     /// </summary>
     public static IEnumerator Run()
     {
-        float dl = Time.realtimeSinceStartup;
-        while ((Island.Root == null || Island.Loading || !IslandNpcs.Ready) && Time.realtimeSinceStartup - dl < 400f) yield return Util.Wait(1f);
+        float t0 = Time.realtimeSinceStartup;
+        while ((Island.Root == null || Island.Loading || !IslandNpcs.Ready) && Time.realtimeSinceStartup - t0 < 400f) yield return Util.Wait(1f);
         yield return Util.Wait(2f);
 
         var gm = GraffitiManager.Instance;
