@@ -24,10 +24,10 @@ public static class GasMarts
     };
 
     //                       clerk name   grid  yaw
-    public static readonly System.Collections.Generic.List<(string who, int grid, int yaw)> Clerks = new();
+    public static readonly List<(string who, int grid, int yaw)> Clerks = new();
 
     public static readonly List<Mart> All = new();
-    static readonly System.Collections.Generic.Dictionary<int, float> siteY = new();
+    static readonly Dictionary<int, float> siteY = new();
     public static string Report = "gas marts not built";
 
     public class Mart
@@ -59,11 +59,11 @@ public static class GasMarts
     static bool shown = true;
     public static bool DrawsOff;
     /// One moved batch root per source batch root, for the renderers drawn from a moved root.
-    static readonly System.Collections.Generic.Dictionary<nint, Transform> roots = new();
+    static readonly Dictionary<nint, Transform> roots = new();
     /// Each mesh's vertex data, read once per source mesh instead of once per renderer.
-    static readonly System.Collections.Generic.Dictionary<nint,
+    static readonly Dictionary<nint,
         (Vector3[] v, Vector3[] n, Vector2[] uv, Vector4[] t)> arrays = new();
-    static readonly System.Collections.Generic.Dictionary<(int mesh, int sub), Mesh> cut = new();
+    static readonly Dictionary<(int mesh, int sub), Mesh> cut = new();
     static int extracted;
     static int rerooted;
 
