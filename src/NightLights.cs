@@ -359,7 +359,7 @@ namespace Breakwater
         }
 
         /// <summary>The indoor lamps.</summary>
-        public static System.Collections.Generic.IEnumerable<Light> IndoorLights()
+        public static IEnumerable<Light> IndoorLights()
         {
             // The bound check keeps a shorter indoor list from throwing.
             for (int i = 0; i < lights.Count; i++)
