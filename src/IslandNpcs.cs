@@ -91,7 +91,7 @@ namespace Breakwater
         /// </summary>
         public const int PoliceCount = 15;
         private const string HomeOffice = "bw.home.office";
-        private const int GroundMask = -526545;
+        internal const int GroundMask = -526545;
 
         private static GameObject root;
         private static bool built, spawned, placed, guest;

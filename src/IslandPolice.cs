@@ -309,7 +309,7 @@ public static partial class IslandPolice
             {
                 // A ray cast from y 60 and 120 m long finds surfaces between y 60 and y -60.
                 // Points with no hit are dropped from the route.
-                if (!Physics.Raycast(new Vector3(r.x, 60f, r.z), Vector3.down, out var fh, 120f, -526545, QueryTriggerInteraction.Ignore)) continue;
+                if (!Physics.Raycast(new Vector3(r.x, 60f, r.z), Vector3.down, out var fh, 120f, IslandNpcs.GroundMask, QueryTriggerInteraction.Ignore)) continue;
                 var at = fh.point.z > 300f ? IslandNpcs.OffRoad(fh.point) : fh.point;
                 if (NavMesh.SamplePosition(at, out var hit, 3f, NavMesh.AllAreas) && fh.point.z > -100f)
                     pts.Add(hit.position);
