@@ -414,9 +414,9 @@ namespace Breakwater
                     }
 
                 // The island's own people come first; the others are then added from their own files.
-                var olooks = new List<JsonElement>();
+                var looks = new List<JsonElement>();
                 foreach (JsonElement person in doc.RootElement.GetProperty("people").EnumerateArray())
-                    olooks.Add(person);
+                    looks.Add(person);
 
                 string xfile = Path.Combine(islandDir, "scamazon.json");
                 if (File.Exists(xfile))
@@ -425,7 +425,7 @@ namespace Breakwater
                     {
                         using JsonDocument xdoc = JsonDocument.Parse(File.ReadAllText(xfile));
                         foreach (JsonElement person in xdoc.RootElement.GetProperty("people").EnumerateArray())
-                            olooks.Add(person.Clone());
+                            looks.Add(person.Clone());
                         ScamazonStaff.Clear();
                         foreach (JsonElement s in xdoc.RootElement.GetProperty("staff").EnumerateArray())
                             ScamazonStaff.Add((s.GetProperty("name").GetString(),
@@ -453,7 +453,7 @@ namespace Breakwater
                         }
                         foreach (JsonElement person in gdoc.RootElement.GetProperty("people").EnumerateArray())
                         {
-                            olooks.Add(person.Clone());
+                            looks.Add(person.Clone());
                             Gang[person.GetProperty("name").GetString()] = person.GetProperty("gang").GetString();
                         }
                         GangBikes.Clear();
@@ -515,14 +515,14 @@ namespace Breakwater
                             Transform hand = Spot($"bw.visitor.yard.{k}", yard, hasY: true);
                             hand.rotation = Quaternion.LookRotation(doors[k].face);
 
-                            olooks.Add(mainland[k]);
+                            looks.Add(mainland[k]);
                         }
                         VisitorReport = $"visitors: {Math.Min(mainland.Count, doors.Count)} of {mainland.Count} mainland residents have a front door";
                     }
                     catch (Exception e) { BreakwaterMod.Log.Warning("visitors.json: " + e.Message); }
                 }
 
-                foreach (JsonElement look in olooks)
+                foreach (JsonElement look in looks)
                 {
                     var r = new Rec();
                     string name = look.GetProperty("name").GetString();
@@ -1935,8 +1935,8 @@ namespace Breakwater
 
             // A unit's own entrance, where one is known and on the navmesh.
             if (poi != "channel" && unitFronts.TryGetValue(poi, out var uf)
-                && NavMesh.SamplePosition(uf.outside, out var hrt, 1.5f, NavMesh.AllAreas))
-            { result = (hrt.position, uf.across, true); frontUnits++; }
+                && NavMesh.SamplePosition(uf.outside, out var entranceHit, 1.5f, NavMesh.AllAreas))
+            { result = (entranceHit.position, uf.across, true); frontUnits++; }
             // The building's own doors: a point just outside each one on its floor, the one
             // nearest the road winning.
             else if (buildings.TryGetValue(poi, out Bld o))
@@ -1977,7 +1977,7 @@ namespace Breakwater
                 {
                     // No door: the middle of whichever side of the building is nearest the road.
                     Vector2 mid = (o.lo + o.hi) * 0.5f;
-                    (Vector3 stand, Vector3 out_dir)[] ways = {
+                    (Vector3 stand, Vector3 outward)[] ways = {
                         (new Vector3(mid.x, ground, o.lo.y - 1.4f), Vector3.back),
                         (new Vector3(mid.x, ground, o.hi.y + 1.4f), Vector3.forward),
                         (new Vector3(o.lo.x - 1.4f, ground, mid.y), Vector3.left),
@@ -1988,7 +1988,7 @@ namespace Breakwater
                     {
                         if (!NavMesh.SamplePosition(w.stand, out var hit, 2.0f, NavMesh.AllAreas)) continue;
                         float d2 = RoadDist(hit.position);
-                        if (d2 < best) { best = d2; result = (hit.position, w.out_dir, true); }
+                        if (d2 < best) { best = d2; result = (hit.position, w.outward, true); }
                     }
                     if (result.Item3) frontSides++;
                 }
@@ -2236,7 +2236,7 @@ namespace Breakwater
             foreach (PoliceOfficer p in Officers)
             {
                 if (p == null) continue;
-                Vector3 w = ((Component)p).transform.position;
+                Vector3 w = p.transform.position;
                 if ((w - pe).sqrMagnitude < 90f * 90f) walkers.Add(w);
             }
             Doors.Passers(walkers);
