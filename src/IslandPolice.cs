@@ -117,18 +117,18 @@ public static partial class IslandPolice
             {
                 // This walks backwards because DestroyImmediate removes the child at once and
                 // shifts the later indices.
-                for (var gi = d.transform.childCount - 1; gi >= 0; gi--)
+                for (var i = d.transform.childCount - 1; i >= 0; i--)
                 {
-                    var c = d.transform.GetChild(gi);
+                    var c = d.transform.GetChild(i);
                     if (c.name != "AccessPoint") UnityEngine.Object.DestroyImmediate(c.gameObject);
                 }
                 foreach (var c in d.GetComponents<Collider>()) UnityEngine.Object.DestroyImmediate(c);
                 foreach (var c in d.GetComponents<Renderer>()) UnityEngine.Object.DestroyImmediate(c);
             }
             // the station's walls: its own interior shell and pieces
-            for (var gi = go.transform.childCount - 1; gi >= 0; gi--)
+            for (var i = go.transform.childCount - 1; i >= 0; i--)
             {
-                var c = go.transform.GetChild(gi);
+                var c = go.transform.GetChild(i);
                 if (!keepers.Contains(c)) UnityEngine.Object.DestroyImmediate(c.gameObject);
             }
             foreach (var comp in go.GetComponents<Component>())
@@ -136,7 +136,7 @@ public static partial class IslandPolice
                 if (comp == null) continue;
                 // Components are matched by their Il2Cpp type name, because these types have no
                 // managed wrapper here.
-                var t = ((Il2CppSystem.Object)comp).GetIl2CppType().Name;
+                var t = comp.GetIl2CppType().Name;
                 if (t == "LODGroup" || t == "OptimizedColliderGroup" || t == "MaterialTag")
                     UnityEngine.Object.DestroyImmediate(comp);
             }
