@@ -113,7 +113,7 @@ public static class BridgeTest
                 yield return Util.ScreenShot("visitor-on-bridge");
             }
             // Keep the clock from running far past the departure while the walk is still on.
-            if (Visitors.Minutes0() > v.leave + 600)
+            if (Visitors.NowMinutes() > v.leave + 600)
                 PeopleTest.Clock((v.leave + 30) / 60 * 100 + (v.leave + 30) % 60);
         }
         Util.R((v.st == Visitors.St.AtCafe ? "PASS" : "FAIL") +

@@ -56,7 +56,7 @@ public static class Visitors
     /// hhmm to minutes since midnight, e.g. 1430 gives 14 * 60 + 30 = 870.
     /// </summary>
     static int Minutes(int hhmm) => hhmm / 100 * 60 + hhmm % 100;
-    public static int Minutes0() => Minutes(Clock);
+    public static int NowMinutes() => Minutes(Clock);
     static int Day { get { try { return NetworkSingleton<TimeManager>.Instance.ElapsedDays; } catch { return 0; } } }
 
     /// <summary>Host: take mainland residents that have no place on the island, set where they stand.</summary>
