@@ -171,8 +171,8 @@ public static class PeopleTest
             else seenLook["o:" + clothes] = r.Name;
         }
         Util.R((twins.Length == 0 ? "PASS" : "FAIL") + $" no two of the {looks} island people look alike or wear the same clothes:" + (twins.Length == 0 ? " none" : twins.ToString()));
-        string surfaces = IslandNpcs.SurfaceCheck(out int naked, out int bottoms);
-        Util.R((naked == 0 && bottoms > 0 ? "PASS" : "FAIL") + " character surfaces: " + surfaces);
+        string surfaces = IslandNpcs.SurfaceCheck(out int problems, out int people);
+        Util.R((problems == 0 && people > 0 ? "PASS" : "FAIL") + " character surfaces: " + surfaces);
         Vector3 best = Vector3.zero; float bestd = float.MaxValue;
         var me = IL2.PlayerScripts.Player.Local.transform.position;
         foreach (var r in IslandNpcs.All)
