@@ -2,7 +2,6 @@ using System.Collections;
 using System.Linq;
 using System.Text;
 using UnityEngine;
-using IL2Cpp = Il2Cpp;
 using Object = UnityEngine.Object;
 
 namespace Breakwater;
@@ -26,7 +25,7 @@ public static class ActionProbe
         {
             var that = "?"; var handle = "?";
             try { var tg = e.GetPersistentTarget(i);
-                that = tg == null ? "null" : ((Il2CppSystem.Object)tg).GetIl2CppType().Name + ":" + tg.name; } catch { }
+                that = tg == null ? "null" : tg.GetIl2CppType().Name + ":" + tg.name; } catch { }
             try { handle = e.GetPersistentMethodName(i); } catch { }
             s.Append($"{that}.{handle}; ");
         }
@@ -52,11 +51,11 @@ public static class ActionProbe
         // Match an island NPC by pointer.
         var islandPtrs = new System.Collections.Generic.HashSet<System.IntPtr>();
         foreach (var r in IslandNpcs.All)
-            if (r.npc != null) islandPtrs.Add(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)r.npc).Pointer);
+            if (r.npc != null) islandPtrs.Add(r.npc.Pointer);
         foreach (var npc in Object.FindObjectsOfType<Il2CppScheduleOne.NPCs.NPC>(true))
         {
             if (npc == null) continue;
-            bool isIsland = islandPtrs.Contains(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)npc).Pointer);
+            bool isIsland = islandPtrs.Contains(npc.Pointer);
             if (!isIsland) foreign++;
             foreach (var act in npc.GetComponentsInChildren<Il2CppScheduleOne.NPCs.Schedules.NPCEvent_LocationBasedAction>(true))
             {
@@ -99,7 +98,7 @@ public static class ActionProbe
         {
             // FindObjectsOfTypeAll also returns inactive objects and loaded assets such as
             // prefabs, which is why each line carries its scene.
-            foreach (var f in Resources.FindObjectsOfTypeAll<IL2Cpp.FlockController>())
+            foreach (var f in Resources.FindObjectsOfTypeAll<Il2Cpp.FlockController>())
             {
                 if (f == null) continue;
                 var sb = new StringBuilder($"INFO flock '{f.name}' scene '{f.gameObject.scene.name}' path {Util.Path(f.transform)} at {Util.V(f.transform.position)} amount {f._childAmount} speed {f._minSpeed}-{f._maxSpeed} scale {f._minScale}-{f._maxScale} posSphere {f._positionSphere}/{f._positionSphereHeight}/{f._positionSphereDepth} spawnSphere {f._spawnSphere}");
@@ -112,7 +111,7 @@ public static class ActionProbe
                 sb.Append($" active children {f._roamers?.Count}");
                 Util.R(sb.ToString());
             }
-            foreach (var a in Resources.FindObjectsOfTypeAll<IL2Cpp.FlockChild>())
+            foreach (var a in Resources.FindObjectsOfTypeAll<Il2Cpp.FlockChild>())
                 if (a != null) Util.R($"INFO flock child '{a.name}' scene '{a.gameObject.scene.name}' path {Util.Path(a.transform)}");
             foreach (var m in Resources.FindObjectsOfTypeAll<Mesh>())
                 if (m != null && m.name.ToLowerInvariant().Contains("gull")) Util.R($"INFO mesh '{m.name}' verts {m.vertexCount}");
@@ -128,9 +127,9 @@ public static class ActionProbe
                 // Only quest instances in the scene named "Main" are logged, which drops prefab
                 // assets and other scenes.
                 if (q == null || q.gameObject.scene.name != "Main") continue;
-                var sb = new StringBuilder($"QUEST '{q.title}' class {((Il2CppSystem.Object)q).GetIl2CppType().FullName} guid {q.StaticGUID} entries {q.Entries?.Count} autostart {q.AutoStartFirstEntry} autocomplete {q.AutoCompleteOnAllEntriesComplete} icon {(q.IconPrefab != null ? q.IconPrefab.name : "null")} state {q.State}:");
+                var sb = new StringBuilder($"QUEST '{q.title}' class {q.GetIl2CppType().FullName} guid {q.StaticGUID} entries {q.Entries?.Count} autostart {q.AutoStartFirstEntry} autocomplete {q.AutoCompleteOnAllEntriesComplete} icon {(q.IconPrefab != null ? q.IconPrefab.name : "null")} state {q.State}:");
                 if (q.Entries != null) foreach (var e2 in q.Entries)
-                        if (e2 != null) sb.Append($" [{((Il2CppSystem.Object)e2).GetIl2CppType().Name} '{e2.EntryTitle}' autoPoI {e2.AutoCreatePoI} poi {(e2.PoILocation != null ? Util.V(e2.PoILocation.position) : "-")} autocomplete {e2.AutoComplete}]");
+                        if (e2 != null) sb.Append($" [{e2.GetIl2CppType().Name} '{e2.EntryTitle}' autoPoI {e2.AutoCreatePoI} poi {(e2.PoILocation != null ? Util.V(e2.PoILocation.position) : "-")} autocomplete {e2.AutoComplete}]");
                 var cs = new StringBuilder();
                 foreach (var c in q.GetComponents<Component>()) cs.Append(c.GetIl2CppType().Name + " ");
                 sb.Append(" components " + cs);
