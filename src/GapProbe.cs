@@ -166,8 +166,8 @@ public static class GapProbe
         // those steps cannot lose it.
         System.IO.File.WriteAllText(System.IO.Path.Combine(BreakwaterMod.Dir, "gap-probe.txt"), b.ToString());
 
-        // 2. Does committing a crime raise the police, here, and which station does one arrive from?
-        //    The Law Manager decides the station by the player's position and by the map's station.
+        // Does committing a crime raise the police, here, and which station does one arrive from?
+        // The Law Manager decides the station by the player's position and by the map's station.
         try
         {
             // Teleport first, then wait three seconds so the closest-station lookup sees the new
@@ -211,12 +211,12 @@ public static class GapProbe
         {
             // This restores the mainland station taken above, whether or not the report line
             // before it succeeds.
-            try { var map2 = Singleton<Map>.Instance; map2.PoliceStation = stolen; } catch {}
+            try { Singleton<Map>.Instance.PoliceStation = stolen; } catch {}
             // This clears the pursuit that the test Vandalism call raised.
             try { Player.Local.CrimeData.SetPursuitLevel(Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.None); } catch {}
         }
 
-        // 3. The contacts app as the player sees it on the phone.
+        // The contacts app as the player sees it on the phone.
         try
         {
             PlayerSingleton<Il2CppScheduleOne.UI.Phone.Phone>.Instance.SetIsOpen(true);
