@@ -271,10 +271,9 @@ public static class NpcProbe
                 copy.name = "BW npc " + copyId;
                 copyNpc = copy.GetComponent<NPC>();
                 // Give the copy its own copy of the data object, carrying the copy's id.
-                var dataOld = target._defaultNPCData;
                 // The data asset is instantiated so that the copy's id and name edits go to its
                 // own asset.
-                var dataCopy = UnityEngine.Object.Instantiate(dataOld);
+                var dataCopy = UnityEngine.Object.Instantiate(target._defaultNPCData);
                 dataCopy.name = "BW data " + copyId;
                 var oc = dataCopy.GetOriginalData();
                 oc.BasicInfo.ID = copyId;
