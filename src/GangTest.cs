@@ -133,9 +133,9 @@ public static class GangTest
         {
             PeopleTest.Clock(minutes);
             yield return Util.Wait(30f);
-            var colour = At("lowtide", m => $"bw.gang.mc.{place}.{Key(m)}", 3f, out var ok1, out var all1);
+            var misses = At("lowtide", m => $"bw.gang.mc.{place}.{Key(m)}", 3f, out var ok1, out var all1);
             // One straggler is allowed, but all seven must exist.
-            Util.R((ok1 >= all1 - 1 && all1 == 7 ? "PASS" : "FAIL") + $" Low Tide at the {label}: {ok1} of {all1} within 3 m{colour}");
+            Util.R((ok1 >= all1 - 1 && all1 == 7 ? "PASS" : "FAIL") + $" Low Tide at the {label}: {ok1} of {all1} within 3 m{misses}");
             // One man in the shot, for a look at the spot itself.
             IslandNpcs.Rec shot = null; foreach (var r in Gangs.Members("lowtide")) { shot = r; break; }
             if (shot != null && place != "club")
@@ -181,16 +181,16 @@ public static class GangTest
         // bribe paid, the Rats back off; a second unpaid sale; an attack; escape.
         PeopleTest.Clock(1200);
         yield return Util.Wait(35f);
-        IslandNpcs.Rec ratG = null; var lampA = IslandNpcs.SpotT("bw.gang.rats.A.0");
+        IslandNpcs.Rec rat = null; var lampA = IslandNpcs.SpotT("bw.gang.rats.A.0");
         // Takes the first Rat within 5 m of lamp A; without one, the demand, defence and robbery
         // checks are all skipped.
-        foreach (var r in Gangs.Members("rats")) if (lampA != null && (r.go.transform.position - lampA.position).magnitude < 5f) { ratG = r; break; }
-        if (ratG == null) { Util.R("FAIL no Rat at lamp A at 12:00"); yield break; }
-        var fwd = ratG.go.transform.forward; fwd.y = 0;
+        foreach (var r in Gangs.Members("rats")) if (lampA != null && (r.go.transform.position - lampA.position).magnitude < 5f) { rat = r; break; }
+        if (rat == null) { Util.R("FAIL no Rat at lamp A at 12:00"); yield break; }
+        var fwd = rat.go.transform.forward; fwd.y = 0;
         fwd = fwd.sqrMagnitude > 0.01f ? fwd.normalized : Vector3.forward;
         // 4 m ahead of the Rat along its flat facing, so the sale happens in front of it.
-        var spot = ratG.go.transform.position + fwd * 4f;
-        Tp(spot + Vector3.up * 0.1f, ratG.go.transform.position);      // in front of the Rat
+        var spot = rat.go.transform.position + fwd * 4f;
+        Tp(spot + Vector3.up * 0.1f, rat.go.transform.position);      // in front of the Rat
         yield return Util.Wait(2f);
         // Cash for the bribe, then a sale in front of the Rat.
         try { NetworkSingleton<MoneyManager>.Instance.ChangeCashBalance(2000f, false, false); } catch { }
@@ -203,12 +203,12 @@ public static class GangTest
         var bribePaid = Gangs.PayBribe(1, 0);
         var cash1 = NetworkSingleton<MoneyManager>.Instance.cashBalance;
         // The cash must drop by $350 within $1, for example 2000 to 1650.
-        Util.R((seen && bribePaid && Gangs.State == Gangs.Phase.Idle && Mathf.Abs((cash0 - cash1) - 350f) < 1f ? "PASS" : "FAIL") + $" witnessed sale + $350 bribe that works: seen by {ratG.Name} {seen}, backed off {bribePaid}, cash {cash0:N0} -> {cash1:N0}; {Gangs.Incident}");
+        Util.R((seen && bribePaid && Gangs.State == Gangs.Phase.Idle && Mathf.Abs((cash0 - cash1) - 350f) < 1f ? "PASS" : "FAIL") + $" witnessed sale + $350 bribe that works: seen by {rat.Name} {seen}, backed off {bribePaid}, cash {cash0:N0} -> {cash1:N0}; {Gangs.Incident}");
         // With the bribe paid, the next sale passes unseen.
         Util.R((!Gangs.Sale(Player.Local.transform.position) ? "PASS" : "FAIL") + $" after a paid bribe the Rats leave the next sale alone (6 hours)");
         // And an unpaid sale, witnessed then not bought off: the attack comes.
         Gangs.ResetQuiet();
-        Tp(spot + Vector3.up * 0.1f, ratG.go.transform.position);
+        Tp(spot + Vector3.up * 0.1f, rat.go.transform.position);
         yield return Util.Wait(1.5f);
         var seen2 = Gangs.Sale(Player.Local.transform.position);
         // The 5 s grace plus 1.5 s margin.
@@ -224,9 +224,9 @@ public static class GangTest
         foreach (var r in Gangs.Members("rats"))
         {
             var dist = (r.go.transform.position - Player.Local.transform.position).magnitude;
-            string nameC = "?"; try { nameC = r.npc.Behaviour.activeBehaviour?.Name ?? "none"; } catch { }
-            if (nameC.Contains("Combat")) inCombat++;
-            moving.Append($" [{r.Name} {start[r.Name]:F0}->{dist:F0} m, {nameC}]");
+            string doing = "?"; try { doing = r.npc.Behaviour.activeBehaviour?.Name ?? "none"; } catch { }
+            if (doing.Contains("Combat")) inCombat++;
+            moving.Append($" [{r.Name} {start[r.Name]:F0}->{dist:F0} m, {doing}]");
         }
         Util.R((inCombat >= 1 ? "PASS" : "FAIL") + $" Rats in the game's combat: {inCombat} (at most 5);{moving}");
         var alive = true; try { alive = Player.Local.Health.IsAlive; } catch { }
@@ -234,7 +234,7 @@ public static class GangTest
         {
             // 70 m beyond the stand spot, directly away from the Rat, then snapped to the navmesh
             // within 10 m when possible.
-            var far = spot + (spot - ratG.go.transform.position).normalized * 70f;
+            var far = spot + (spot - rat.go.transform.position).normalized * 70f;
             if (NavMesh.SamplePosition(far, out var nh, 10f, NavMesh.AllAreas)) far = nh.position;
             // The player is put back every second for 24 s. This holds the position if pushed and
             // gives 4 s beyond the 20 s needed.
