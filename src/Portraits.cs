@@ -30,9 +30,9 @@ public static class Portraits
         try
         {
             var key = Key(r);
-            var ff = Path.Combine(Dir, key + ".far.png");
-            var fm = Path.Combine(Dir, key + ".mug.png");
-            if (!File.Exists(ff) || !File.Exists(fm)) return false;
+            var farFile = Path.Combine(Dir, key + ".far.png");
+            var mugFile = Path.Combine(Dir, key + ".mug.png");
+            if (!File.Exists(farFile) || !File.Exists(mugFile)) return false;
             /* the look is the content hash: any other file for this id is from a
                look that has since changed. The superseded files are pruned here, so
                the cache does not grow a file per look ever seen. */
@@ -44,10 +44,10 @@ public static class Portraits
             catch { }
             // The 2x2 size is only a start; LoadImage resizes the texture to the PNG.
             far = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!ImageConversion.LoadImage(far, File.ReadAllBytes(ff))) { Object.Destroy(far); far = null; return false; }
+            if (!ImageConversion.LoadImage(far, File.ReadAllBytes(farFile))) { Object.Destroy(far); far = null; return false; }
             far.name = "BW far " + r.id; far.filterMode = FilterMode.Bilinear; far.wrapMode = TextureWrapMode.Clamp;
             var mt = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!ImageConversion.LoadImage(mt, File.ReadAllBytes(fm))) { Object.Destroy(mt); Object.Destroy(far); far = null; return false; }
+            if (!ImageConversion.LoadImage(mt, File.ReadAllBytes(mugFile))) { Object.Destroy(mt); Object.Destroy(far); far = null; return false; }
             mt.name = "BW mugshot " + r.id; mt.wrapMode = TextureWrapMode.Clamp;
             mug = Sprite.Create(mt, new Rect(0, 0, mt.width, mt.height), new Vector2(0.5f, 0.5f), 100f); mug.name = "BW mugshot " + r.id;
             return true;
