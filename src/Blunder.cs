@@ -210,15 +210,15 @@ public class BlunderFlat
         var byDay = new SortedDictionary<int, float>();
         // Tranches with the same maturity day merge. Only three slots survive the flat form.
         foreach (var t in m.pending) { byDay.TryGetValue(t.matures, out float cur); byDay[t.matures] = cur + t.add; }
-        int i0 = 0;
+        int slot = 0;
         foreach (var kv in byDay)
         {
             // The first two maturities keep their day. Every later one is summed into the third
             // slot under the latest of their days, so some growth arrives later after a reload.
-            if (i0 == 0) { f.p0add = kv.Value; f.p0mat = kv.Key; }
-            else if (i0 == 1) { f.p1add = kv.Value; f.p1mat = kv.Key; }
+            if (slot == 0) { f.p0add = kv.Value; f.p0mat = kv.Key; }
+            else if (slot == 1) { f.p1add = kv.Value; f.p1mat = kv.Key; }
             else { f.p2add += kv.Value; f.p2mat = Math.Max(f.p2mat, kv.Key); }
-            i0++;
+            slot++;
         }
         // ops in flight: the first four
         for (int i = 0; i < Math.Min(4, m.ops.Count); i++)
@@ -320,7 +320,7 @@ public static class Blunder
         }
         catch (Exception ex) { BreakwaterMod.Log.Warning("blunder terminal: " + ex.Message); }
 
-        try { Business? b0 = Biz; if (b0 != null) BlunderTerminal.Build(b0); }
+        try { Business? b = Biz; if (b != null) BlunderTerminal.Build(b); }
         catch (Exception ex) { BreakwaterMod.Log.Error("blunder terminal: " + ex); }
 
         Report = "blunder: office ready; " + BlunderTerminal.Report;
@@ -406,27 +406,27 @@ public static class Blunder
             // Runs first so M belongs to the loaded world before the ownership checks below use
             // it.
             LoadState();
-            Business? poll = Biz;
+            Business? biz = Biz;
             bool loaded = false;
             try { loaded = Singleton<LoadManager>.Instance.IsGameLoaded; } catch { }
-            if (Coop.IsHost && loaded && poll != null && !poll.IsOwned && M != null && loadedKey != null)
+            if (Coop.IsHost && loaded && biz != null && !biz.IsOwned && M != null && loadedKey != null)
             {
                 // the save does not own the office: the record is stale
                 BreakwaterMod.Log.Msg("blunder: the office is not owned in this save - company record dropped");
                 M = null!;
             }
-            if (Coop.IsHost && loaded && poll != null && poll.IsOwned && M == null && loadedKey != null)
+            if (Coop.IsHost && loaded && biz != null && biz.IsOwned && M == null && loadedKey != null)
             {
                 // owned but no record yet: the company starts today at level 1
                 M = new BlunderModel { purchaseDay = Today, lastPaidDay = Today };
                 Notify("Blunder Misfits Paper Company", "The branch is yours. Paper sales pay out every morning.");
             }
-            if (M != null && poll != null && Coop.IsHost)
+            if (M != null && biz != null && Coop.IsHost)
             {
                 // Written only when it differs by more than 0.5, so the game's value is not reset
                 // every poll.
-                if (Mathf.Abs(poll.LaunderCapacity - M.LaunderCap) > 0.5f) poll.LaunderCapacity = M.LaunderCap;
-                TrackOperations(poll);
+                if (Mathf.Abs(biz.LaunderCapacity - M.LaunderCap) > 0.5f) biz.LaunderCapacity = M.LaunderCap;
+                TrackOperations(biz);
                 // Pays once the clock reaches 700 on a new day. If more than one day is owed, it
                 // pays at once.
                 if (Today > M.lastPaidDay && (ClockTime >= 700 || Today > M.lastPaidDay + 1)) PayDays();
