@@ -166,9 +166,9 @@ public static class BlunderTerminal
         foreach (var t in m.pending) sb.Append($"+${t.add:N0} a week of revenue on day {t.matures}\n");
         sb.Append($"Spent on operations so far ${m.totalGrowth:N0}");
         operations.text = sb.ToString();
-        var st = new System.Text.StringBuilder($"{m.Staff} staff\n");
-        for (int lv = 0; lv < m.Level; lv++) st.Append(string.Join(", ", BlunderModel.Hires[lv])).Append('\n');
-        staff.text = st.ToString();
+        var roster = new System.Text.StringBuilder($"{m.Staff} staff\n");
+        for (int lv = 0; lv < m.Level; lv++) roster.Append(string.Join(", ", BlunderModel.Hires[lv])).Append('\n');
+        staff.text = roster.ToString();
     }
 
     public static void Update()
