@@ -40,10 +40,10 @@ public static class BlunderTest
         Util.R(Blunder.Report);
         // Phase 2 runs only its reload check and skips all of phase 1.
         if (Phase == "2") { yield return Phase2(); yield break; }
-        int items, ber;
-        string net = Graffiti.NetCheck(out items, out ber);
-        // Passes only when at least one item was checked and ber equals items.
-        Util.R(((items > 0 && ber == items) ? Pass : Fail) + " " + net);
+        int items, whole;
+        string net = Graffiti.NetCheck(out items, out whole);
+        // Passes only when at least one item was checked and every one of them is whole.
+        Util.R(((items > 0 && whole == items) ? Pass : Fail) + " " + net);
         ModelCheck();
         yield return InGame();
     }
@@ -68,13 +68,13 @@ public static class BlunderTest
             // one level a week from day 14.
             if (lvl[lv] == 0 && lv > 1) lvl[lv] = d + 1;
         }
-        var whose = new System.Text.StringBuilder();
+        var payouts = new System.Text.StringBuilder();
         float wsum = 0f;
-        for (int w = 1; w <= 8; w++) { wsum += growth[w]; whose.Append($" w{w} ${growth[w]:N0}"); }
+        for (int w = 1; w <= 8; w++) { wsum += growth[w]; payouts.Append($" w{w} ${growth[w]:N0}"); }
         bool steps = lvl[2] == 14 && lvl[3] == 21 && lvl[4] == 28 && lvl[5] == 35 && lvl[6] == 42;
         bool funded = Mathf.Abs(spent - 40000f) < 1f && Mathf.Abs(m.revenue - 100000f) < 1f;
         Util.R((steps && funded ? Pass : Fail)
-            + $" company model fully funded: level days 2:{lvl[2]} 3:{lvl[3]} 4:{lvl[4]} 5:{lvl[5]} 6:{lvl[6]} (plan 14/21/28/35/42), growth spent ${spent:N0} (plan $40,000), revenue ${m.revenue:N0}/week; payouts{whose}; 8 weeks ${wsum:N0} (plan $176,000); invested $165,000");
+            + $" company model fully funded: level days 2:{lvl[2]} 3:{lvl[3]} 4:{lvl[4]} 5:{lvl[5]} 6:{lvl[6]} (plan 14/21/28/35/42), growth spent ${spent:N0} (plan $40,000), revenue ${m.revenue:N0}/week; payouts{payouts}; 8 weeks ${wsum:N0} (plan $176,000); invested $165,000");
 
         // Unfunded: a long run comes out level 1, paying $1,143 a day: $8,000 a week.
         var u = new BlunderModel { purchaseDay = 0, lastPaidDay = 0 };
@@ -104,12 +104,12 @@ public static class BlunderTest
         var realtor = PropertyTest.Realtor();
         // The $1,000 margin above the price keeps the purchase from failing on a balance that
         // exactly meets it.
-        float real = prop.price + 1000f;
+        float budget = prop.price + 1000f;
         float have = PropertyTest.Balance();
-        if (have < real)
+        if (have < budget)
         {
             // Only when the account falls short of the price and a margin.
-            try { NetworkSingleton<MoneyManager>.Instance.CreateOnlineTransaction("Breakwater test funds", real - have, 1f, "autotest"); }
+            try { NetworkSingleton<MoneyManager>.Instance.CreateOnlineTransaction("Breakwater test funds", budget - have, 1f, "autotest"); }
             catch { }
         }
         yield return Util.Wait(1.5f);
@@ -231,7 +231,7 @@ public static class BlunderTest
         // ------------------------------------------------------- the staff ---
         PeopleTest.Clock(1100);
         yield return Util.Wait(4f);
-        int secretary = IslandNpcs.StaffIn;
+        int atLevel1 = IslandNpcs.StaffIn;
         float revenue0 = m.revenue;
         // Forces the fully funded level 6 by setting revenue directly; the real value is put back
         // before saving, so the save holds the funded revenue only if that restore is skipped.
@@ -240,7 +240,7 @@ public static class BlunderTest
         int funded = IslandNpcs.StaffIn;
         int seated = IslandNpcs.Count("office", IslandNpcs.Seated);
         // Level 1 should bring 2 staff in, level 6 should bring 14.
-        Util.R((secretary == 2 && funded == 14 ? Pass : Fail) + $" staff in the office: level 1 {secretary} (plan 2), level 6 {funded} (plan 14)");
+        Util.R((atLevel1 == 2 && funded == 14 ? Pass : Fail) + $" staff in the office: level 1 {atLevel1} (plan 2), level 6 {funded} (plan 14)");
         Util.R((seated >= 10 ? Pass : Fail) + $" staff sitting at their desks at 11:00: {seated} of 13 desks");
         Util.R("INFO seat heights above the floor (chair seat 0.47):" + IslandNpcs.HipHeights());
         // The floating-NPC audit: a figure with its feet on the floor has its hip and
@@ -256,16 +256,16 @@ public static class BlunderTest
         if (desks > 0) bullpen /= desks;
         try { prop.sw?.SwitchOn(); } catch { }
         // Two level views: the bullpen from behind, and reception from in front of its desk.
-        float δ = IslandNpcs.SeatYaw("Penny Beasley") * Mathf.Deg2Rad;
+        float yaw = IslandNpcs.SeatYaw("Penny Beasley") * Mathf.Deg2Rad;
         // Horizontal unit vector along the reception seat's yaw; the camera stands 1.9 m out along
         // it.
-        var castEast = new Vector3(Mathf.Cos(δ), 0f, Mathf.Sin(δ));
-        var toReception = IslandNpcs.SeatOf("Penny Beasley");
+        var seatDir = new Vector3(Mathf.Cos(yaw), 0f, Mathf.Sin(yaw));
+        var reception = IslandNpcs.SeatOf("Penny Beasley");
         foreach (var cam in new[] {
             ("blunder-staff-bullpen", bullpen + new Vector3(-4.5f, 0.05f, 2.5f)),
-            ("blunder-staff-reception", toReception + castEast * 1.9f + Vector3.up * 0.05f) })
+            ("blunder-staff-reception", reception + seatDir * 1.9f + Vector3.up * 0.05f) })
         {
-            var to = (cam.Item1.EndsWith("bullpen") ? bullpen : toReception) - cam.Item2;
+            var to = (cam.Item1.EndsWith("bullpen") ? bullpen : reception) - cam.Item2;
             // Flattened so the view is level whatever the height difference.
             to.y = 0f;
             try { PlayerSingleton<PlayerMovement>.Instance.Teleport(cam.Item2, Quaternion.LookRotation(to.normalized)); }
@@ -310,13 +310,13 @@ public static class BlunderTest
             yield return Util.Wait(0.5f);
         yield return Util.Wait(2f);
         string folder = Singleton<LoadManager>.Instance.LoadedGameFolderPath;
-        string doc = System.IO.Path.Combine(folder, "Variables.json");
+        string path = System.IO.Path.Combine(folder, "Variables.json");
         // A missing file gives empty text, so kept is false and the check fails.
-        string all = System.IO.File.Exists(doc) ? System.IO.File.ReadAllText(doc) : "";
+        string all = System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path) : "";
         bool kept = all.Contains("Breakwater_BM_revenue") && all.Contains("Breakwater_BM_p0add");
         // The file must also have been written in the last 60 seconds, so a record left by an
         // earlier save does not pass.
-        Util.R((kept && (System.DateTime.Now - System.IO.File.GetLastWriteTime(doc)).TotalSeconds < 60 ? Pass : Fail)
+        Util.R((kept && (System.DateTime.Now - System.IO.File.GetLastWriteTime(path)).TotalSeconds < 60 ? Pass : Fail)
             + $" company saved in the game's own save (Variables.json has the Blunder Misfits record: {kept})");
         Blunder.DayOffset = 0;
 
@@ -326,11 +326,11 @@ public static class BlunderTest
     {
         // The reloaded company must match what phase 1 left in the save.
         yield return Util.Wait(3f);
-        var prop = Properties.Find("channel")?.prop?.TryCast<Business>();
+        var biz = Properties.Find("channel")?.prop?.TryCast<Business>();
         var m = Blunder.M;
         // The reloaded record must match phase 1: about $714 of growth, one pending tranche, paid
         // through the day after purchase, and the $6,600 capacity.
-        Util.R((prop != null && prop.IsOwned && m != null && m.totalGrowth > 700f && m.pending.Count == 1 && m.lastPaidDay == m.purchaseDay + 1 && Mathf.Abs(prop.LaunderCapacity - 6600f) < 1f ? Pass : Fail)
-            + $" after a fresh start: owned {prop?.IsOwned}, level {m?.Level}, growth spent ${m?.totalGrowth:N2}, tranches {m?.pending.Count}, paid up to day {m?.lastPaidDay}, capacity ${prop?.LaunderCapacity:N0}");
+        Util.R((biz != null && biz.IsOwned && m != null && m.totalGrowth > 700f && m.pending.Count == 1 && m.lastPaidDay == m.purchaseDay + 1 && Mathf.Abs(biz.LaunderCapacity - 6600f) < 1f ? Pass : Fail)
+            + $" after a fresh start: owned {biz?.IsOwned}, level {m?.Level}, growth spent ${m?.totalGrowth:N2}, tranches {m?.pending.Count}, paid up to day {m?.lastPaidDay}, capacity ${biz?.LaunderCapacity:N0}");
     }
 }
