@@ -36,14 +36,14 @@ public static class LaunderProbe
         // cannot flood the log.
         if (n++ > 260) return;
         var rect = t.GetComponent<RectTransform>();
-        string rin = rect != null
+        string rectInfo = rect != null
             ? $" rect {rect.rect.width:F0}x{rect.rect.height:F0} anchors ({rect.anchorMin.x:F2},{rect.anchorMin.y:F2})-({rect.anchorMax.x:F2},{rect.anchorMax.y:F2}) pos ({rect.anchoredPosition.x:F0},{rect.anchoredPosition.y:F0})"
             : "";
         var text = t.GetComponent<TextMeshProUGUI>();
         // Newlines become " | " so each node stays on one log line.
-        string tin = text != null ? $" text '{(text.text ?? "").Replace("\n", " | ")}' size {text.fontSize:F0} col {text.color}" : "";
+        string textInfo = text != null ? $" text '{(text.text ?? "").Replace("\n", " | ")}' size {text.fontSize:F0} col {text.color}" : "";
         var image = t.GetComponent<Image>();
-        string iin = image != null ? $" image {(image.sprite != null ? image.sprite.name : "-")} col {image.color}" : "";
+        string imageInfo = image != null ? $" image {(image.sprite != null ? image.sprite.name : "-")} col {image.color}" : "";
         // Positions are taken relative to the station root, so readings do not depend on where the
         // prefab sits in the world.
         var r = rel.InverseTransformPoint(t.position);
@@ -52,7 +52,7 @@ public static class LaunderProbe
           .Append(" [").Append(Comps(t.gameObject)).Append("]")
           .Append(t.gameObject.activeSelf ? "" : " (inactive)")
           .Append($" rel ({r.x:F3},{r.y:F3},{r.z:F3}) scale {t.lossyScale.x:F4}")
-          .Append(rin).Append(tin).Append(iin).Append('\n');
+          .Append(rectInfo).Append(textInfo).Append(imageInfo).Append('\n');
         // Children below depth max are not listed at all.
         if (depth < max)
             for (int i = 0; i < t.childCount; i++)
@@ -77,11 +77,11 @@ public static class LaunderProbe
         Util.R("TREE station prefab (positions relative to the station root):\n" + sb);
         if (li.canvas != null)
         {
-            var crt = li.canvas.GetComponent<RectTransform>();
+            var canvasRect = li.canvas.GetComponent<RectTransform>();
             // GetWorldCorners fills exactly four entries: bottom-left, top-left, top-right,
             // bottom-right.
             var corners = new Il2CppStructArray<Vector3>(4);
-            crt.GetWorldCorners(corners);
+            canvasRect.GetWorldCorners(corners);
             var t = station.transform;
             Util.R($"canvas world corners rel: {Util.V(t.InverseTransformPoint(corners[0]))} {Util.V(t.InverseTransformPoint(corners[1]))} {Util.V(t.InverseTransformPoint(corners[2]))} {Util.V(t.InverseTransformPoint(corners[3]))}; canvas forward rel {Util.V(t.InverseTransformDirection(li.canvas.transform.forward))}");
         }
