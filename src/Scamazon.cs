@@ -124,8 +124,8 @@ public class ScamazonModel
             {
                 // Development only moves on paid mornings, and never past the daily limit or the
                 // cost still open; whatever is left stays in devPool for later stages.
-                float mv = Mathf.Min(devPool, DailyDevLimit, StageCostNow - devFunded);
-                if (mv > 0) { devPool -= mv; devFunded += mv; totalDev += mv; }
+                float funding = Mathf.Min(devPool, DailyDevLimit, StageCostNow - devFunded);
+                if (funding > 0) { devPool -= funding; devFunded += funding; totalDev += funding; }
             }
             if (workedYesterday || ScamazonModel.CountAllPaidDays && staffedToday) serviceDays++;
             // At most one level per day. devFunded and serviceDays restart at zero, and the day
@@ -201,7 +201,7 @@ public static class Scamazon
         }
         catch (Exception e) { BreakwaterMod.Log.Warning("scamazon anchors: " + e.Message); }
         try { var b = Biz; if (b != null) ScamazonTerminal.Build(b); } catch (Exception e) { BreakwaterMod.Log.Error("scamazon terminal: " + e); }
-        try { ScamazonShop.Docks_Setup(unit, garage, depot); } catch (Exception e) { BreakwaterMod.Log.Error("scamazon docks: " + e); }
+        try { ScamazonShop.SetupDocks(unit, garage, depot); } catch (Exception e) { BreakwaterMod.Log.Error("scamazon docks: " + e); }
         Report = $"scamazon: company '{unit.name}' ({unit.code}) for ${unit.price:N0}; garage anchors {garage.Count}, warehouse anchors {depot.Count}, staff {IslandNpcs.ScamazonStaff.Count}, wages L1 ${ScamazonModel.WageTable(1):N0} L4 ${ScamazonModel.WageTable(4):N0}; {ScamazonTerminal.Report}";
         BreakwaterMod.Log.Msg(Report);
     }
@@ -413,16 +413,16 @@ public static class Scamazon
     public static bool Hired(int level) => M != null && M.level >= level;
 
     // Spot at a post; k spreads several workers at the same post
-    public static (Vector3 pos, Vector3 ret) Post(string post, int k)   // (pos, facing)
+    public static (Vector3 pos, Vector3 facing) Post(string post, int k)   // (pos, facing)
     {
         bool w = AtWarehouse;
         var map = w ? depot : garage;
         Vector3 pos;
-        var ret = Vector3.forward;   // the direction the staffer faces
+        var facing = Vector3.forward;   // the direction the staffer faces
         if (post == "desk")
         {
-            if (w && depot.TryGetValue("dispatch_desk", out var dp)) { pos = dp.pos; ret = Util.FromBlender(new Vector3(0, 1, 0)); }
-            else { pos = Util.FromBlender(new Vector3(-58.55f, 391.75f, -3.45f)); ret = Util.FromBlender(new Vector3(0, -1, 0)); }   // garage: front of the workbench desk
+            if (w && depot.TryGetValue("dispatch_desk", out var dp)) { pos = dp.pos; facing = Util.FromBlender(new Vector3(0, 1, 0)); }
+            else { pos = Util.FromBlender(new Vector3(-58.55f, 391.75f, -3.45f)); facing = Util.FromBlender(new Vector3(0, -1, 0)); }   // garage: front of the workbench desk
         }
         else if (post == "locker")
             pos = map.TryGetValue("cash_locker", out var lk) ? lk.pos : map.TryGetValue("packing_station", out var ps) ? ps.pos : Vector3.zero;
@@ -434,13 +434,13 @@ public static class Scamazon
             pos = map.TryGetValue(a, out var d) ? d.pos : Vector3.zero;
         }
         // A zero position means no anchor was found; callers skip it.
-        if (pos == Vector3.zero) return (pos, ret);
+        if (pos == Vector3.zero) return (pos, facing);
         // Each extra worker is set 0.9 m out, turned 137° further round: k=1 at 137°, k=2 at 274°.
         // The first worker stands on the spot.
         pos += Quaternion.Euler(0, 137f * k, 0) * Vector3.forward * (k == 0 ? 0f : 0.9f);   // spread the workers a little apart
         // Snaps to the navmesh within 1.5 m; if none is found, the raw point is kept.
         if (UnityEngine.AI.NavMesh.SamplePosition(pos, out var h, 1.5f, UnityEngine.AI.NavMesh.AllAreas)) pos = h.position;
-        return (pos, ret);
+        return (pos, facing);
     }
 
     // Posts the staff NPCs at their work spots or at home, once per level and payroll state.
@@ -468,7 +468,7 @@ public static class Scamazon
             {
                 // The running count per post gives each worker its own spread index.
                 int n = used.TryGetValue(s.post, out var c) ? c : 0; used[s.post] = n + 1;
-                var pr = Post(s.post, n); pos = pr.pos; face = pr.ret; where = (AtWarehouse ? "warehouse " : "garage ") + s.post;
+                var pr = Post(s.post, n); pos = pr.pos; face = pr.facing; where = (AtWarehouse ? "warehouse " : "garage ") + s.post;
             }
             else
             {

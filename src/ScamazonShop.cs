@@ -62,7 +62,7 @@ public static partial class ScamazonShop
         var sb = new System.Text.StringBuilder();
 
         ShopInterface dan = null;
-        var ourdan = new System.Collections.Generic.List<ShopInterface>();
+        var danAndHank = new System.Collections.Generic.List<ShopInterface>();
         var others = new System.Collections.Generic.List<(string supplier, ShopInterface shop)>();
         foreach (var s in Resources.FindObjectsOfTypeAll<ShopInterface>())
         {
@@ -71,7 +71,7 @@ public static partial class ScamazonShop
             bool deliveries = s.DeliveryVehicle != null;
             // If several shops match, the last one found is copied.
             if (nm.Contains("Dan") && deliveries) dan = s;
-            if (deliveries && (nm.Contains("Dan") || nm.Contains("Hank"))) ourdan.Add(s);
+            if (deliveries && (nm.Contains("Dan") || nm.Contains("Hank"))) danAndHank.Add(s);
         }
         // the other shops the world has: the suppliers have theirs.
         // Everything they sell goes on Scamazon's shelves.
@@ -99,7 +99,7 @@ public static partial class ScamazonShop
         shop.ShopDescription = "Everything you can already buy, delivered. Plus 5%.";
         // One pack is passed by ref through every shop, so its seen set spans them all.
         var pack = new Pack { list = new Il2CppSystem.Collections.Generic.List<ShopListing>(), seen = new System.Collections.Generic.HashSet<string>() };
-        foreach (var d in ourdan)
+        foreach (var d in danAndHank)
             foreach (var l in d.Listings)
                 try { Add(l, LegalVar, false, ref pack); } catch { }
         // every entry the other shops have, each under its own supplier's variable
@@ -209,7 +209,7 @@ public static partial class ScamazonShop
     /// property and set as its LoadingDocks. A property that already has docks
     /// keeps them.
     /// </summary>
-    public static void Docks_Setup(Breakwater.Properties.Unit unit,
+    public static void SetupDocks(Breakwater.Properties.Unit unit,
         System.Collections.Generic.Dictionary<string, (UnityEngine.Vector3 pos, float yawDeg)> garage,
         System.Collections.Generic.Dictionary<string, (UnityEngine.Vector3 pos, float yawDeg)> depot)
     {
@@ -489,7 +489,7 @@ public static partial class ScamazonShop
         foreach (var g in madeDocks)
             if (g != null)
             {
-                // The property lets go of the copies, so a later Docks_Setup makes new ones.
+                // The property lets go of the copies, so a later SetupDocks makes new ones.
                 var np = g.GetComponent<Il2CppScheduleOne.Delivery.LoadingDock>()?.ParentProperty;
                 if (np != null) np.LoadingDocks = new Il2CppReferenceArray<Il2CppScheduleOne.Delivery.LoadingDock>(0);
                 UnityEngine.Object.Destroy(g);
