@@ -302,15 +302,15 @@ namespace Breakwater
 
             PeopleTest.Clock(1400);   // 14:00
             yield return Util.Wait(25f);
-            int deliveryUsers = 0;
-            var deliveryWhere = new StringBuilder();
+            int atPosts = 0;
+            var posts = new StringBuilder();
             foreach (var who in new[] { "Geoff Bozos", "Ellis Quay", "Fran Lyle", "Joss Flint", "Toby Nash" })
             {
                 var ok = Near(who, 3.5f, out var where);
-                if (ok) deliveryUsers++;
-                deliveryWhere.Append($" {where}");
+                if (ok) atPosts++;
+                posts.Append($" {where}");
             }
-            Util.R((deliveryUsers == 5 ? "PASS" : "FAIL") + $" level 3 crew at the warehouse at 14:00 ({deliveryUsers} of 5 at their posts):{deliveryWhere}");
+            Util.R((atPosts == 5 ? "PASS" : "FAIL") + $" level 3 crew at the warehouse at 14:00 ({atPosts} of 5 at their posts):{posts}");
 
             // The warehouse desk and the docks.
             var deskGeoff = Util.FromBlender(new Vector3(-104.5f, 321f, -3.3f));
@@ -326,7 +326,7 @@ namespace Breakwater
             m.payroll = 0f;
             Scamazon.DayOffset++;
             yield return Util.Wait(5f);
-            var deskNow = Scamazon.Post("desk", 0).Item1;
+            var deskNow = Scamazon.Post("desk", 0).pos;
             var geoffNow = Scamazon.SpotOf("Geoff Bozos");
             // A spot more than 20 m from the desk post counts as sent home.
             bool atHome = (geoffNow - deskNow).magnitude > 20f;
@@ -357,11 +357,10 @@ namespace Breakwater
         static IEnumerator Delivery(ScamazonModel m)
         {
             var dm = NetworkSingleton<DeliveryManager>.Instance;
-            var biz = Properties.Find("procurement")?.prop?.TryCast<Business>();
 
             // One stack: the courier, not a van.
             Util.Consignment(Scamazon.ConsignmentSmall);
-            var small = Courier.Try();
+            Courier.Try();
             yield return CourierRide(m, dm);
         }
 
@@ -371,14 +370,14 @@ namespace Breakwater
             Util.R((Courier.Busy && m.courier == 1 ? "PASS" : "FAIL") + $" a one-stack order is the courier's: {Courier.RiderName} rides it in ({Courier.State}, record {m.courier}); {Courier.RideReport}; {Courier.Last}");
             if (!Courier.Busy) yield break;
             // No van seen while the courier brings the order in.
-            bool noVan = false;
+            bool vanSeen = false;
             try
             {
                 foreach (var del in dm.Deliveries)
-                    if (del != null && del.StoreName == "Scamazon" && del.ActiveVehicle != null && del.ActiveVehicle.Vehicle.IsVisible) noVan = true;
+                    if (del != null && del.StoreName == "Scamazon" && del.ActiveVehicle != null && del.ActiveVehicle.Vehicle.IsVisible) vanSeen = true;
             }
             catch { }
-            Util.R((!noVan ? "PASS" : "FAIL") + $" the delivery van is not seen while the courier brings the order (van seen {noVan})");
+            Util.R((!vanSeen ? "PASS" : "FAIL") + $" the delivery van is not seen while the courier brings the order (van seen {vanSeen})");
             // Let him ride a while for the screenshots.
             var t0 = Time.realtimeSinceStartup;
             var shots = 0;
@@ -391,14 +390,14 @@ namespace Breakwater
                 yield return Util.Wait(0.5f);
                 moved += (Courier.BikePos - last).magnitude;
                 last = Courier.BikePos;
-                var el = Time.realtimeSinceStartup - t0;
+                var elapsed = Time.realtimeSinceStartup - t0;
                 // One picture after 6 s and one after 20 s, from 3.5 m and then 2 m to the side, 9
                 // m ahead of the bike.
-                if ((shots == 0 && el > 6f) || (shots == 1 && el > 20f))
+                if ((shots == 0 && elapsed > 6f) || (shots == 1 && elapsed > 20f))
                 {
                     var pos = Courier.BikePos;
                     // Straight ahead is used when the bicycle object cannot be found.
-                    var fwd = Quaternion.Euler(0f, 0f, 0f) * Vector3.forward;
+                    var fwd = Vector3.forward;
                     try { fwd = GameObject.Find("BW courier bicycle").transform.forward; } catch { }
                     var side = Vector3.Cross(Vector3.up, fwd).normalized;
                     Tp(pos + side * (shots == 0 ? 3.5f : 2f) + fwd * 9f + Vector3.up * 1f, pos + fwd * 4f + Vector3.up * 0.9f);
@@ -407,12 +406,12 @@ namespace Breakwater
                     shots++;
                     var shotPos = Courier.BikePos;
                     // As above, the side and ahead found before stand when the bicycle cannot be found.
-                    Vector3 cright = side, cfwd = fwd;
-                    try { var cbic = GameObject.Find("BW courier bicycle").transform; cright = cbic.right; cfwd = cbic.forward; } catch { }
+                    Vector3 bikeRight = side, bikeFwd = fwd;
+                    try { var bike = GameObject.Find("BW courier bicycle").transform; bikeRight = bike.right; bikeFwd = bike.forward; } catch { }
                     Util.CamShot($"courier-cam-side-{shots}",
-                        shotPos + cright * 3.2f + cfwd * 0.6f + Vector3.up * 1.3f, shotPos + Vector3.up * 0.9f);
+                        shotPos + bikeRight * 3.2f + bikeFwd * 0.6f + Vector3.up * 1.3f, shotPos + Vector3.up * 0.9f);
                     Util.CamShot($"courier-cam-front-{shots}",
-                        shotPos + cfwd * 4.5f + cright * 1.2f + Vector3.up * 1.6f, shotPos + Vector3.up * 0.9f);
+                        shotPos + bikeFwd * 4.5f + bikeRight * 1.2f + Vector3.up * 1.6f, shotPos + Vector3.up * 0.9f);
                     Util.R("courier bones " + Courier.BoneReport);
                     Util.R("courier " + Courier.RiderDiag() + "; player at " + Util.V(Player.Local.transform.position));
                 }
@@ -447,14 +446,14 @@ namespace Breakwater
             while (Time.realtimeSinceStartup - w0 < 30f && Courier.Busy) yield return Util.Wait(0.5f);
             yield return Util.Wait(3f);
             // The vans are visible again.
-            bool noVan2 = true;
+            bool vansShown = true;
             try
             {
                 foreach (var lv in UnityEngine.Object.FindObjectsOfType<Il2CppScheduleOne.Vehicles.LandVehicle>())
-                    if (lv != null && lv.gameObject.activeInHierarchy && !lv.IsVisible && (lv.name.Contains("Van") || lv.name.Contains("van"))) noVan2 = false;
+                    if (lv != null && lv.gameObject.activeInHierarchy && !lv.IsVisible && (lv.name.Contains("Van") || lv.name.Contains("van"))) vansShown = false;
             }
             catch { }
-            Util.R((opened && items > 0 && !Courier.Busy && m.courier == 0 && noVan2 ? "PASS" : "FAIL") + $" the order is taken from the backpack (opened {opened}, {items} item(s)); the courier goes back to work ({Courier.State}, record {m.courier}); vans seen again {noVan2}; {Courier.Last}");
+            Util.R((opened && items > 0 && !Courier.Busy && m.courier == 0 && vansShown ? "PASS" : "FAIL") + $" the order is taken from the backpack (opened {opened}, {items} item(s)); the courier goes back to work ({Courier.State}, record {m.courier}); vans seen again {vansShown}; {Courier.Last}");
         }
 
         static IEnumerator LockerInGame(ScamazonModel m)
