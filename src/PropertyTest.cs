@@ -116,21 +116,21 @@ public static class PropertyTest
                             if (((id == u.id ? "" : "roof ") + x.GetProperty("name").GetString()) == name) { g = x; found = true; }
                 if (!found) { good = false; why += $" {name}: not in properties.json;"; continue; }
                 var o = g.GetProperty("origin");
-                var x2 = g.GetProperty("xAxis");
-                var y2 = g.GetProperty("yAxis");
+                var xAxis = g.GetProperty("xAxis");
+                var yAxis = g.GetProperty("yAxis");
                 float worst = 0;
-                int found2 = 0, inGrid = 0;
+                int present = 0, inGrid = 0;
                 foreach (var t in grid.Tiles)
                 {
                     if (t == null) continue;
-                    found2++;
+                    present++;
                     // Expected world position of a tile: tiles sit half a plan unit apart along
                     // each grid axis, and height comes from the origin alone. With origin
                     // (10,20,3), xAxis (1,0,0), yAxis (0,1,0), tile (4,2) gives (12,21,3) before
                     // FromBlender.
                     Vector3 expect = Util.FromBlender(new Vector3(
-                        o[0].GetSingle() + (0.5f * t.x) * x2[0].GetSingle() + (0.5f * t.y) * y2[0].GetSingle(),
-                        o[1].GetSingle() + (0.5f * t.x) * x2[1].GetSingle() + (0.5f * t.y) * y2[1].GetSingle(),
+                        o[0].GetSingle() + (0.5f * t.x) * xAxis[0].GetSingle() + (0.5f * t.y) * yAxis[0].GetSingle(),
+                        o[1].GetSingle() + (0.5f * t.x) * xAxis[1].GetSingle() + (0.5f * t.y) * yAxis[1].GetSingle(),
                         o[2].GetSingle()));
                     worst = Mathf.Max(worst, (t.transform.position - expect).magnitude);
                     // A GetTile that throws leaves the tile uncounted, so it fails the inGrid
@@ -140,9 +140,9 @@ public static class PropertyTest
                 // The grid passes only if every tile exists, each is found again by its
                 // coordinate, none is 1 cm or more off the plan, and both parent property and GUID
                 // match.
-                if (found2 != tiles || inGrid != found2 || worst >= 0.01f
+                if (present != tiles || inGrid != present || worst >= 0.01f
                     || grid.ParentProperty != u.prop || grid.GUID.ToString() != guid) good = false;
-                why += $" {name}: {found2}/{tiles} tiles, {inGrid} found by coordinate, worst {worst * 1000:F1} mm off the plan,"
+                why += $" {name}: {present}/{tiles} tiles, {inGrid} found by coordinate, worst {worst * 1000:F1} mm off the plan,"
                      + $" parent ok {grid.ParentProperty == u.prop}, guid ok {grid.GUID.ToString() == guid};";
             }
             bool net = false;
@@ -185,7 +185,7 @@ public static class PropertyTest
         {
             var u = Properties.Find(id);
             if (u == null || !u.hasSign || u.prop.ForSaleSign == null) continue;
-            var sg = u.prop.ForSaleSign.transform;
+            var sign = u.prop.ForSaleSign.transform;
             // The camera stands 3.5 m out along the sign's facing and 1.2 m above its ground
             // point, looking back at it level.
             Vector3 ground = u.signGround + Vector3.up * 0.8f;
@@ -194,7 +194,7 @@ public static class PropertyTest
                 Quaternion.LookRotation(new Vector3(ground.x - pos.x, 0, ground.z - pos.z).normalized), true); } catch { }
             yield return Util.Wait(3f);
             yield return Util.ScreenShot("sign-" + id);
-            Util.R($"for-sale sign of {id} at {Util.V(sg.position)} rotY {sg.eulerAngles.y:F0}, active {sg.gameObject.activeSelf}, {u.signReport}");
+            Util.R($"for-sale sign of {id} at {Util.V(sign.position)} rotY {sign.eulerAngles.y:F0}, active {sign.gameObject.activeSelf}, {u.signReport}");
         }
     }
 
@@ -378,21 +378,21 @@ public static class PropertyTest
             // spellings of the laundering station.
             foreach (var id in wanted) if (found.Contains(id)) { item = id; break; }
             if (item == null) { Util.R("FAIL place on " + unitId + ": none of the items found"); continue; }
-            var grid = u.grids[0].Item3;
+            var grid = u.grids[0].grid;
             GridItem gi = null;
             string err = "";
             // The item goes at grid coordinate (2,2) with rotation 0 and a new GUID on each run.
             try { gi = bm.CreateGridItem(Def(item).GetDefaultInstance(1), grid, new Vector2(2f, 2f), 0, Guid.NewGuid().ToString(), null); }
             catch (Exception e) { err = e.Message; int nl = err.IndexOf('\n'); if (nl > 0) err = err.Substring(0, nl); }
             yield return Util.Wait(2f);
-            if (gi == null) { Util.R($"FAIL place {item} on {unitId}/{u.grids[0].Item1}: {err}"); continue; }
+            if (gi == null) { Util.R($"FAIL place {item} on {unitId}/{u.grids[0].gameName}: {err}"); continue; }
             bool inBounds = false;
             // Probes 0.3 m above the item's pivot.
             try { inBounds = u.prop.DoBoundsContainPoint(gi.transform.position + Vector3.up * 0.3f); } catch { }
             // At half a metre per tile, tile [2,2] lies 1 m along each local axis of the grid.
             Vector3 centre = grid.transform.TransformPoint(new Vector3(1f, 0f, 1f));
             Util.R((gi.OwnerGrid == grid && inBounds ? "PASS" : "FAIL")
-                + $" placed {item} on {unitId}/{u.grids[0].Item1}: at {Util.V(gi.transform.position)} (tile [2,2] centre {Util.V(centre)}), owner grid ok {gi.OwnerGrid == grid}, inside the property {inBounds}");
+                + $" placed {item} on {unitId}/{u.grids[0].gameName}: at {Util.V(gi.transform.position)} (tile [2,2] centre {Util.V(centre)}), owner grid ok {gi.OwnerGrid == grid}, inside the property {inBounds}");
             // Every created item is recorded here, whether its check passed or failed.
             Placed.Add((unitId, item, gi));
             try { PlayerSingleton<PlayerMovement>.Instance.Teleport(u.interiorSpawn + Vector3.up * 0.1f,
