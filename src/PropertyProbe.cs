@@ -126,20 +126,20 @@ public static class PropertyProbe
         if (agents != null) foreach (DialogueHandler_EstateAgent a in agents)
         {
             Util.R($"AGENT {P(a.transform)} npc '{a.NPC?.FullName}'");
-            var conts = a.dialogueContainers;
-            if (conts != null) foreach (Conversation c in conts)
+            var containers = a.dialogueContainers;
+            if (containers != null) foreach (Conversation c in containers)
             {
                 if (c == null) continue;
                 Util.R($"  CONVERSATION {c.name}: nodes {c.DialogueNodeData?.Count} branches {c.BranchNodeData?.Count} links {c.NodeLinks?.Count}");
                 if (c.DialogueNodeData != null) foreach (DialogueNodeData n in c.DialogueNodeData)
                 {
-                    StringBuilder ch = new();
-                    if (n.choices != null) foreach (DialogueChoiceData ch2 in n.choices)
-                        ch.Append($" [{ch2.ChoiceLabel} | {ch2.ChoiceText} | {ch2.Guid}]");
+                    StringBuilder choices = new();
+                    if (n.choices != null) foreach (DialogueChoiceData choice in n.choices)
+                        choices.Append($" [{choice.ChoiceLabel} | {choice.ChoiceText} | {choice.Guid}]");
                     string txt = n.DialogueText ?? "";
                     // Dialogue text is cut to 90 characters here and to 100 in DumpConversation.
                     if (txt.Length > 90) txt = txt.Substring(0, 90);
-                    Util.R($"    node '{n.DialogueNodeLabel}' {n.Guid}: \"{txt}\" choices{ch}");
+                    Util.R($"    node '{n.DialogueNodeLabel}' {n.Guid}: \"{txt}\" choices{choices}");
                 }
                 if (c.BranchNodeData != null) foreach (BranchNodeData b in c.BranchNodeData)
                     Util.R($"    branch {b.BranchLabel} {b.Guid}");
@@ -158,12 +158,12 @@ public static class PropertyProbe
         Util.R($"  CONVERSATION {c.name}: nodes {c.DialogueNodeData?.Count} branches {c.BranchNodeData?.Count} links {c.NodeLinks?.Count}");
         if (c.DialogueNodeData != null) foreach (DialogueNodeData n in c.DialogueNodeData)
         {
-            StringBuilder ch = new();
-            if (n.choices != null) foreach (DialogueChoiceData ch2 in n.choices)
-                ch.Append($" [{ch2.ChoiceLabel} | {ch2.ChoiceText} | {ch2.Guid}]");
+            StringBuilder choices = new();
+            if (n.choices != null) foreach (DialogueChoiceData choice in n.choices)
+                choices.Append($" [{choice.ChoiceLabel} | {choice.ChoiceText} | {choice.Guid}]");
             string txt = n.DialogueText ?? "";
             if (txt.Length > 100) txt = txt.Substring(0, 100);
-            Util.R($"    node '{n.DialogueNodeLabel}' {n.Guid}: \"{txt}\" choices{ch}");
+            Util.R($"    node '{n.DialogueNodeLabel}' {n.Guid}: \"{txt}\" choices{choices}");
         }
         if (c.BranchNodeData != null) foreach (BranchNodeData b in c.BranchNodeData)
         {
