@@ -326,8 +326,8 @@ public static class Properties
             {
                 // The three low bits of i choose min or max per axis. For example, i = 5 (101)
                 // gives max.x, min.y, max.z.
-                var blender = new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z);
-                var q = sw.transform.InverseTransformPoint(mf.transform.TransformPoint(blender));
+                var corner = new Vector3((i & 1) == 0 ? b.min.x : b.max.x, (i & 2) == 0 ? b.min.y : b.max.y, (i & 4) == 0 ? b.min.z : b.max.z);
+                var q = sw.transform.InverseTransformPoint(mf.transform.TransformPoint(corner));
                 min = Vector3.Min(min, q); max = Vector3.Max(max, q); any = true;
             }
         }
@@ -427,22 +427,22 @@ public static class Properties
             if (!ok) // wall nearest the arrival point
             {
                 var o = u.interiorSpawn + Vector3.up * 1.2f;
-                var best_ = default(RaycastHit); float bd = float.MaxValue;
+                var bestHit = default(RaycastHit); float bestDist = float.MaxValue;
                 // Sixteen horizontal rays, 22.5° apart, reach 4 m. Only near-vertical surfaces
                 // (|normal.y| < 0.3) count.
                 for (int i = 0; i < 16; i++)
                 {
                     float a = i * Mathf.PI / 8f;
                     var d = new Vector3(Mathf.Cos(a), 0, Mathf.Sin(a));
-                    if (Physics.Raycast(o, d, out var hit, 4f, WallMask, QueryTriggerInteraction.Ignore) && hit.distance < bd && Mathf.Abs(hit.normal.y) < 0.3f) { bd = hit.distance; best_ = hit; }
+                    if (Physics.Raycast(o, d, out var hit, 4f, WallMask, QueryTriggerInteraction.Ignore) && hit.distance < bestDist && Mathf.Abs(hit.normal.y) < 0.3f) { bestDist = hit.distance; bestHit = hit; }
                 }
-                // Any hit is within 4 m, so bd below 100 means some ray found a wall.
-                if (bd < 100f)
+                // Any hit is within 4 m, so bestDist below 100 means some ray found a wall.
+                if (bestDist < 100f)
                 {
-                    u.sw.transform.rotation = WallRotation(best_.normal);
-                    u.sw.transform.position = best_.point + best_.normal * 0.004f;
-                    u.switchNormal = best_.normal;
-                    u.switchReport = $"on the wall nearest the arrival point ({bd:F1} m) at {Util.V(u.sw.transform.position)}";
+                    u.sw.transform.rotation = WallRotation(bestHit.normal);
+                    u.sw.transform.position = bestHit.point + bestHit.normal * 0.004f;
+                    u.switchNormal = bestHit.normal;
+                    u.switchReport = $"on the wall nearest the arrival point ({bestDist:F1} m) at {Util.V(u.sw.transform.position)}";
                     ok = true;
                 }
                 else u.switchReport = "no wall found near the interior spawn";
