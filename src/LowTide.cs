@@ -398,7 +398,7 @@ namespace Breakwater
             var outB = Util.FromBlender(MailOutB).normalized;
             // Cast from 2 m in front back toward the wall over 4 m, so the wall is found whether
             // the box stands off it or sits inside it.
-            if (!Physics.Raycast(st.position + outB * 2f, -outB, out var h, 4f, -526545, QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(st.position + outB * 2f, -outB, out var h, 4f, Properties.WallMask, QueryTriggerInteraction.Ignore))
             { SnapReport = "mailbox: no wall found"; return; }
             // Only the level offset is used, so the box keeps its height; the storage point ends
             // mailGap in front of the hit. A second call finds next to nothing to move.

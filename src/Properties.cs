@@ -36,7 +36,7 @@ public static class Properties
     private static float signHeight;
     private const string RoofUnit = "signal-roof";
     private const string RoofOwner = "signal-penthouse";
-    private const int WallMask = -526545;
+    internal const int WallMask = -526545;
 
     public class Unit
     {
