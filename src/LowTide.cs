@@ -407,10 +407,10 @@ namespace Breakwater
             // Colliders follow the moved transform at once, before anything queries physics this
             // frame.
             Physics.SyncTransforms();
-            var dm = Matrix4x4.Translate(delta);
+            var shift = Matrix4x4.Translate(delta);
             // The redrawn meshes hold fixed matrices and do not follow the transform, so they get
             // the same shift as the mailbox.
-            for (int k = 0; k < draws.Count; k++) { var d = draws[k]; d.Item4 = dm * d.Item4; draws[k] = d; }
+            for (int k = 0; k < draws.Count; k++) { var d = draws[k]; d.Item4 = shift * d.Item4; draws[k] = d; }
             SnapReport = $"mailbox moved {delta.magnitude:F2} m onto the wall face '{h.collider?.name}' at {Util.V(h.point)}";
             BreakwaterMod.Log.Msg(SnapReport);
             PlacePoIs();
@@ -490,8 +490,8 @@ namespace Breakwater
                 case Act.Business: Meet("tolerated"); break;
                 case Act.Hostile: Meet("hostile"); break;
                 case Act.AcceptOffer:
-                    var (d, q, pe) = OfferNow();
-                    AcceptOrder(d, q, pe); break;
+                    var (drug, qty, pay) = OfferNow();
+                    AcceptOrder(drug, qty, pay); break;
                 case Act.MetMooring: LowTideExport.MetMooring(); break;
                 case Act.BeginChallenge: LowTideExport.BeginChallenge(); break;
                 case Act.KeepMoving: LowTideExport.KeptMoving(); break;
