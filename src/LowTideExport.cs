@@ -69,12 +69,12 @@ namespace Breakwater
                 });
                 qKeep = LowTide.MakeQuest(template, "bw-lowtide-keep", "Keep It Moving", "The club is yours. The boats still have to sail.", new[] { "Talk to Mooring at the docks" });
             }
-            Vector3 upb = Util.FromBlender(new Vector3(0, 1, 0));
+            Vector3 up = Util.FromBlender(new Vector3(0, 1, 0));
             Transform root = LowTide.Root;
             // The container and the table are placed below their marked points by 0.6 and 0.45
             // units.
-            Stock = LowTide.CopyDrop("export-stock", "Export container", Util.FromBlender(StockB) - Vector3.up * 0.6f, Quaternion.LookRotation(upb), 10, 12_749_127_595_132_518_400UL, root, sb);
-            Cash = LowTide.CopyDrop("export-cash", "Dock office cash", Util.FromBlender(CashB) - Vector3.up * 0.45f, Quaternion.LookRotation(upb), 4, 12_749_127_595_132_583_936UL, root, sb);
+            Stock = LowTide.CopyDrop("export-stock", "Export container", Util.FromBlender(StockB) - Vector3.up * 0.6f, Quaternion.LookRotation(up), 10, 12_749_127_595_132_518_400UL, root, sb);
+            Cash = LowTide.CopyDrop("export-cash", "Dock office cash", Util.FromBlender(CashB) - Vector3.up * 0.45f, Quaternion.LookRotation(up), 4, 12_749_127_595_132_583_936UL, root, sb);
             try { MakeBoard(root); } catch (Exception ex) { sb.Append("board: " + ex.Message + "; "); }
             Report = sb.ToString();
         }
@@ -232,15 +232,15 @@ namespace Breakwater
             }
 
             // point at where the NPC actually is
-            Vector3 mo = Util.FromBlender(MooringB), sk = Util.FromBlender(StockB), ck = Util.FromBlender(CashB);
-            var moo = Mooring();
+            Vector3 mooringAt = Util.FromBlender(MooringB), stockAt = Util.FromBlender(StockB), cashAt = Util.FromBlender(CashB);
+            var mooring = Mooring();
             // Mooring's live position is only used within 40 units of his spot (1600 is 40
             // squared). Farther away, the marker stays on the fixed spot.
-            if (moo != null && moo.go != null && (moo.go.transform.position - mo).sqrMagnitude < 1600f) mo = moo.go.transform.position;
-            Put(qBig, 0, mo);
-            Put(qBig, 1, sk);
-            Put(qBig, 2, ck);
-            Put(qKeep, 0, mo);
+            if (mooring != null && mooring.go != null && (mooring.go.transform.position - mooringAt).sqrMagnitude < 1600f) mooringAt = mooring.go.transform.position;
+            Put(qBig, 0, mooringAt);
+            Put(qBig, 1, stockAt);
+            Put(qBig, 2, cashAt);
+            Put(qKeep, 0, mooringAt);
             Put(qChange, 0, Util.FromBlender(YardB));
         }
 
@@ -418,12 +418,12 @@ namespace Breakwater
 
         static Player Nearest(Vector3 at)
         {
-            Player best = null; float b = 1e9f;
+            Player best = null; float bestSq = 1e9f;
             foreach (var p in Player.PlayerList)
             {
                 if (p == null) continue; // il2cpp list is full of nulls
                 float d = (p.transform.position - at).sqrMagnitude;
-                if (d < b) { b = d; best = p; }
+                if (d < bestSq) { bestSq = d; best = p; }
             }
             return best ?? Player.Local;
         }
