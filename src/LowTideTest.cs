@@ -199,14 +199,14 @@ public static class LowTideTest {
             + $" payment collected: streak {LowTide.S.streak}/5, orders {LowTide.S.orders}; {Q(qRun)}; {LowTide.Last}");
 
         // With the stance flipped hostile the crew comes for the player.
-        var news = LowTide.S.stance;
+        var stanceBefore = LowTide.S.stance;
         LowTide.S.stance = "hostile";
         PeopleTest.Clock(1600);
         yield return Util.Wait(25f);
         IslandNpcs.Rec member = null;
         foreach (var r in Gangs.Members("lowtide")) { member = r; break; }
-        var mp2 = member.go.transform.position;
-        Tp(mp2 + member.go.transform.forward * 8f + Vector3.up * 0.1f, mp2);
+        var memberPos = member.go.transform.position;
+        Tp(memberPos + member.go.transform.forward * 8f + Vector3.up * 0.1f, memberPos);
         yield return Util.Wait(4f);
         var inFight = 0;
         foreach (var r in Gangs.Members("lowtide"))
@@ -216,7 +216,7 @@ public static class LowTideTest {
             + $" a hostile club comes for the player on sight: {inFight} in combat (cap 3); {Gangs.Incident}");
         foreach (var r in Gangs.Members("lowtide"))
             try { r.npc.Behaviour.CombatBehaviour.Deactivate(); } catch { }
-        LowTide.S.stance = news;
+        LowTide.S.stance = stanceBefore;
 
         // The export business.
         yield return Export(meth);
@@ -249,11 +249,11 @@ public static class LowTideTest {
     // The export business step by step: the invitation, the partner, the first load and its
     // payment, the potential, the challenge, its forfeit and rematch, and the last quest.
     static IEnumerator Export(Il2CppScheduleOne.Product.ProductDefinition meth) {
-        var zz = LowTide.S;
+        var s = LowTide.S;
         // With 4 orders already in the streak, the paid order below makes 5, which brings Slip's
         // invitation.
-        zz.streak = 4;
-        zz.stance = "business";
+        s.streak = 4;
+        s.stance = "business";
         // The fifth order, delivered to the mailbox.
         LowTide.AcceptOrder("meth", 10, 350f);
         Put(LowTide.Mailbox.Storage, meth, 10);
@@ -266,8 +266,8 @@ public static class LowTideTest {
         try { LowTide.Mailbox.Storage.ClearContents(); } catch { }
         yield return Util.Wait(3f);
         var qEx = LowTideExport.QuestBig;
-        Util.R((zz.export == 1 && zz.streak == 5 && qEx != null && qEx.State == EQuestState.Active ? "PASS" : "FAIL")
-            + $" five orders in a row: Slip's invitation, '{qEx?.title}' {qEx?.State}; export {zz.export}; {LowTide.Last}");
+        Util.R((s.export == 1 && s.streak == 5 && qEx != null && qEx.State == EQuestState.Active ? "PASS" : "FAIL")
+            + $" five orders in a row: Slip's invitation, '{qEx?.title}' {qEx?.State}; export {s.export}; {LowTide.Last}");
         PeopleTest.Clock(1000);
         yield return Util.Wait(25f);
 
@@ -281,8 +281,8 @@ public static class LowTideTest {
         var nearOffice = LowTide.NearName != null && LowTide.NearName.Contains("Mooring");
         LowTide.Pick(0);
         yield return Util.Wait(1.5f);
-        Util.R((zz.export == 2 && nearSlot >= 0 && nearSlot < 4 && qEx.Entries[1].State == EQuestState.Active ? "PASS" : "FAIL")
-            + $" Mooring at the dock office ({nearSlot:F1} m from her spot, talk prompt {nearOffice}): export partner {zz.export == 2}; {Q(qEx)}");
+        Util.R((s.export == 2 && nearSlot >= 0 && nearSlot < 4 && qEx.Entries[1].State == EQuestState.Active ? "PASS" : "FAIL")
+            + $" Mooring at the dock office ({nearSlot:F1} m from her spot, talk prompt {nearOffice}): export partner {s.export == 2}; {Q(qEx)}");
 
         // The outgoing load goes into the export container.
         var exStock = LowTideExport.Stock?.Storage;
@@ -308,14 +308,14 @@ public static class LowTideTest {
         PeopleTest.Clock(1205);
         yield return Util.Wait(3f);
         var left = Units(exStock);
-        Util.R((zz.shipments == 1 && zz.methShipped == 50 && left == 10 && zz.payA > 0 && zz.tutorial == 2 ? "PASS" : "FAIL")
-            + $" Monday boat: {LowTideExport.LastDispatch}; left in the container {left}; credit meth {zz.methCredit:F0}; {Q(qEx)}");
+        Util.R((s.shipments == 1 && s.methShipped == 50 && left == 10 && s.payA > 0 && s.tutorial == 2 ? "PASS" : "FAIL")
+            + $" Monday boat: {LowTideExport.LastDispatch}; left in the container {left}; credit meth {s.methCredit:F0}; {Q(qEx)}");
         // The game day and the weekday move together, two days, to the Wednesday payment.
         LowTide.DayOffset += 2;
         Scamazon.DayOfWeekOffset += 2;
         PeopleTest.Clock(930);
         yield return Util.Wait(3f);
-        var pend = zz.cashReady;
+        var pend = s.cashReady;
         var cp = LowTideExport.Cash.Storage.transform.position;
         Tp(cp + Util.FromBlender(new Vector3(0f, 1.6f, 0f)) + Vector3.up * 0.3f, cp);
         yield return Util.Wait(2.5f);
@@ -323,14 +323,14 @@ public static class LowTideTest {
         try { LowTideExport.Cash.Storage.ClearContents(); } catch { }
         yield return Util.Wait(3f);
         // Under 0.5 rather than zero, to allow float leftovers once the cash is taken.
-        Util.R((pend > 0 && zz.cashReady < 0.5f && zz.tutorial == 3 && qEx.State == EQuestState.Completed ? "PASS" : "FAIL")
+        Util.R((pend > 0 && s.cashReady < 0.5f && s.tutorial == 3 && qEx.State == EQuestState.Completed ? "PASS" : "FAIL")
             + $" payment: ${pend:N0} on the office table on Wednesday (50% of value), collected; {Q(qEx)}; manifest: {LowTideExport.Manifest().Replace("\n", " | ")}");
 
         // A combined potential high enough for Ballast's text.
-        zz.methCredit = 3100f; zz.cokeCredit = 100f;
+        s.methCredit = 3100f; s.cokeCredit = 100f;
         yield return Util.Wait(2f);
-        Util.R((zz.eligibleSent && LowTideExport.Eligible ? "PASS" : "FAIL")
-            + $" 75% combined potential ({LowTideExport.Potential:P0}): Ballast's text sent {zz.eligibleSent}; meth {LowTideExport.Allowance(zz.methCredit)} a boat, coke {LowTideExport.Allowance(zz.cokeCredit)}");
+        Util.R((s.eligibleSent && LowTideExport.Eligible ? "PASS" : "FAIL")
+            + $" 75% combined potential ({LowTideExport.Potential:P0}): Ballast's text sent {s.eligibleSent}; meth {LowTideExport.Allowance(s.methCredit)} a boat, coke {LowTideExport.Allowance(s.cokeCredit)}");
 
         // A challenge started and accepted, then left: a forfeit with a week's lock.
         PeopleTest.Clock(2130);
@@ -346,11 +346,11 @@ public static class LowTideTest {
         var ballast = Mc("Ballast");
         var bstate = "";
         try { bstate = ballast.npc.Behaviour.activeBehaviour?.Name ?? ""; } catch { }
-        var field = 0;
+        var crewFighting = 0;
         foreach (var r in Gangs.Members("lowtide"))
-            if (r != ballast) try { if ((r.npc.Behaviour.activeBehaviour?.Name ?? "").Contains("Combat")) field++; } catch { }
-        Util.R((LowTideExport.ChallengeOn && bstate.Contains("Combat") && field == 0 && offered == 2 ? "PASS" : "FAIL")
-            + $" the challenge begins: Ballast '{bstate}', crew fighting {field}; {LowTideExport.ChallengeReport}");
+            if (r != ballast) try { if ((r.npc.Behaviour.activeBehaviour?.Name ?? "").Contains("Combat")) crewFighting++; } catch { }
+        Util.R((LowTideExport.ChallengeOn && bstate.Contains("Combat") && crewFighting == 0 && offered == 2 ? "PASS" : "FAIL")
+            + $" the challenge begins: Ballast '{bstate}', crew fighting {crewFighting}; {LowTideExport.ChallengeReport}");
         var yardC = Util.FromBlender(new Vector3(8.39f, 372.28f, -3.55f));
         // 40 m from the yard centre puts the player outside it; 14 seconds leave time for the
         // forfeit to register.
@@ -358,15 +358,15 @@ public static class LowTideTest {
         yield return Util.Wait(14f);
         // A forfeit removes leadership, locks the rematch for 7 days and cuts the 3100-credit
         // allowance from 1000 to 900.
-        Util.R((!LowTideExport.ChallengeOn && !zz.leader && zz.lockUntilDay == LowTide.Today + 7 && LowTideExport.Penalty && LowTideExport.Allowance(3100f) == 900 ? "PASS" : "FAIL")
-            + $" leaving the yard forfeits: {LowTideExport.ChallengeReport}; rematch from day {zz.lockUntilDay}, boat room now {LowTideExport.Allowance(3100f)} (was 1,000)");
+        Util.R((!LowTideExport.ChallengeOn && !s.leader && s.lockUntilDay == LowTide.Today + 7 && LowTideExport.Penalty && LowTideExport.Allowance(3100f) == 900 ? "PASS" : "FAIL")
+            + $" leaving the yard forfeits: {LowTideExport.ChallengeReport}; rematch from day {s.lockUntilDay}, boat room now {LowTideExport.Allowance(3100f)} (was 1,000)");
 
         // The rematch a week later: Ballast beaten.
         LowTide.DayOffset += 7; Scamazon.DayOffset = 0;
         yield return Util.Wait(2f);
         yield return Talk("Ballast", () => { LowTide.Pick(0); LowTide.SkipLines(); LowTide.Pick(0); });
         yield return Util.Wait(5f);
-        var textedBack = LowTideExport.ChallengeOn;
+        var rematchOn = LowTideExport.ChallengeOn;
         // After a 40 blow Ballast must still have more than 75 health, to show his extra
         // toughness.
         try { ballast.npc.Health.TakeDamage(40f, true); } catch { }
@@ -375,10 +375,10 @@ public static class LowTideTest {
         // A blow of 500 is meant to kill him.
         try { ballast.npc.Health.TakeDamage(500f, true); } catch { }
         yield return Util.Wait(4f);
-        var qKeep = LowTideExport.QuestChange;
-        var qKm = LowTideExport.QuestKeep;
-        Util.R((textedBack && hpLeft > 75f && zz.leader && !LowTideExport.ChallengeOn && qKeep != null && qKeep.State == EQuestState.Completed && qKm != null && qKm.State == EQuestState.Active ? "PASS" : "FAIL")
-            + $" the rematch: a 40 blow leaves Ballast at {hpLeft:F0} (2.5x tougher), then he dies: leader {zz.leader}; {Q(qKeep)} | {Q(qKm)}; {LowTideExport.ChallengeReport}");
+        var qChange = LowTideExport.QuestChange;
+        var qKeep = LowTideExport.QuestKeep;
+        Util.R((rematchOn && hpLeft > 75f && s.leader && !LowTideExport.ChallengeOn && qChange != null && qChange.State == EQuestState.Completed && qKeep != null && qKeep.State == EQuestState.Active ? "PASS" : "FAIL")
+            + $" the rematch: a 40 blow leaves Ballast at {hpLeft:F0} (2.5x tougher), then he dies: leader {s.leader}; {Q(qChange)} | {Q(qKeep)}; {LowTideExport.ChallengeReport}");
         yield return Util.ScreenShot("lowtide-challenge-won");
 
         // And the last quest, finished at Mooring.
@@ -388,10 +388,10 @@ public static class LowTideTest {
         LowTide.Pick(0);
         yield return Util.Wait(1.5f);
         // The check passes whether Ballast is removed from the world or only dead.
-        var crewGone = ballast != null && !ballast.go.activeSelf;
+        var ballastGone = ballast != null && !ballast.go.activeSelf;
         var died = false; try { died = ballast.npc.Health.IsDead; } catch { }
         // The pay rate must be 85%, compared within 0.001 because it is a float.
-        Util.R((zz.keepMoving == 2 && qKm.State == EQuestState.Completed && Mathf.Abs(LowTideExport.Rate - 0.85f) < 0.001f && (crewGone || died) ? "PASS" : "FAIL")
-            + $" Keep It Moving: {Q(qKm)}; pay rate {LowTideExport.Rate:P0}; Ballast dead {died} / gone from the world {crewGone}");
+        Util.R((s.keepMoving == 2 && qKeep.State == EQuestState.Completed && Mathf.Abs(LowTideExport.Rate - 0.85f) < 0.001f && (ballastGone || died) ? "PASS" : "FAIL")
+            + $" Keep It Moving: {Q(qKeep)}; pay rate {LowTideExport.Rate:P0}; Ballast dead {died} / gone from the world {ballastGone}");
     }
 }
