@@ -12,12 +12,12 @@ namespace Breakwater;
 /// </summary>
 public sealed class SharedRecord<T> where T : class, new()
 {
-	/// <summary>
-	/// The text sent last for each variable name, so a push writes only the values that changed.
-	/// </summary>
 	public readonly string Prefix;
 	private readonly PropertyInfo[] props;
 	private readonly Dictionary<string, string[]> lists;
+	/// <summary>
+	/// The text sent last for each variable name, so a push writes only the values that changed.
+	/// </summary>
 	private readonly Dictionary<string, string> sent = new Dictionary<string, string>();
 
 	/// <summary>
