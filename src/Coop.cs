@@ -77,7 +77,7 @@ public static class Coop
 		{
 			// Both the create and receive RPC logic are patched, as long as their first parameter
 			// is a string.
-			if ((!m.Name.StartsWith("RpcLogic___CreateOnlineTransaction") && !m.Name.StartsWith("RpcLogic___ReceiveOnlineTransaction"))) continue;
+			if (!m.Name.StartsWith("RpcLogic___CreateOnlineTransaction") && !m.Name.StartsWith("RpcLogic___ReceiveOnlineTransaction")) continue;
 			var ps = m.GetParameters();
 			if (ps.Length >= 1 && ps[0].ParameterType == typeof(string))
 			{
