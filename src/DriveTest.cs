@@ -138,28 +138,27 @@ public static class DriveTest
         // A scan along the road surface for holes and steps.
         foreach (float lx in new float[] { -21f, -16f })
         {
-            float prevY = float.NaN, worstRdL = 0f, wzRdL = 0f; int holesRdL = 0;
+            float prevY = float.NaN, worstStep = 0f, wzStep = 0f; int holes = 0;
             for (float z = 120f; z <= 185f; z += 0.25f)
             {
                 // These probes use lx and z directly as world coordinates, without
                 // Util.FromBlender. A ray from 14 down 12 m reaches 2, and hits at or below 6
                 // count as holes.
                 if (!Physics.Raycast(new Vector3(lx, 14f, z), Vector3.down, out RaycastHit rh, 12f, -2129, QueryTriggerInteraction.Ignore) || rh.point.y <= 6f)
-                { holesRdL++; continue; }
+                { holes++; continue; }
                 // The step is the height change between samples 0.25 m apart. The first sample has
                 // nothing to compare with.
-                if (!float.IsNaN(prevY) && Mathf.Abs(rh.point.y - prevY) > worstRdL) { worstRdL = Mathf.Abs(rh.point.y - prevY); wzRdL = z; }
+                if (!float.IsNaN(prevY) && Mathf.Abs(rh.point.y - prevY) > worstStep) { worstStep = Mathf.Abs(rh.point.y - prevY); wzStep = z; }
                 prevY = rh.point.y;
             }
-            Util.R((holesRdL == 0 && worstRdL < 0.12f ? "PASS" : "FAIL")
-                + $" road surface lane X {lx}: Z 120..185, holes {holesRdL}, largest step {worstRdL * 100f:F1} cm at Z {wzRdL:F2}");
+            Util.R((holes == 0 && worstStep < 0.12f ? "PASS" : "FAIL")
+                + $" road surface lane X {lx}: Z 120..185, holes {holes}, largest step {worstStep * 100f:F1} cm at Z {wzStep:F2}");
         }
         yield return Go("02-bridge-day", new Vector3(-18.5f, 200f, 9.2f), new Vector3(-18.5f, 400f, 0f));
         int crossFrames = 0; float t1 = Time.realtimeSinceStartup;
         while (Time.realtimeSinceStartup - t1 < 4f) { crossFrames++; yield return null; }
         float fps = crossFrames / (Time.realtimeSinceStartup - t1);
-        // The 190 m in the message is a literal and is not read from Island.
-        Util.R((fps >= 45 ? "PASS" : "WARN") + $" frame rate on the bridge looking at the island: {fps:F0} fps (small props hidden beyond {190f:F0} m: {Island.DetailHidden} pieces)");
+        Util.R((fps >= 45 ? "PASS" : "WARN") + $" frame rate on the bridge looking at the island: {fps:F0} fps (small props hidden beyond {Island.DetailDistance:F0} m: {Island.DetailHidden} pieces)");
 
         // Frame times on the overpass, then the bridge deck lanes sampled finely for holes,
         // jumps off the slope and slope changes.
@@ -169,8 +168,8 @@ public static class DriveTest
         foreach (float lx in new[] { -20f, -17f })
         {
             // Highest collider under the lane, stepped in fine, and where it changes.
-            float prevY2 = float.NaN, prevSlope = float.NaN, worstStep = 0f, worstChange = 0f, wzStep = 0f, wzChange = 0f;
-            int holes = 0, colliders = 0, casts = 0; string firstName = null;
+            float prevY = float.NaN, prevSlope = float.NaN, worstStep = 0f, worstChange = 0f, wzStep = 0f, wzChange = 0f;
+            int holes = 0, colliders = 0, casts = 0; string prevName = null;
             var names = new Dictionary<string, int>();
             // 5 cm steps over 190 m give about 3800 casts per lane. The ray from 14 down 22 m
             // reaches -8.
@@ -182,15 +181,15 @@ public static class DriveTest
                 string nm = r.collider != null ? r.collider.name : "?";
                 // This counts changes of collider name along the lane, not distinct colliders.
                 // Different colliders with the same name count as one here and in names below.
-                if (nm != firstName) { colliders++; firstName = nm; }
+                if (nm != prevName) { colliders++; prevName = nm; }
                 names[nm] = 1;
-                if (!float.IsNaN(prevY2))
+                if (!float.IsNaN(prevY))
                 {
-                    float slope = (r.point.y - prevY2) / 0.05f;
+                    float slope = (r.point.y - prevY) / 0.05f;
                     // Deviation of this rise from the rise the previous slope predicts over 5 cm.
                     // With a slope of 0.04 the prediction is 2 mm, so a 5 mm rise gives a step of
                     // 3 mm against the 10 mm limit below.
-                    float step = Mathf.Abs((r.point.y - prevY2) - (float.IsNaN(prevSlope) ? 0f : prevSlope) * 0.05f);
+                    float step = Mathf.Abs((r.point.y - prevY) - (float.IsNaN(prevSlope) ? 0f : prevSlope) * 0.05f);
                     // The first pair has no earlier slope, so its step is computed but not
                     // counted.
                     if (!float.IsNaN(prevSlope))
@@ -202,7 +201,7 @@ public static class DriveTest
                     }
                     prevSlope = slope;
                 }
-                prevY2 = r.point.y;
+                prevY = r.point.y;
             }
             Util.R((holes == 0 && worstStep < 0.010f ? "PASS" : "WARN")
                 + $" bridge deck lane X {lx}: {casts} samples, holes {holes}, largest jump off the slope {worstStep * 1000f:F1} mm at Z {wzStep:F1}, largest slope change {worstChange * 100f:F1} % at Z {wzChange:F1}, collider changes {colliders} over {names.Count} colliders");
@@ -212,21 +211,21 @@ public static class DriveTest
         Util.R((OverpassCollision.ResurfaceReport.StartsWith("overpass resurfaced") ? "PASS " : "FAIL ") + OverpassCollision.ResurfaceReport);
         foreach (float lx in new[] { -20f, -17f })
         {
-            float prevY3 = float.NaN, worstStep2 = 0f, wz2 = 0f;
-            int holes2 = 0, onIsland = 0, casts2 = 0;
+            float prevY = float.NaN, worstStep = 0f, wzStep = 0f;
+            int holes = 0, onIsland = 0, casts = 0;
             for (float z = -160f; z <= 166f; z += 0.25f)
             {
                 if (!Physics.Raycast(new Vector3(lx, 14f, z), Vector3.down, out RaycastHit r, 8f, -2129, QueryTriggerInteraction.Ignore))
-                { holes2++; continue; }
-                casts2++;
+                { holes++; continue; }
+                casts++;
                 // Every hit must be on a collider named ground_*, so any other collider on the
                 // lane fails the check.
                 if (r.collider != null && r.collider.name.StartsWith("ground_")) onIsland++;
-                if (!float.IsNaN(prevY3) && Mathf.Abs(r.point.y - prevY3) > worstStep2) { worstStep2 = Mathf.Abs(r.point.y - prevY3); wz2 = z; }
-                prevY3 = r.point.y;
+                if (!float.IsNaN(prevY) && Mathf.Abs(r.point.y - prevY) > worstStep) { worstStep = Mathf.Abs(r.point.y - prevY); wzStep = z; }
+                prevY = r.point.y;
             }
-            Util.R((holes2 == 0 && worstStep2 < 0.03f && onIsland == casts2 ? "PASS" : "FAIL")
-                + $" overpass lane X {lx}: Z -160..166, {casts2} samples, holes {holes2}, on the new surface {onIsland}, largest step {worstStep2 * 100f:F1} cm at Z {wz2:F1}");
+            Util.R((holes == 0 && worstStep < 0.03f && onIsland == casts ? "PASS" : "FAIL")
+                + $" overpass lane X {lx}: Z -160..166, {casts} samples, holes {holes}, on the new surface {onIsland}, largest step {worstStep * 100f:F1} cm at Z {wzStep:F1}");
         }
 
         // The centre wall of the old overpass: casting across the lane at its height checks
@@ -278,8 +277,7 @@ public static class DriveTest
         yield return Go("02g-stair-top-day", new Vector3(-22.5f, 163.5f, 12f), new Vector3(-26.5f, 174.5f, 10.2f));
         yield return Go("02h-overpass-to-island-day", new Vector3(-17f, 100f, 11.9f), new Vector3(-18.5f, 160f, 10f));
 
-        var waterReport = Island.WaterReport;
-        Util.R(waterReport + $" ({Island.waterMats} water materials)");
+        Util.R(Island.WaterReport + $" ({Island.waterMats} water materials)");
 
         Util.R(Ambience.Report);
         Util.R(Club.Report);
@@ -298,10 +296,10 @@ public static class DriveTest
 
         // Standing on the docks apron: the player must stay above the dock level.
         {
-            var mv2 = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerMovement>.Instance;
+            var mv = Il2CppScheduleOne.DevUtilities.PlayerSingleton<Il2CppScheduleOne.PlayerScripts.PlayerMovement>.Instance;
             var p = Breakwater.Util.FromBlender(new Vector3(60f, 356f, -3.2f));
             // A failed teleport is ignored, and the height is still read and judged.
-            try { mv2.Teleport(p, Quaternion.identity, true); } catch { }
+            try { mv.Teleport(p, Quaternion.identity, true); } catch { }
             yield return Breakwater.Util.Wait(3f);
             var h = Player.Local.transform.position.y;
             // The limit of -5.6 sits 0.9 m above the sea level given in the message.
