@@ -23,8 +23,8 @@ public static class Probe
                      .GetComponent<CharacterController>();
         // Falls back to the player's own layer when no CharacterController is found. The missing
         // values are then logged as -1.
-        int pl0 = cc != null ? cc.gameObject.layer : pl.gameObject.layer;
-        Util.R($"player CC layer {pl0} {LayerMask.LayerToName(pl0)} radius={(cc?cc.radius:-1)} height={(cc?cc.height:-1)} slope={(cc?cc.slopeLimit:-1)} step={(cc?cc.stepOffset:-1)}");
+        int playerLayer = cc != null ? cc.gameObject.layer : pl.gameObject.layer;
+        Util.R($"player CC layer {playerLayer} {LayerMask.LayerToName(playerLayer)} radius={(cc?cc.radius:-1)} height={(cc?cc.height:-1)} slope={(cc?cc.slopeLimit:-1)} step={(cc?cc.stepOffset:-1)}");
         var lines = new System.Text.StringBuilder();
         for (int i = 0; i < 32; i++)
         {
@@ -32,7 +32,7 @@ public static class Probe
             // Unnamed layers are skipped. The marker shows layers whose collisions with the player
             // layer are disabled.
             if (!string.IsNullOrEmpty(name))
-                lines.Append($"{i}:{name}{(Physics.GetIgnoreLayerCollision(pl0,i)?"(ignored by player)":"")} ");
+                lines.Append($"{i}:{name}{(Physics.GetIgnoreLayerCollision(playerLayer,i)?"(ignored by player)":"")} ");
         }
         Util.R("layers " + lines);
 
@@ -105,10 +105,10 @@ public static class Probe
         yield return null;
 
         // Renderer world bounds over everything in-game
-        var all2 = UnityEngine.Object.FindObjectsOfType<Renderer>();
+        var renderers = UnityEngine.Object.FindObjectsOfType<Renderer>();
         Bounds wb = new Bounds();
         bool first = true;
-        foreach (var r in all2)
+        foreach (var r in renderers)
         {
             if (r == null || !r.enabled) continue;
             var b = r.bounds;
@@ -292,7 +292,7 @@ public static class Probe
         for (int i = 0; i < anchors.Length; i++)
         {
             bool ok = UnityEngine.AI.NavMesh.SamplePosition(anchors[i].Pos, out var h, 1.5f, UnityEngine.AI.NavMesh.AllAreas);
-            snap[i] = ok ? (UnityEngine.Vector3?)h.position : null;
+            snap[i] = ok ? h.position : null;
             Util.R($"navdebug sample {anchors[i].Name} {Util.V(anchors[i].Pos)} -> {(ok ? Util.V(h.position) + $" d{h.distance:F2}" : "NONE")}");
         }
         var path = new UnityEngine.AI.NavMeshPath();
