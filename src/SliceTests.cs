@@ -45,7 +45,7 @@ public static class SliceTests
     public static IEnumerator Run()
     {
         pass=fail=warn=0;
-        var mode=AutoTest.Cfg("phase","first");
+        var phase=AutoTest.Cfg("phase","first");
         var cfg=JsonSerializer.Deserialize<Cfg>(File.ReadAllText(Path.Combine(BreakwaterMod.Dir,"island","checkpoints.json")));
         cc=Player.Local.GetComponentInChildren<CharacterController>(true);
         // The loop never breaks, so if several controllers lie within 3 m of the player, the last
@@ -66,7 +66,7 @@ public static class SliceTests
 
         // The persist boot returns before the gate and repair steps. Otherwise this boot would
         // overwrite the state it is meant to verify.
-        if(mode=="persist")
+        if(phase=="persist")
         {
             yield return PersistPhase(cfg);
             yield break;
@@ -299,22 +299,22 @@ public static class SliceTests
         var pts=w.pts.Select(p=>{var xz=B(p[0],p[1]);Ground(xz,out var h,TopFor(p[1]));return h.collider!=null?h.point:xz;}).ToList();
         // The bridge walk skips navmesh routing and keeps the raw ground points in order.
         if(w.id=="walk_bridge"){note="straight deck line";return pts;}
-        var outl=new System.Collections.Generic.List<Vector3>{pts[0]};
+        var route=new System.Collections.Generic.List<Vector3>{pts[0]};
         var path=new NavMeshPath();
         for(int i=1;i<pts.Count;i++)
         {
             // Each leg starts from the last point already in the route, so legs chain. Both ends
             // must be within 2 m of the navmesh, or the leg falls back to a direct segment.
-            if(NavMesh.SamplePosition(outl[outl.Count-1],out var s,2f,NavMesh.AllAreas) && NavMesh.SamplePosition(pts[i],out var d,2f,NavMesh.AllAreas)
+            if(NavMesh.SamplePosition(route[route.Count-1],out var s,2f,NavMesh.AllAreas) && NavMesh.SamplePosition(pts[i],out var d,2f,NavMesh.AllAreas)
                && NavMesh.CalculatePath(s.position,d.position,NavMesh.AllAreas,path) && path.corners.Length>1)
             {
                 if(path.status!=NavMeshPathStatus.PathComplete)note+=$" leg{i}:{path.status}";
                 // The first corner is the leg's start point, which the route already holds.
-                outl.AddRange(path.corners.Skip(1));
+                route.AddRange(path.corners.Skip(1));
             }
-            else {note+=$" leg{i}:direct";outl.Add(pts[i]);}
+            else {note+=$" leg{i}:direct";route.Add(pts[i]);}
         }
-        return outl;
+        return route;
     }
 
     static IEnumerator WalkRoute(Walk w)
