@@ -91,34 +91,34 @@ namespace Breakwater
                     if (d != null && d.GroupId == TemplateId) { template = d; }
                 if (template == null) { Info = "template group '" + TemplateId + "' not found"; return false; }
                 // The template is cloned, so the game's own group keeps its names and settings.
-                var d2 = UnityEngine.Object.Instantiate(template);
+                var clone = UnityEngine.Object.Instantiate(template);
                 // These keep the clone alive through scene loads and unused-asset unloading.
-                d2.name = "SCD_BreakwaterBuilders"; d2.hideFlags = HideFlags.DontUnloadUnusedAsset;
-                UnityEngine.Object.DontDestroyOnLoad(d2);
-                d2._groupName = "Builders"; d2._groupId = GroupId;
-                d2.GroupDescription = "A repair crew hired to fix the old north bridge to Breakwater.";
-                d2.IncomingMessage = "The {GroupName} are coming to town. A repair crew is here to reopen the bridge to Breakwater Island. They'll clear the road when their visit ends.";
-                d2.ArrivalMessage = "The {GroupName} have arrived. Bob's crew is fixing the north bridge.";
-                d2.GroupUIColor = new Color(1f, 0.62f, 0.12f);
+                clone.name = "SCD_BreakwaterBuilders"; clone.hideFlags = HideFlags.DontUnloadUnusedAsset;
+                UnityEngine.Object.DontDestroyOnLoad(clone);
+                clone._groupName = "Builders"; clone._groupId = GroupId;
+                clone.GroupDescription = "A repair crew hired to fix the old north bridge to Breakwater.";
+                clone.IncomingMessage = "The {GroupName} are coming to town. A repair crew is here to reopen the bridge to Breakwater Island. They'll clear the road when their visit ends.";
+                clone.ArrivalMessage = "The {GroupName} have arrived. Bob's crew is fixing the north bridge.";
+                clone.GroupUIColor = new Color(1f, 0.62f, 0.12f);
                 var pref = new Il2CppSystem.Collections.Generic.List<Il2CppScheduleOne.Product.EDrugType>();
                 pref.Add(Il2CppScheduleOne.Product.EDrugType.Methamphetamine);
-                d2.DrugPreference = pref;
+                clone.DrugPreference = pref;
                 // The customer list is trimmed to Crew.Length - 1 (4), so Crew[1 + i] stays in
                 // range. A template with 6 customers loses the 2 from index 4. A shorter list is
                 // kept as it is.
-                if (d2.Customers != null && d2.Customers.Count > Crew.Length - 1)
-                    d2.Customers.RemoveRange(Crew.Length - 1, d2.Customers.Count - (Crew.Length - 1));
+                if (clone.Customers != null && clone.Customers.Count > Crew.Length - 1)
+                    clone.Customers.RemoveRange(Crew.Length - 1, clone.Customers.Count - (Crew.Length - 1));
                 // Renamed works on a copy of the data, so the template's NPC keeps its name.
-                if (d2.Leader != null) d2.Leader.Data = Renamed(d2.Leader.Data, Crew[0]);
-                if (d2.Customers != null)
-                    for (int i = 0; i < d2.Customers.Count; i++)
-                        if (d2.Customers[i] != null) d2.Customers[i].Data = Renamed(d2.Customers[i].Data, Crew[1 + i]);
-                Data = d2;
+                if (clone.Leader != null) clone.Leader.Data = Renamed(clone.Leader.Data, Crew[0]);
+                if (clone.Customers != null)
+                    for (int i = 0; i < clone.Customers.Count; i++)
+                        if (clone.Customers[i] != null) clone.Customers[i].Data = Renamed(clone.Customers[i].Data, Crew[1 + i]);
+                Data = clone;
             }
             m._specialCustomerGroups.Add(Data);
 
             // A failure here is only noted in NamingInfo. The group still counts as registered.
-            try { m.SetNPCs(); NamingInfo += " setnpcs:ok"; } catch (Exception e2) { NamingInfo = NamingInfo + " setnpcs:" + e2.GetType().Name; }
+            try { m.SetNPCs(); NamingInfo += " setnpcs:ok"; } catch (Exception e) { NamingInfo = NamingInfo + " setnpcs:" + e.GetType().Name; }
             Info = $"registered (template {TemplateId}, leader+{(Data.Customers != null ? Data.Customers.Count : -1)} customers, {m._specialCustomerGroups.Count} groups, names:{NamingInfo})";
             BreakwaterMod.Log.Msg("builders " + Info);
             return true;
@@ -130,7 +130,7 @@ namespace Breakwater
             if (m == null || m._specialCustomerGroups == null) return;
             // The loop walks backwards so RemoveAt does not skip entries, and every copy of the
             // group is removed.
-            for (int i = (int)m._specialCustomerGroups.Count - 1; i >= 0; i--)
+            for (int i = m._specialCustomerGroups.Count - 1; i >= 0; i--)
                 if (m._specialCustomerGroups[i] != null && m._specialCustomerGroups[i].GroupId == GroupId)
                 { m._specialCustomerGroups.RemoveAt(i); BreakwaterMod.Log.Msg("builders removed from visitor rotation"); }
         }
@@ -190,12 +190,12 @@ namespace Breakwater
             // Queue them once eligible, while no visit is under way and the current countdown is nearly over.
             if (!NativeState.Get("Breakwater_Builders_Queued"))
             {
-                var def = Eligible(out var why);
+                var eligible = Eligible(out var why);
                 // Logged only when the reason changes or once a minute, in unscaled time.
                 if (why != LastEligibility || UnityEngine.Time.unscaledTime > nextLog)
-                { LastEligibility = why; nextLog = UnityEngine.Time.unscaledTime + 60f; BreakwaterMod.Log.Msg($"builders eligibility: {def} ({why})"); }
+                { LastEligibility = why; nextLog = UnityEngine.Time.unscaledTime + 60f; BreakwaterMod.Log.Msg($"builders eligibility: {eligible} ({why})"); }
                 // The group is queued only during a countdown with at most one day left.
-                if (def && phase == SpecialCustomerPhase.NotVisiting && d != null && d.DaysLeftInPhase <= 1)
+                if (eligible && phase == SpecialCustomerPhase.NotVisiting && d != null && d.DaysLeftInPhase <= 1)
                     if (Register())
                     {
                         // The Queued flag is set only after QueueCustomerGroup returns. If it
