@@ -348,10 +348,10 @@ public static class BuildersTests
         }
         if (npc == null) { F("no native NPC available for walk test"); yield break; }
         var mv = npc.Movement;
-        bool canWest = false;
-        try { canWest = mv.CanGetTo(Square, 3f); } catch (Exception e) { Util.R("CanGetTo threw: " + e.Message); }
-        Util.R($"NPC walk test: {npc.FullName} (was {best:F0} m away); native CanGetTo(island square)={canWest}");
-        if (canWest) P("native NPC pathing reports " + npc.FullName + " can reach the island square");
+        bool canReach = false;
+        try { canReach = mv.CanGetTo(Square, 3f); } catch (Exception e) { Util.R("CanGetTo threw: " + e.Message); }
+        Util.R($"NPC walk test: {npc.FullName} (was {best:F0} m away); native CanGetTo(island square)={canReach}");
+        if (canReach) P("native NPC pathing reports " + npc.FullName + " can reach the island square");
         else F("native CanGetTo(island square) false");
 
         // Disable the NPC's behaviour for the walk so it does not override the destination,
