@@ -433,7 +433,7 @@ namespace Breakwater
                     colliders++;
                 }
 
-                tris += (int)(mesh.triangles.Length / 3);
+                tris += mesh.triangles.Length / 3;
                 verts += mesh.vertexCount;
                 // Renderer bounds include the hidden collider chunks. WorldBounds later bounds the
                 // water rescue area, the navmesh build and the overpass check.
@@ -916,7 +916,7 @@ namespace Breakwater
                 float scribbleScale = Config.customAlbedoScale;
                 col = new Color(col.r * scribbleScale, col.g * scribbleScale, col.b * scribbleScale, col.a);
             }
-            else if (md.name != null && System.Text.RegularExpressions.Regex.IsMatch(md.name, @"concrete (pale|warm)|warm paving", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) { const float type = 0.68f; col = new Color(col.r * type, col.g * type, col.b * type, col.a); }
+            else if (md.name != null && System.Text.RegularExpressions.Regex.IsMatch(md.name, @"concrete (pale|warm)|warm paving", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) { const float paving = 0.68f; col = new Color(col.r * paving, col.g * paving, col.b * paving, col.a); }
             // The exported average colour is pulled toward the game's palette, but only for
             // opaque, non-emissive materials whose names do not match Vivid. Ground materials are
             // always pulled; other materials only when they are warm, bright and greyish. Example
@@ -1034,7 +1034,6 @@ namespace Breakwater
                     mesh.SetTriangles(tris, s, false);
                 }
                 mesh.RecalculateBounds();
-                try { mesh.RecalculateTangents(); } catch { }
                 mesh.RecalculateTangents();
                 // The mesh stays readable. MeshCollider needs that, and RoadSources skips meshes
                 // that are not readable.
@@ -1065,17 +1064,17 @@ namespace Breakwater
                 // Only chunks on the ground layer can become road or pavement.
                 if (mf.gameObject.layer != Config.groundLayer) continue;
                 var mats = mr.sharedMaterials;
-                var roadTriEm = new List<int>();
-                var pathTriEm = new List<int>();
+                var roadIndices = new List<int>();
+                var pathIndices = new List<int>();
                 for (int s = 0; s < mesh.subMeshCount && s < mats.Length; s++)
                 {
                     var m = mats[s]; if (m == null) continue;
                     // Walk names are tested first, so "road paving" becomes pavement.
-                    if (WalkMat.IsMatch(m.name)) pathTriEm.AddRange(mesh.GetTriangles(s));
-                    else if (RoadMat.IsMatch(m.name)) roadTriEm.AddRange(mesh.GetTriangles(s));
+                    if (WalkMat.IsMatch(m.name)) pathIndices.AddRange(mesh.GetTriangles(s));
+                    else if (RoadMat.IsMatch(m.name)) roadIndices.AddRange(mesh.GetTriangles(s));
                 }
-                if (roadTriEm.Count == 0 && pathTriEm.Count == 0) continue;
-                foreach (var pieces in new[] { (roadTriEm, road), (pathTriEm, path) })
+                if (roadIndices.Count == 0 && pathIndices.Count == 0) continue;
+                foreach (var pieces in new[] { (roadIndices, road), (pathIndices, path) })
                 {
                     var tri = pieces.Item1;
                     // If the game has no "Path" area, pavement pieces are not added.
@@ -1126,7 +1125,7 @@ namespace Breakwater
             // and below.
             var bounds = WorldBounds; bounds.Expand(new Vector3(4f, 20f, 4f));
             foreach (var leaf in Doors.Leaves())
-            { var mu = new NavMeshBuildMarkup { root = leaf, ignoreFromBuild = true }; markups.Add(mu); }
+                markups.Add(new NavMeshBuildMarkup { root = leaf, ignoreFromBuild = true });
             // Sources come from colliders, not render meshes, so detail chunks without colliders
             // add nothing.
             NavMeshBuilder.CollectSources(Root.transform, mask, NavMeshCollectGeometry.PhysicsColliders, 0, markups, sources);
