@@ -53,14 +53,14 @@ public static class Approach
             // Boxes above y 10 in this patch are left out so the deck stays open at the junction.
             // The ramp-top link at z -86.5 runs from x -6.5 to -14.5 across it.
             if (wc.x > -14f && wc.x < -8f && wc.z > -95f && wc.z < -80f && wc.y > 10f) { junction++; continue; }
-            var c = new NavMeshBuildSource
+            sources.Add(new NavMeshBuildSource
             {
                 shape = NavMeshBuildSourceShape.Box,
                 size = col.size,
                 transform = col.transform.localToWorldMatrix * Matrix4x4.Translate(col.center),
                 area = 0
-            };
-            sources.Add(c); added++;
+            });
+            added++;
         }
         // Approach road ribbons along the ramp profile.
         foreach (var (a, b) in OverpassSurface.RampSegments)
@@ -146,8 +146,7 @@ public static class Approach
 
     public static NavMeshLinkInstance AddTestLink(Vector3 a, Vector3 b, float width)
     {
-        var d = new NavMeshLinkData { startPosition = a, endPosition = b, width = width, costModifier = -1f, bidirectional = true, area = 0, agentTypeID = 0 };
-        return NavMesh.AddLink(d);
+        return NavMesh.AddLink(new NavMeshLinkData { startPosition = a, endPosition = b, width = width, costModifier = -1f, bidirectional = true, area = 0, agentTypeID = 0 });
     }
 
     public static void Remove()

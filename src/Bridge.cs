@@ -218,8 +218,7 @@ public static class Bridge
 
     public static void Apply(bool repaired)
     {
-        bool nativeBlocked = !repaired;
-        SetNativeBlockers(nativeBlocked);
+        SetNativeBlockers(!repaired);
         if (Span != null)
         {
             Span.SetActive(repaired);
