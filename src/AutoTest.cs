@@ -213,12 +213,12 @@ public static class AutoTest
         while (stack.Count > 0)
         {
             var cur = stack.Peek();
-            object cyc;
+            object yielded;
             bool more;
-            try { more = cur.MoveNext(); cyc = more ? cur.Current : null; }
+            try { more = cur.MoveNext(); yielded = more ? cur.Current : null; }
             catch (Exception ex) { Util.R("FAIL exception: " + ex); yield break; }
             if (!more) { stack.Pop(); continue; }
-            if (cyc is IEnumerator n) stack.Push(n); else yield return cyc;
+            if (yielded is IEnumerator n) stack.Push(n); else yield return yielded;
         }
     }
 }
