@@ -23,21 +23,21 @@ public static class Gate
 {
     public class Region
     {
-    public float[] safePoint { get; set; } // fallback: the point on the bridge side to return the player to
-    public float minX { get; set; } = -9999f;
-    public float maxX { get; set; } = 9999f;
-    /// <summary>
-    /// With these defaults the z range is the single value 99999, so Inside is practically never
-    /// true until region.json supplies real bounds.
-    /// </summary>
-    public float minZ { get; set; } = 99999f;
-    public float maxZ { get; set; } = 99999f;
-    public float safeYaw { get; set; } = 180f;
+        public float[] safePoint { get; set; } // fallback: the point on the bridge side to return the player to
+        public float minX { get; set; } = -9999f;
+        public float maxX { get; set; } = 9999f;
+        /// <summary>
+        /// With these defaults the z range is the single value 99999, so Inside is practically never
+        /// true until region.json supplies real bounds.
+        /// </summary>
+        public float minZ { get; set; } = 99999f;
+        public float maxZ { get; set; } = 99999f;
+        public float safeYaw { get; set; } = 180f;
     }
     public class View
     {
-    public bool bridgeRepaired;
-    public bool discovered;
+        public bool bridgeRepaired;
+        public bool discovered;
     }
 
     public static View S = new();
@@ -220,10 +220,10 @@ public static class Graffiti
             var src = proto.gameObject;
 
             // Copy under an inactive holder, so the copies stay asleep until they are placed and sized.
-            var holdA = new GameObject("BW holder (graffiti)");
+            var inactiveHolder = new GameObject("BW holder (graffiti)");
             // Unity does not wake components under an inactive parent. Each copy is placed, sized
             // and given its IDs before it ever runs.
-            holdA.SetActive(false);
+            inactiveHolder.SetActive(false);
             var placed = new List<GameObject>();
             int n = 0, skipped = 0;
             var issues = new System.Text.StringBuilder();
@@ -273,7 +273,7 @@ public static class Graffiti
                     int ph = Mathf.Max(100, Mathf.RoundToInt(h / SpraySurface.PIXEL_SIZE / 25f) * 25);
                     w = pw * SpraySurface.PIXEL_SIZE; h = ph * SpraySurface.PIXEL_SIZE;
 
-                    var go = UnityEngine.Object.Instantiate(src, holdA.transform);
+                    var go = UnityEngine.Object.Instantiate(src, inactiveHolder.transform);
                     go.name = "BW spray surface " + name;
                     var surf = go.GetComponent<WorldSpraySurface>();
                     // The surface sits 1.2 cm in front of the wall face and faces out along the
@@ -315,10 +315,10 @@ public static class Graffiti
             // Parent under one holder in the main scene.
             root = new GameObject("Breakwater spray walls");
             NetCopies.IntoMain(root);
-            // The copies keep their world placement when moved. They must leave holdA before it is
-            // destroyed, or they would be destroyed with it.
+            // The copies keep their world placement when moved. They must leave inactiveHolder before
+            // it is destroyed, or they would be destroyed with it.
             foreach (var g in placed) g.transform.SetParent(root.transform, true);
-            UnityEngine.Object.Destroy(holdA);
+            UnityEngine.Object.Destroy(inactiveHolder);
 
             foreach (var g in placed)
             {
