@@ -165,7 +165,7 @@ public static class Bridge
             {
                 var c = Object.Instantiate(cone, Barrier.transform);
                 // Cones are spaced 2.1 m apart: x -21.65, -19.55, -17.45, -15.35.
-                c.transform.position = new Vector3(-21.65f + i * 6.3000007f / 3f, barrierY, gapFacingZ - 2f);
+                c.transform.position = new Vector3(-21.65f + i * 2.1f, barrierY, gapFacingZ - 2f);
                 livePieces++;
             }
         Report += $"; native barrier pieces {livePieces}";
