@@ -23,8 +23,8 @@ public static class GasMarts
         ("Gas-Mart (Foundry)", new Vector3(-76, 0, 361), 90),
     };
 
-    //                       clerk name   grid  yaw
-    public static readonly List<(string who, int grid, int yaw)> Clerks = new();
+    //                       clerk name   shift start and end, in minutes of the day
+    public static readonly List<(string who, int start, int end)> Clerks = new();
 
     public static readonly List<Mart> All = new();
     static readonly Dictionary<int, float> siteY = new();

@@ -241,7 +241,7 @@ namespace Breakwater
 
         static bool IsScamazon(string name)
         {
-            foreach (var s in ScamazonStaff) if (s.Item1 == name) return true;
+            foreach (var s in ScamazonStaff) if (s.name == name) return true;
             return false;
         }
 
@@ -579,14 +579,14 @@ namespace Breakwater
                         }
                     // A gas mart clerk stands at their till through their shift.
                     {
-                        int ci = GasMarts.Clerks.FindIndex(c0 => c0.Item1 == name);
+                        int ci = GasMarts.Clerks.FindIndex(c0 => c0.who == name);
                         if (ci >= 0)
                         {
                             var cl = GasMarts.Clerks[ci];
                             // Any non-home slot that touches the shift is removed whole, not
                             // trimmed: a 13:00-15:00 slot goes against a 06:00-14:00 shift.
-                            sch.RemoveAll(s0 => s0.kind != "home" && s0.start < cl.Item3 && s0.end > cl.Item2);
-                            sch.Add(new Slot { start = cl.Item2, end = cl.Item3, kind = "stand", spot = $"bw.gasmart.{ci}.till" });
+                            sch.RemoveAll(s0 => s0.kind != "home" && s0.start < cl.end && s0.end > cl.start);
+                            sch.Add(new Slot { start = cl.start, end = cl.end, kind = "stand", spot = $"bw.gasmart.{ci}.till" });
                         }
                     }
 
